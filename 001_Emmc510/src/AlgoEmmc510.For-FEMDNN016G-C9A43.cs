@@ -5,8 +5,8 @@ using System.Linq;
 using AlgoFoundation;
 using Emmc500;
 
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 
 using SdPhy;
 

@@ -3,10 +3,10 @@ using System.Linq;
 using Emmc500;
 using Emmc450;
 using eMMC;
-using AlbeRo.Viper.DriverBase;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 
 namespace Emmc510

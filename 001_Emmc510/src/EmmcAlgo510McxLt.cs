@@ -1,6 +1,6 @@
 namespace Emmc510
 {
-   using AlbeRo.Viper.DriverInterface.Driver;
+   using DataIO.Viper.DriverInterface.Driver;
    using System;
    using System.Collections.Generic;
    using System.Collections.ObjectModel;
@@ -14,7 +14,7 @@ namespace Emmc510
    /// </summary>
    public class EmmcAlgo510McxLt : EmmcAlgo510, IDriverOperationQueue
    {
-      public AlbeRo.Viper.DriverBase.Driver.MemoryRegionV4 UserV4;
+      public DataIO.Viper.DriverBase.Driver.MemoryRegionV4 UserV4;
 
       public EmmcAlgo510McxLt()
       {
@@ -135,7 +135,7 @@ namespace Emmc510
          };
 
          // Create driver memory regions
-         this.UserV4 = new AlbeRo.Viper.DriverBase.Driver.MemoryRegionV4("User Data Area", this.NumUserPages, this.PageSize, 0, this.BlankState, this.MinimumProgrammingPageSize, false, 0, features);
+         this.UserV4 = new DataIO.Viper.DriverBase.Driver.MemoryRegionV4("User Data Area", this.NumUserPages, this.PageSize, 0, this.BlankState, this.MinimumProgrammingPageSize, false, 0, features);
          // The user area is added first and so is region index 0. Validate and the queue builder
          // assume 0 means user area.
          this.MemoryRegions.Add(this.UserV4);
@@ -222,9 +222,9 @@ namespace Emmc510
          this.PreRegionOperationsSet2.Add(new eMMC.EmmcPowerDownNotificationSetup(this.SdApi, this.Parameters, this.EmmcEcsd));
 
          //    Main (Array Access) Operations
-         ((AlbeRo.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcWriteOperation(this.SdApi, this.Parameters, 0));
-         ((AlbeRo.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcReadOperation(this.SdApi, this.Parameters));
-         ((AlbeRo.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcVerifyOperation(this.SdApi, this.Parameters));
+         ((DataIO.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcWriteOperation(this.SdApi, this.Parameters, 0));
+         ((DataIO.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcReadOperation(this.SdApi, this.Parameters));
+         ((DataIO.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcVerifyOperation(this.SdApi, this.Parameters));
 
          if (this.NumBoot1Pages != 0)
          {

@@ -1,6 +1,6 @@
 using AlgoFoundation;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using Emmc450;
 using Emmc500;
 using Emmc500.BurstRead;
@@ -442,16 +442,16 @@ namespace Emmc510
             // The queue always starts with PreRegionOperations[0], the card init. It relies on
             // Init adding init, ECSD read and ID check in that exact order, so reordering those
             // Adds changes what runs here.
-            queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (AlbeRo.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[0], null));
+            queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[0], null));
 
             // The ECSD read at index 1 is queued only for the reprogramming (read) flow. The
             // programming flow goes straight from init to the ID check.
             if (type == ExecutionFlowType.ReprogrammingFirst)
             {
-                queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (AlbeRo.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[1], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[1], null));
             }
 
-            queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (AlbeRo.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[2], null));
+            queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[2], null));
 
             /* Add special operations required to program the Firmware Update region. */
             if ((ExecutionFlowType.ProgrammingFirst == type) && ((int)DriverProcessType.DriverProcessNormal == value))
@@ -468,7 +468,7 @@ namespace Emmc510
             {
                 //Algo V3 - Execute DriverFrameworkMethodType.EraseMemoryOperations from MemoryRanges
                 //Do Not Construct Algo V3 Download Operation for this particular method .
-                queue.Enqueue(new DriverOperation(DriverOperationType.OpCustomExecute, (AlbeRo.Viper.DriverInterface.Driver.IOperation)EraseOperation, null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.OpCustomExecute, (DataIO.Viper.DriverInterface.Driver.IOperation)EraseOperation, null));
             }
 
             /* Add Set#2 operations which have been enabled. */
@@ -476,9 +476,9 @@ namespace Emmc510
             {
                 // In the reprogramming flow every Set #2 operation is queued, even a disabled one.
                 // In the programming flow only enabled ones are queued.
-                if (((AlbeRo.Viper.DriverInterface.Driver.IOperation)op).Enabled || type == ExecutionFlowType.ReprogrammingFirst)
+                if (((DataIO.Viper.DriverInterface.Driver.IOperation)op).Enabled || type == ExecutionFlowType.ReprogrammingFirst)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (AlbeRo.Viper.DriverInterface.Driver.IOperation)op, null)); // Set #2 download with miscellaneous settings
+                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)op, null)); // Set #2 download with miscellaneous settings
                 }
             }
 
@@ -615,17 +615,17 @@ namespace Emmc510
 
             foreach (IRun op in PostRegionOperations)
             {
-                if (((AlbeRo.Viper.DriverInterface.Driver.IOperation)op).Enabled)
+                if (((DataIO.Viper.DriverInterface.Driver.IOperation)op).Enabled)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (AlbeRo.Viper.DriverInterface.Driver.IOperation)op, null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)op, null));
                 }
             }
 
             foreach (IRun op in PostRegionOperationsSet2)
             {
-                if (((AlbeRo.Viper.DriverInterface.Driver.IOperation)op).Enabled)
+                if (((DataIO.Viper.DriverInterface.Driver.IOperation)op).Enabled)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (AlbeRo.Viper.DriverInterface.Driver.IOperation)op, null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)op, null));
 
                 }
             }

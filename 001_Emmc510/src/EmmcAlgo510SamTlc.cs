@@ -4,8 +4,8 @@ namespace Emmc510
   using System.Linq;
   using Emmc450;
   using Emmc500;
-  using AlbeRo.Viper.DriverBase.Driver;
-  using AlbeRo.Viper.DriverInterface.Driver;
+  using DataIO.Viper.DriverBase.Driver;
+  using DataIO.Viper.DriverInterface.Driver;
   using eMMC;
   using SdPhy.SdFpgaDesign;
   using AlgoFoundation;
@@ -105,7 +105,7 @@ namespace Emmc510
 
       // All regions start at offset 0 and use MinimumProgrammingPageSize as their smallest write
       // unit.
-      this.User = new AlbeRo.Viper.DriverBase.Driver.MemoryRegionV3("User Data Area", this.NumUserPages, this.PageSize, 0L, this.BlankState, this.MinimumProgrammingPageSize);
+      this.User = new DataIO.Viper.DriverBase.Driver.MemoryRegionV3("User Data Area", this.NumUserPages, this.PageSize, 0L, this.BlankState, this.MinimumProgrammingPageSize);
 
       // A zero page count leaves Boot1 unset. Every later use of Boot1 is guarded by the same
       // test.

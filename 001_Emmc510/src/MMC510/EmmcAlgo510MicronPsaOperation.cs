@@ -1,10 +1,10 @@
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using eMMC;
 using SdPhy;
 using Sd;
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using ViperExceptions;
 using AlgoFoundation;
 using System.ComponentModel;
@@ -14,7 +14,7 @@ namespace MMC510
     [Serializable]
     public class EmmcAlgo510MicronPsaOperation : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private ISdApi _api = null;
         private EmmcParameters _parms = null;
         private readonly EmmcEcsdAndCo _emmcEcsd;
@@ -44,7 +44,7 @@ namespace MMC510
 
         public bool Optional => true;
 
-        [Configurable("eCSD[17] - Product State Awareness Setup - Enable", AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.Enabled | AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.ReadData, "To enable or disable the operation on eCSD[17]")]
+        [Configurable("eCSD[17] - Product State Awareness Setup - Enable", DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.Enabled | DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.ReadData, "To enable or disable the operation on eCSD[17]")]
         public bool Enabled { get; set; }
 
         public string Name => "eCSD[17] - Product State Awareness Setup";
@@ -67,7 +67,7 @@ namespace MMC510
             PsaEnableOn = 0x10,
         }
 
-        [AlbeRo.Viper.DriverInterface.Driver.Configurable("eCSD[17] - Bit 4: PSA enable (E/R/W)", AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.Write | AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.ReadData, "Enablement for PSA - Product State Awareness")]
+        [DataIO.Viper.DriverInterface.Driver.Configurable("eCSD[17] - Bit 4: PSA enable (E/R/W)", DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.Write | DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.ReadData, "Enablement for PSA - Product State Awareness")]
         public PsaEnablement PsaEnablementFlag { get; set; }
 
         /// <summary>
@@ -82,10 +82,10 @@ namespace MMC510
             PsaModeAutomatic = 0x20,
         }
 
-        [AlbeRo.Viper.DriverInterface.Driver.Configurable("eCSD[17] - Bit 5: PSA Mode (E/R/W)", AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.Write | AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.ReadData, "Mode selection for PSA - Manual or Automatic mode")]
+        [DataIO.Viper.DriverInterface.Driver.Configurable("eCSD[17] - Bit 5: PSA Mode (E/R/W)", DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.Write | DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.ReadData, "Mode selection for PSA - Manual or Automatic mode")]
         public PsaMode PsaModeFlag { get; set; }
 
-        [AlbeRo.Viper.DriverInterface.Driver.Configurable("eCSD[25:22]: PreLoading Data Size (E/R/W_P)", AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.Write | AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.ReadData, "PSA PRE LOADING DATA SIZE", 6)]
+        [DataIO.Viper.DriverInterface.Driver.Configurable("eCSD[25:22]: PreLoading Data Size (E/R/W_P)", DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.Write | DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.ReadData, "PSA PRE LOADING DATA SIZE", 6)]
         // eCSD[25-22]: PRE_LOADING_DATA_SIZE - This field defines the Size of the data to be pre-loaded
         public UInt32 PsaDataSize
         {

@@ -1,0 +1,424 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using Sd;
+using SdPhy;
+using SdPhy.Simulation;
+using ViperExceptions;
+
+namespace Example
+{
+    /// <summary>
+    /// The host's part of a job: loads a driver by class name, gives it the simulated card, configures
+    /// the job, runs it in the host's order and reports PASS or FAIL.
+    /// </summary>
+    public class Host
+    {
+        private static readonly string[] DriverAssemblies = { "Sd", "Emmc510" };
+
+        private readonly TextWriter _out;
+        private string _driverClass;
+        private string _job;
+        private string _card;
+        private bool _erase;
+        private string _ecsd;
+        private readonly List<(int Index, string File, long Bytes)> _regions = new List<(int, string, long)>();
+        private readonly List<(string Target, string Value)> _settings = new List<(string, string)>();
+        private BasicSdDriver _driver;
+        private SimSdApi _api;
+
+        private Host(TextWriter output)
+        {
+            _out = output;
+        }
+
+        /// <summary>Runs one job; 0 for PASS, 1 for FAIL, 2 for a wrong command line.</summary>
+        public static int Run(string[] args, TextWriter output)
+        {
+            var host = new Host(output);
+            string usage = host.Parse(args);
+            if (usage != null)
+            {
+                output.WriteLine(usage);
+                output.WriteLine("usage: <DriverClass> program|verify|read|lfm --card DIR [--region N=FILE[:BYTES]]... [--erase] " +
+                                 "[--ecsd program|verify|ignore] [--set [Operation.]Property=Value]...");
+                return 2;
+            }
+            try
+            {
+                string failure = host.RunJob();
+                output.WriteLine(failure == null ? "PASS" : "FAIL: " + failure);
+                return failure == null ? 0 : 1;
+            }
+            catch (Exception e)
+            {
+                var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                string code = error is ViperException viper ? $"[{viper.ErrorCode}] " : string.Empty;
+                output.WriteLine($"FAIL: {code}{error.Message}");
+                return 1;
+            }
+        }
+
+        #region Command line
+
+        private string Parse(string[] args)
+        {
+            if (args.Length < 2)
+                return "missing driver class or job";
+            _driverClass = args[0];
+            _job = args[1];
+            if (!new[] { "program", "verify", "read", "lfm" }.Contains(_job))
+                return "unknown job " + _job;
+            for (int i = 2; i < args.Length; i++)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                switch (args[i])
+                {
+                    case "--card":
+                        _card = value;
+                        i++;
+                        break;
+                    case "--erase":
+                        _erase = true;
+                        break;
+                    case "--ecsd":
+                        _ecsd = value;
+                        i++;
+                        break;
+                    case "--region":
+                        var region = ParseRegion(value);
+                        if (region.File == null)
+                            return "bad --region " + value;
+                        _regions.Add(region);
+                        i++;
+                        break;
+                    case "--set":
+                        int eq = value?.IndexOf('=') ?? -1;
+                        if (eq <= 0)
+                            return "bad --set " + value;
+                        _settings.Add((value.Substring(0, eq), value.Substring(eq + 1)));
+                        i++;
+                        break;
+                    default:
+                        return "unknown option " + args[i];
+                }
+            }
+            return _card == null ? "missing --card DIR" : null;
+        }
+
+        /// <summary>N=FILE or N=FILE:BYTES (the byte count of a read).</summary>
+        private static (int Index, string File, long Bytes) ParseRegion(string text)
+        {
+            int eq = text?.IndexOf('=') ?? -1;
+            if (eq <= 0 || !int.TryParse(text.Substring(0, eq), out int index))
+                return (0, null, 0);
+            string file = text.Substring(eq + 1);
+            long bytes = -1;
+            int colon = file.LastIndexOf(':');
+            if (colon > 0 && long.TryParse(file.Substring(colon + 1), out long parsed))
+            {
+                bytes = parsed;
+                file = file.Substring(0, colon);
+            }
+            return (index, file, bytes);
+        }
+
+        #endregion
+
+        #region Job
+
+        private string RunJob()
+        {
+            _driver = CreateDriver();
+            _out.WriteLine($"Driver {_driver.GetType().Name}: {_driver.Name} (id 0x{_driver.DriverId:X})");
+
+            if (_job == "verify")
+                _driver.JobProcessEnum = JobProgVerifyProcess.VerifyOnly;
+            if (_erase)
+                _driver.JobBceProcessEnum = JobBceProcess.Erase;
+            if (_ecsd != null)
+                SetEcsdRole();
+            foreach (var setting in _settings.Where(s => !s.Target.Contains('.')))
+                SetProperty(_driver, setting.Target, setting.Value);
+
+            _api = new SimSdApi(OpenCard());
+            _driver.SdApi = _api;
+            _driver.Init();
+
+            foreach (var setting in _settings.Where(s => s.Target.Contains('.')))
+            {
+                string[] parts = setting.Target.Split('.', 2);
+                var op = AllOperations().FirstOrDefault(o => o.GetType().Name == parts[0])
+                         ?? throw new ArgumentException($"The driver has no operation {parts[0]}");
+                SetProperty(op, parts[1], setting.Value);
+            }
+
+            bool read = _job == "read" || _job == "lfm";
+            LoadRanges(read);
+            if (read)
+                _out.WriteLine($"Put(\"algo_{_job}\") -> {_driver.Put("algo_" + _job)}");
+
+            var errors = new Collection<DriverValidationError>();
+            _driver.Validate(ref errors);
+            foreach (var error in errors)
+                _out.WriteLine("Validate: " + error);
+            if (errors.Count > 0)
+                return $"{errors.Count} validation error(s), nothing run";
+
+            RunDefaultOrder(read);
+            return null;
+        }
+
+        /// <summary>
+        /// The host's order for a driver without a queue: PowerUp, PreRegionOperations, the erase when
+        /// chosen, PreRegionOperationsSet2, each region's write then verify (or read), the post steps, PowerDown.
+        /// </summary>
+        private void RunDefaultOrder(bool read)
+        {
+            bool poweredDown = false;
+            RunStep(_driver.PowerUp);
+            try
+            {
+                _driver.PreRegionOperations.ForEach(RunStep);
+                if (_erase && !read)
+                {
+                    if (_driver.EraseOperation == null)
+                        _out.WriteLine("Erase: the driver has no erase operation");
+                    else
+                        RunStep(_driver.EraseOperation);
+                }
+                _driver.PreRegionOperationsSet2.ForEach(RunStep);
+                foreach (int index in _regions.Select(r => r.Index).Distinct())
+                {
+                    if (read)
+                        ReadRegion(index);
+                    else
+                    {
+                        if (_job == "program")
+                            ConsumeRegion(index, true);
+                        ConsumeRegion(index, false);
+                    }
+                }
+                _driver.PostRegionOperations.ForEach(RunStep);
+                _driver.PostRegionOperationsSet2.ForEach(RunStep);
+                RunStep(_driver.PowerDown);
+                poweredDown = true;
+            }
+            finally
+            {
+                if (!poweredDown)
+                    _api.VccPowerDown();
+            }
+        }
+
+        private void RunStep(IRun op)
+        {
+            if (op == null || !op.Enabled)
+                return;
+            _out.WriteLine("Run: " + op.Name);
+            op.Run();
+        }
+
+        #endregion
+
+        #region Regions
+
+        /// <summary>Each --region file is one range from the start of its region, padded to whole pages.</summary>
+        private void LoadRanges(bool read)
+        {
+            foreach (var (index, file, bytes) in _regions)
+            {
+                var range = new MemoryRange { MemoryRegionIndex = index, StartByteOffset = 0 };
+                long page = _driver.PageSize;
+                if (read)
+                {
+                    long length = bytes >= 0 ? bytes : RegionBytes(index);
+                    range.ByteLength = (length + page - 1) / page * page;
+                    range.SubRangeIndexes.Add(new MemorySubRange { ByteLength = length });
+                }
+                else
+                {
+                    byte[] data = File.ReadAllBytes(file);
+                    var padded = new byte[(data.Length + page - 1) / page * page];
+                    Array.Fill(padded, _driver.BlankState);
+                    data.CopyTo(padded, 0);
+                    range.ByteLength = padded.Length;
+                    range.SubRangeIndexes.Add(new MemorySubRange { ByteLength = data.Length });
+                    range.UserDataStream = new MemoryStream(padded);
+                }
+                _driver.MemoryRanges.Add(range);
+            }
+        }
+
+        private long RegionBytes(int index)
+        {
+            var region = index >= 0 && index < _driver.MemoryRegions.Count ? _driver.MemoryRegions[index] : null;
+            return region == null ? 0 : region.NumberOfSlices * region.SliceSizeBytes;
+        }
+
+        /// <summary>Program (write) or verify every range of the region, one chunk of slices at a time.</summary>
+        private void ConsumeRegion(int index, bool write)
+        {
+            var region = (MemoryRegionV3)_driver.MemoryRegions[index];
+            var op = region.Operations.OfType<IConsumeDataV3>().First(o => o.ModifiesDevice == write);
+            if (!op.Enabled)
+                return;
+            _out.WriteLine($"{op.Name}: {region.Name}");
+            foreach (var range in _driver.MemoryRanges.Where(r => r.MemoryRegionIndex == index))
+            {
+                var reader = new BinaryReader(range.UserDataStream, System.Text.Encoding.UTF8, true);
+                range.UserDataStream.Position = 0;
+                long first = range.StartByteOffset / op.SliceSize;
+                op.BeginRange(region, first);
+                foreach (var (offset, slices) in Chunks(region, range, op.SliceSize))
+                {
+                    var slice = new MultiSlice(reader.ReadBytes((int)(slices * op.SliceSize)), slices, first + offset);
+                    _api.StageHostData(slice.Data);
+                    op.BeginWrite(slice);
+                    op.EndWrite(slice);
+                }
+                op.EndRange(null);
+            }
+        }
+
+        /// <summary>Reads every range of the region back into its --region file.</summary>
+        private void ReadRegion(int index)
+        {
+            var region = (MemoryRegionV3)_driver.MemoryRegions[index];
+            var op = region.Operations.OfType<IProduceDataV3>().First();
+            var file = _regions.First(r => r.Index == index).File;
+            _out.WriteLine($"{op.Name}: {region.Name} -> {file}");
+            using var output = File.Create(file);
+            foreach (var range in _driver.MemoryRanges.Where(r => r.MemoryRegionIndex == index))
+            {
+                long first = range.StartByteOffset / op.SliceSize;
+                long remaining = range.SubRangeIndexes.Sum(s => s.ByteLength);
+                op.BeginRange(region, first);
+                foreach (var (offset, slices) in Chunks(region, range, op.SliceSize))
+                {
+                    var slice = new MultiSlice(new byte[slices * op.SliceSize], slices, first + offset);
+                    op.Read(slice);
+                    int take = (int)Math.Min(remaining, slice.Data.Length);
+                    output.Write(slice.Data, 0, take);
+                    remaining -= take;
+                }
+                op.EndRange(null);
+            }
+        }
+
+        /// <summary>Chunks of MinimumProgrammingSize bytes, capped by the region's DMA feature.</summary>
+        private static IEnumerable<(long Offset, long Slices)> Chunks(MemoryRegionV3 region, MemoryRange range, long sliceSize)
+        {
+            long chunk = Math.Max(sliceSize, region.MinimumProgrammingSize);
+            if (region is MemoryRegionV4 v4 && v4.Features.TryGetValue(MemoryRegionV4Features.MaxDmaTransferSize, out var max))
+                chunk = Math.Min(chunk, long.Parse(max));
+            long total = range.ByteLength / sliceSize;
+            long perChunk = Math.Max(1, chunk / sliceSize);
+            for (long offset = 0; offset < total; offset += perChunk)
+                yield return (offset, Math.Min(perChunk, total - offset));
+        }
+
+        private class MultiSlice : IMultiSlice
+        {
+            public MultiSlice(byte[] data, long numberOfSlices, long sliceOffset)
+            {
+                Data = data;
+                NumberOfSlices = numberOfSlices;
+                SliceOffset = sliceOffset;
+            }
+
+            public byte[] Data { get; }
+            public long NumberOfSlices { get; }
+            public long SliceOffset { get; }
+        }
+
+        #endregion
+
+        #region Driver, card and settings
+
+        private BasicSdDriver CreateDriver()
+        {
+            var type = DriverAssemblies.Select(Assembly.Load).SelectMany(a => a.GetTypes())
+                .FirstOrDefault(t => t.Name == _driverClass && typeof(BasicSdDriver).IsAssignableFrom(t) && !t.IsAbstract);
+            if (type == null)
+                throw new ArgumentException($"No driver class {_driverClass}");
+            return (BasicSdDriver)Activator.CreateInstance(type);
+        }
+
+        /// <summary>The card kept in the folder, or a new one that plays the driver's part.</summary>
+        private SimCard OpenCard()
+        {
+            if (SimCard.ReadState(_card) != null)
+                return SimCard.Open(_card);
+            if (!_driver.IsSdCard)
+                throw new NotSupportedException("No simulated MMC card for this driver");
+            var cid = new byte[16];
+            cid[15] = _driver.ChipId[0];
+            Array.Copy(_driver.ChipId, 2, cid, 8, 5);
+            cid[0] = 0x01;
+            var card = new SimSdCard(_card, new SdCardProfile
+            {
+                Sectors = _driver.NumUserPages,
+                HighCapacity = _driver.SdHc,
+                Cid = cid,
+                ErasedValue = _driver.BlankState,
+            });
+            card.Save();
+            return card;
+        }
+
+        private void SetEcsdRole()
+        {
+            var property = _driver.GetType().GetProperty("EcsdJobOperation")
+                           ?? throw new ArgumentException("The driver has no eCSD settings");
+            int value = _ecsd switch
+            {
+                "program" => 0x20,
+                "verify" => 0x30,
+                "ignore" => 0x10,
+                _ => throw new ArgumentException("--ecsd takes program, verify or ignore"),
+            };
+            property.SetValue(_driver, Enum.ToObject(property.PropertyType, value));
+        }
+
+        private IEnumerable<IOperation> AllOperations()
+        {
+            var lists = new[] { _driver.PreRegionOperations, _driver.PreRegionOperationsSet2,
+                _driver.PostRegionOperations, _driver.PostRegionOperationsSet2 };
+            return lists.SelectMany(l => l).Cast<IOperation>()
+                .Concat(new IOperation[] { _driver.EraseOperation, _driver.PowerUp, _driver.PowerDown })
+                .Concat(_driver.MemoryRegions.OfType<MemoryRegionV3>().SelectMany(r => r.Operations))
+                .Where(o => o != null);
+        }
+
+        /// <summary>Sets an instance property from text: numbers (0x for hex), bool, enum names, strings.</summary>
+        private void SetProperty(object target, string name, string text)
+        {
+            var property = target.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+            if (property == null || !property.CanWrite)
+                throw new ArgumentException($"{target.GetType().Name} has no settable property {name}");
+            var type = property.PropertyType;
+            object value;
+            if (type.IsEnum)
+                value = Enum.Parse(type, text, true);
+            else if (type == typeof(string))
+                value = text;
+            else if (type == typeof(bool))
+                value = bool.Parse(text);
+            else if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                value = Convert.ChangeType(ulong.Parse(text.Substring(2), NumberStyles.HexNumber), type);
+            else
+                value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+            property.SetValue(target, value);
+            _out.WriteLine($"Set {target.GetType().Name}.{name} = {value}");
+        }
+
+        #endregion
+    }
+}

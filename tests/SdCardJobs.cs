@@ -1,0 +1,121 @@
+using System.IO;
+using System.Linq;
+using Sd;
+using SdPhy;
+using SdPhy.Simulation;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>SD card jobs S1-S4 through BasicSdDriver.</summary>
+    public class SdCardJobs
+    {
+        private static (BasicSdDriver Driver, SimSdCard Card) Initialised(bool sdHc, SdCardProfile profile)
+        {
+            var card = new SimSdCard(null, profile);
+            var driver = new BasicSdDriver { SdHc = sdHc, SdApi = new SimSdApi(card) };
+            driver.Init();
+            driver.PowerUp.Run();
+            driver.PreRegionOperations.ForEach(op => op.Run());
+            return (driver, card);
+        }
+
+        [Fact]
+        public void S1_Sd20CardIsInitialisedWithVoltageSwitchAndBusSpeedChange()
+        {
+            var (driver, card) = Initialised(true, new SdCardProfile { Cid = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray() });
+
+            Assert.Equal(CardState.Tran, card.State);
+            Assert.True(card.LowVoltageSignalling);
+            Assert.True(driver.Parameters.Sd20);
+            Assert.True(driver.Parameters.SdHc);
+            Assert.Equal(0xAAAA0000u, driver.Parameters.Rca);
+            Assert.Equal(16, driver.Parameters.Cid[15]);
+            Assert.Equal(0xC1, driver.Parameters.Ocr[3]);
+        }
+
+        [Fact]
+        public void S1_StandardCapacityCardTakesTheSdInitWithMmcFallback()
+        {
+            var (driver, card) = Initialised(false, new SdCardProfile { HighCapacity = false });
+
+            Assert.Equal(CardState.Tran, card.State);
+            Assert.IsType<SdMmcInitOperation>(driver.PreRegionOperations.Single());
+            Assert.True(driver.Parameters.IsSdCard);
+            Assert.False(driver.Parameters.SdHc);
+            Assert.False(card.LowVoltageSignalling);
+        }
+
+        [Theory]
+        [InlineData("sd1x", "CMD8 - card timed out")]
+        [InlineData("busy", "ACMD41 - card timed out")]
+        [InlineData("sdsc", "card isn't SDHC")]
+        public void S1_CardThatCannotBeInitialisedIsRefused(string fault, string message)
+        {
+            using var jobs = new JobRunner();
+            new SimSdCard(jobs.Card, new SdCardProfile
+            {
+                Sd1x = fault == "sd1x",
+                NeverReady = fault == "busy",
+                HighCapacity = fault != "sdsc",
+            }).Save();
+
+            var (code, output) = jobs.Run("BasicSdDriver", "program", "--card", jobs.Card,
+                "--region", "0=" + jobs.Image("img.bin", 4096), "--set", "InitTimeoutMs=200");
+
+            Assert.Equal(1, code);
+            Assert.Contains(message, output);
+            Assert.DoesNotContain("Program:", output);
+        }
+
+        [Fact]
+        public void S2_ImageIsProgrammedAndVerified_AndAChangedByteFailsTheVerify()
+        {
+            using var jobs = new JobRunner();
+            var image = jobs.Image("img.bin", 200000);
+
+            var program = jobs.Run("BasicSdDriver", "program", "--card", jobs.Card, "--region", "0=" + image);
+            Assert.Equal(0, program.Code);
+            Assert.Contains("Verify: User Data Area", program.Output);
+
+            var changed = File.ReadAllBytes(image);
+            changed[70000] ^= 0xFF;
+            File.WriteAllBytes(jobs.File("changed.bin"), changed);
+            var verify = jobs.Run("BasicSdDriver", "verify", "--card", jobs.Card, "--region", "0=" + jobs.File("changed.bin"));
+
+            Assert.Equal(1, verify.Code);
+            Assert.DoesNotContain("Program:", verify.Output);
+            Assert.Contains("Verify mismatch at page 136 byte 368", verify.Output);
+        }
+
+        [Fact]
+        public void S3_ReadGivesBackWhatIsOnTheCard()
+        {
+            using var jobs = new JobRunner();
+            var image = jobs.Image("img.bin", 150001);
+            Assert.Equal(0, jobs.Run("BasicSdDriver", "program", "--card", jobs.Card, "--region", "0=" + image).Code);
+
+            var read = jobs.Run("BasicSdDriver", "read", "--card", jobs.Card, "--region", "0=" + jobs.File("out.bin") + ":150001");
+
+            Assert.Equal(0, read.Code);
+            Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(jobs.File("out.bin")));
+        }
+
+        [Fact]
+        public void S4_PowerDownTurnsTheRailsOff_AndTheNextPowerUpStartsClean()
+        {
+            var (driver, card) = Initialised(true, new SdCardProfile());
+
+            driver.PostRegionOperationsSet2.ForEach(op => op.Run());
+            driver.PowerDown.Run();
+            Assert.False(card.Powered);
+
+            driver.PowerUp.Run();
+            Assert.Equal(CardState.Idle, card.State);
+            Assert.Equal(0u, card.Rca);
+            Assert.False(card.LowVoltageSignalling);
+            driver.PreRegionOperations.ForEach(op => op.Run());
+            Assert.Equal(CardState.Tran, card.State);
+        }
+    }
+}
