@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
+using Emmc500;
 using Sd;
 using SdPhy;
 using SdPhy.Simulation;
@@ -32,6 +33,7 @@ namespace Example
         private readonly List<(string Target, string Value)> _settings = new List<(string, string)>();
         private BasicSdDriver _driver;
         private SimSdApi _api;
+        private string _step;
 
         private Host(TextWriter output)
         {
@@ -59,8 +61,9 @@ namespace Example
             catch (Exception e)
             {
                 var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-                string code = error is ViperException viper ? $"[{viper.ErrorCode}] " : string.Empty;
-                output.WriteLine($"FAIL: {code}{error.Message}");
+                string code = error is ViperException viper ? $"[error code {(int)viper.ErrorCode}] " : string.Empty;
+                string step = host._step == null ? string.Empty : host._step + ": ";
+                output.WriteLine($"FAIL: {step}{code}{error.Message}");
                 return 1;
             }
         }
@@ -142,7 +145,8 @@ namespace Example
                 _driver.JobProcessEnum = JobProgVerifyProcess.VerifyOnly;
             if (_erase)
                 _driver.JobBceProcessEnum = JobBceProcess.Erase;
-            if (_ecsd != null)
+            // Without --ecsd a program or verify job ignores the eCSD settings.
+            if (_driver is EmmcAlgo500 && (_ecsd != null || _job == "program" || _job == "verify"))
                 SetEcsdRole();
             foreach (var setting in _settings.Where(s => !s.Target.Contains('.')))
                 SetProperty(_driver, setting.Target, setting.Value);
@@ -161,17 +165,21 @@ namespace Example
 
             bool read = _job == "read" || _job == "lfm";
             LoadRanges(read);
-            if (read)
-                _out.WriteLine($"Put(\"algo_{_job}\") -> {_driver.Put("algo_" + _job)}");
 
             var errors = new Collection<DriverValidationError>();
             _driver.Validate(ref errors);
+            // Entries that only inform (FYI, Note, Info) are printed; any other entry stops the job.
+            var notes = errors.Where(e => new[] { "FYI", "Note", "Info" }.Any(n => e.Message.StartsWith(n, StringComparison.OrdinalIgnoreCase))).ToList();
             foreach (var error in errors)
-                _out.WriteLine("Validate: " + error);
-            if (errors.Count > 0)
-                return $"{errors.Count} validation error(s), nothing run";
+                _out.WriteLine((notes.Contains(error) ? "Validate note: " : "Validate: ") + error);
+            if (errors.Count > notes.Count)
+                return $"{errors.Count - notes.Count} validation error(s), nothing run";
 
+            if (read)
+                _out.WriteLine($"Put(\"algo_{_job}\") -> {_driver.Put("algo_" + _job)}");
             RunDefaultOrder(read);
+            if (_job == "lfm")
+                PrintSettings();
             return null;
         }
 
@@ -217,11 +225,18 @@ namespace Example
             }
         }
 
+        /// <summary>Prints the step and keeps it for the FAIL line.</summary>
+        private void Step(string what, string target)
+        {
+            _step = $"{what}: {target}";
+            _out.WriteLine(_step);
+        }
+
         private void RunStep(IRun op)
         {
             if (op == null || !op.Enabled)
                 return;
-            _out.WriteLine("Run: " + op.Name);
+            Step("Run", op.Name);
             op.Run();
         }
 
@@ -269,7 +284,7 @@ namespace Example
             var op = region.Operations.OfType<IConsumeDataV3>().First(o => o.ModifiesDevice == write);
             if (!op.Enabled)
                 return;
-            _out.WriteLine($"{op.Name}: {region.Name}");
+            Step(op.Name, region.Name);
             foreach (var range in _driver.MemoryRanges.Where(r => r.MemoryRegionIndex == index))
             {
                 var reader = new BinaryReader(range.UserDataStream, System.Text.Encoding.UTF8, true);
@@ -293,7 +308,7 @@ namespace Example
             var region = (MemoryRegionV3)_driver.MemoryRegions[index];
             var op = region.Operations.OfType<IProduceDataV3>().First();
             var file = _regions.First(r => r.Index == index).File;
-            _out.WriteLine($"{op.Name}: {region.Name} -> {file}");
+            Step(op.Name, $"{region.Name} -> {file}");
             using var output = File.Create(file);
             foreach (var range in _driver.MemoryRanges.Where(r => r.MemoryRegionIndex == index))
             {
@@ -357,7 +372,7 @@ namespace Example
             if (SimCard.ReadState(_card) != null)
                 return SimCard.Open(_card);
             if (!_driver.IsSdCard)
-                throw new NotSupportedException("No simulated MMC card for this driver");
+                return NewEmmcCard();
             var cid = new byte[16];
             cid[15] = _driver.ChipId[0];
             Array.Copy(_driver.ChipId, 2, cid, 8, 5);
@@ -373,11 +388,48 @@ namespace Example
             return card;
         }
 
+        /// <summary>The settings the enabled operations hold, as a load from master took them over.</summary>
+        private void PrintSettings()
+        {
+            foreach (var op in AllOperations().Where(o => o.Enabled))
+            {
+                var values = op.GetType().GetProperties()
+                    .Where(p => p.Name != "Enabled" && p.GetCustomAttribute<ConfigurableAttribute>() != null)
+                    .Select(p => $"{p.Name}={p.GetValue(op)}").ToList();
+                if (values.Count > 0)
+                    _out.WriteLine($"LFM: {op.GetType().Name} Enabled: {string.Join(", ", values)}");
+            }
+        }
+
+        /// <summary>An eMMC device with the driver's identity: CID from ChipId, geometry and eCSD defaults.</summary>
+        private SimCard NewEmmcCard()
+        {
+            var emmc = _driver as EmmcAlgo500;
+            var cid = new byte[16];
+            cid[15] = _driver.ChipId[0];
+            cid[14] = 0x01;
+            cid[13] = _driver.ChipId[1];
+            Array.Copy(_driver.ChipId, 2, cid, 7, Math.Min(6, _driver.ChipId.Length - 2));
+            cid[6] = 0x10;
+            BitConverter.GetBytes(Path.GetFullPath(_card).GetHashCode()).CopyTo(cid, 2);
+            cid[1] = 0xC5;
+            cid[0] = 0x01;
+            var profile = emmc == null
+                ? EmmcCardProfile.Create(cid, _driver.NumUserPages, 0, 0x20, 0, 1, 1, 0, 8, 0, _driver.BlankState)
+                : EmmcCardProfile.Create(cid, emmc.NumUserPages, emmc.NumBoot1Pages / 256,
+                    emmc.NumRpmbPages == 0 ? 0x20 : emmc.NumRpmbPages / 256, emmc.EnhanceUserAreaMaxSize,
+                    emmc.HighCapWriteProtGroupeSize, emmc.HighCapEraseUnitSize, emmc.MaxPreLoadingDataSize,
+                    (byte)emmc.EmmcVersion, emmc.WriteReliabilitySettingDefaultValue, emmc.BlankState);
+            var card = new SimEmmcCard(_card, profile);
+            card.Save();
+            return card;
+        }
+
         private void SetEcsdRole()
         {
             var property = _driver.GetType().GetProperty("EcsdJobOperation")
                            ?? throw new ArgumentException("The driver has no eCSD settings");
-            int value = _ecsd switch
+            int value = (_ecsd ?? "ignore") switch
             {
                 "program" => 0x20,
                 "verify" => 0x30,

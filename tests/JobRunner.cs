@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Example;
+using SdPhy.Simulation;
 
 namespace Tests
 {
@@ -26,6 +27,9 @@ namespace Tests
             System.IO.File.WriteAllBytes(File(name), data);
             return File(name);
         }
+
+        /// <summary>The extended CSD of the eMMC device in the card folder.</summary>
+        public byte[] Ecsd => ((SimEmmcCard)SimCard.Open(Card)).Ecsd;
 
         /// <summary>Exit code and the host's own output of one job.</summary>
         public (int Code, string Output) Run(params string[] args)

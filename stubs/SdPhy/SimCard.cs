@@ -236,6 +236,22 @@ namespace SdPhy.Simulation
 
         protected bool Addressed(uint argument) => argument >> 16 == Rca >> 16;
 
+        /// <summary>CMD7: selects the addressed card (stby to tran); another RCA deselects it.</summary>
+        protected byte[] Select(uint argument)
+        {
+            if (!Addressed(argument))
+            {
+                if (State == CardState.Tran)
+                    State = CardState.Stby;
+                return null;
+            }
+            if (State != CardState.Stby && State != CardState.Tran)
+                return null;
+            var reply = R1();
+            State = CardState.Tran;
+            return reply;
+        }
+
         protected long Sector(uint argument) => SectorAddressing ? argument : argument / BlockSize;
 
         /// <summary>CMD17/18 (read) and CMD24/25 (write) on the given area.</summary>
@@ -350,6 +366,8 @@ namespace SdPhy.Simulation
             {
                 case nameof(SimSdCard):
                     return new SimSdCard(folder, state["Profile"].ToObject<SdCardProfile>());
+                case nameof(SimEmmcCard):
+                    return new SimEmmcCard(folder, state["Profile"].ToObject<EmmcCardProfile>());
                 default:
                     throw new InvalidDataException("Unknown card kind " + state["Kind"]);
             }

@@ -191,21 +191,6 @@ namespace SdPhy.Simulation
             return BitConverter.GetBytes(ocr);
         }
 
-        private byte[] Select(uint argument)
-        {
-            if (!Addressed(argument))
-            {
-                if (State == CardState.Tran)
-                    State = CardState.Stby;
-                return null;
-            }
-            if (State != CardState.Stby && State != CardState.Tran)
-                return null;
-            var reply = R1();
-            State = CardState.Tran;
-            return reply;
-        }
-
         /// <summary>CSD version 2.0: C_SIZE = capacity / 512 KiB - 1.</summary>
         private byte[] Csd()
         {

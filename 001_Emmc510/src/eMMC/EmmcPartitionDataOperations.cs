@@ -1,0 +1,244 @@
+using System;
+using AlgoFoundation;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using SdPhy;
+using ViperExceptions;
+
+namespace eMMC
+{
+    /// <summary>
+    /// Selects a hardware partition through PARTITION_CONFIG[2:0] (eCSD[179], set bits) before a range
+    /// and returns to the user area (clear bits) after it; BOOT_ACK and BOOT_PARTITION_ENABLE stay.
+    /// </summary>
+    internal static class EmmcPartitionAccess
+    {
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+
+        public static void Select(ISdApi api, EmmcParameters parms, byte partitionAccess)
+        {
+            Switch(api, parms, 0x01B30000u | (uint)partitionAccess << 8, $"Selection Partition:'{partitionAccess}' - This partition might not be setup");
+        }
+
+        public static void ReturnToUserArea(ISdApi api, EmmcParameters parms, byte partitionAccess)
+        {
+            Switch(api, parms, 0x02B30000u | (uint)partitionAccess << 8, $"Un-Select Partition:'{partitionAccess}'");
+        }
+
+        private static void Switch(ISdApi api, EmmcParameters parms, uint argument, string what)
+        {
+            api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument, SdResponseType.R1b);
+            if (api.WaitForCardNotBusy(parms.BusyTimeoutMs))
+                throw new ViperException(ErrorCodes.Timeout, $"DUT{parms.DutId}: CMD6 - {what} - Time out error.");
+            var resp = api.SendCommand(EmmcCommand.Cmd13SendStatus, parms.Rca, SdResponseType.R1);
+            if ((resp.ResponseData[0] & 0x80) == 0x80)
+            {
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", parms.DutId, resp.ResponseData[3], resp.ResponseData[2], resp.ResponseData[1], resp.ResponseData[0]);
+                throw new ViperException(ErrorCodes.EmmcSwitchError, $"DUT{parms.DutId}: CMD6 - Switch error - {what}");
+            }
+        }
+    }
+
+    /// <summary>Programs a boot or general purpose partition.</summary>
+    [Serializable]
+    public class EmmcPartitionWriteOperation : EmmcWriteOperation, IConsumeDataV3
+    {
+        private readonly ISdApi _api;
+        private readonly EmmcParameters _parms;
+
+        public EmmcPartitionWriteOperation(ISdApi api, EmmcParameters parms, byte partitionAccess) : base(api, parms)
+        {
+            _api = api;
+            _parms = parms;
+            PartitionAccess = partitionAccess;
+        }
+
+        public byte PartitionAccess { get; }
+
+        public new void BeginRange(IMemoryRegion region, long startSliceIndex)
+        {
+            if (!_parms.Simulate)
+                EmmcPartitionAccess.Select(_api, _parms, PartitionAccess);
+            base.BeginRange(region, startSliceIndex);
+        }
+
+        public new void EndRange(int[] rangeCrc)
+        {
+            base.EndRange(rangeCrc);
+            if (!_parms.Simulate)
+                EmmcPartitionAccess.ReturnToUserArea(_api, _parms, PartitionAccess);
+        }
+    }
+
+    /// <summary>Reads a boot or general purpose partition back.</summary>
+    [Serializable]
+    public class EmmcPartitionReadOperation : EmmcReadOperation, IProduceDataV3
+    {
+        private readonly ISdApi _api;
+        private readonly EmmcParameters _parms;
+
+        public EmmcPartitionReadOperation(ISdApi api, EmmcParameters parms, byte partitionAccess) : base(api, parms)
+        {
+            _api = api;
+            _parms = parms;
+            PartitionAccess = partitionAccess;
+        }
+
+        public byte PartitionAccess { get; }
+
+        public new void BeginRange(IMemoryRegion region, long startSliceIndex)
+        {
+            EmmcPartitionAccess.Select(_api, _parms, PartitionAccess);
+            base.BeginRange(region, startSliceIndex);
+        }
+
+        public new void EndRange(int[] rangeCrc)
+        {
+            base.EndRange(rangeCrc);
+            EmmcPartitionAccess.ReturnToUserArea(_api, _parms, PartitionAccess);
+        }
+    }
+
+    /// <summary>Verifies a boot or general purpose partition.</summary>
+    [Serializable]
+    public class EmmcPartitionVerifyOperation : EmmcVerifyOperation, IConsumeDataV3
+    {
+        private readonly ISdApi _api;
+        private readonly EmmcParameters _parms;
+
+        public EmmcPartitionVerifyOperation(ISdApi api, EmmcParameters parms, byte partitionAccess) : base(api, parms)
+        {
+            _api = api;
+            _parms = parms;
+            PartitionAccess = partitionAccess;
+        }
+
+        public byte PartitionAccess { get; }
+
+        public new void BeginRange(IMemoryRegion region, long startSliceIndex)
+        {
+            if (!_parms.Simulate)
+                EmmcPartitionAccess.Select(_api, _parms, PartitionAccess);
+            base.BeginRange(region, startSliceIndex);
+        }
+
+        public new void EndRange(int[] rangeCrc)
+        {
+            base.EndRange(rangeCrc);
+            if (!_parms.Simulate)
+                EmmcPartitionAccess.ReturnToUserArea(_api, _parms, PartitionAccess);
+        }
+    }
+
+    #region Boot and general purpose partition operations
+
+    [Serializable]
+    public class EmmcBoot1WriteOperation : EmmcPartitionWriteOperation
+    {
+        public EmmcBoot1WriteOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 1) { }
+    }
+
+    [Serializable]
+    public class EmmcBoot1ReadOperation : EmmcPartitionReadOperation
+    {
+        public EmmcBoot1ReadOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 1) { }
+    }
+
+    [Serializable]
+    public class EmmcBoot1VerifyOperation : EmmcPartitionVerifyOperation
+    {
+        public EmmcBoot1VerifyOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 1) { }
+    }
+
+    [Serializable]
+    public class EmmcBoot2WriteOperation : EmmcPartitionWriteOperation
+    {
+        public EmmcBoot2WriteOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 2) { }
+    }
+
+    [Serializable]
+    public class EmmcBoot2ReadOperation : EmmcPartitionReadOperation
+    {
+        public EmmcBoot2ReadOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 2) { }
+    }
+
+    [Serializable]
+    public class EmmcBoot2VerifyOperation : EmmcPartitionVerifyOperation
+    {
+        public EmmcBoot2VerifyOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 2) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser1WriteOperation : EmmcPartitionWriteOperation
+    {
+        public EmmcGeneralUser1WriteOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 4) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser1ReadOperation : EmmcPartitionReadOperation
+    {
+        public EmmcGeneralUser1ReadOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 4) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser1VerifyOperation : EmmcPartitionVerifyOperation
+    {
+        public EmmcGeneralUser1VerifyOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 4) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser2WriteOperation : EmmcPartitionWriteOperation
+    {
+        public EmmcGeneralUser2WriteOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 5) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser2ReadOperation : EmmcPartitionReadOperation
+    {
+        public EmmcGeneralUser2ReadOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 5) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser2VerifyOperation : EmmcPartitionVerifyOperation
+    {
+        public EmmcGeneralUser2VerifyOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 5) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser3WriteOperation : EmmcPartitionWriteOperation
+    {
+        public EmmcGeneralUser3WriteOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 6) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser3ReadOperation : EmmcPartitionReadOperation
+    {
+        public EmmcGeneralUser3ReadOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 6) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser3VerifyOperation : EmmcPartitionVerifyOperation
+    {
+        public EmmcGeneralUser3VerifyOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 6) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser4WriteOperation : EmmcPartitionWriteOperation
+    {
+        public EmmcGeneralUser4WriteOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 7) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser4ReadOperation : EmmcPartitionReadOperation
+    {
+        public EmmcGeneralUser4ReadOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 7) { }
+    }
+
+    [Serializable]
+    public class EmmcGeneralUser4VerifyOperation : EmmcPartitionVerifyOperation
+    {
+        public EmmcGeneralUser4VerifyOperation(ISdApi api, EmmcParameters parms) : base(api, parms, 7) { }
+    }
+
+    #endregion
+}

@@ -1,0 +1,294 @@
+// Device stand-in: a simulated eMMC 5.1 device behind SimSdApi. Identification, the extended CSD with
+// the CMD6 rules the operations rely on (SWITCH_ERROR), the hardware partitions selected through
+// PARTITION_CONFIG[2:0], the partition commit at power cycle, erase, trim and sanitize. The plainest
+// model of the device that answers what the drivers send.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SdPhy.Simulation
+{
+    /// <summary>Identity and persistent registers of a simulated eMMC device.</summary>
+    public class EmmcCardProfile
+    {
+        public byte[] Cid { get; set; } = new byte[16];
+        /// <summary>The extended CSD as it persists across power cycles.</summary>
+        public byte[] ExtCsd { get; set; } = new byte[512];
+        /// <summary>User area sectors before any partitioning.</summary>
+        public long BaseSectors { get; set; }
+        /// <summary>PARTITION_SETTING_COMPLETED took effect: the layout bytes are read-only.</summary>
+        public bool PartitionsCommitted { get; set; }
+
+        /// <summary>A device of the given geometry with the eCSD defaults of an eMMC 5.1 part.</summary>
+        public static EmmcCardProfile Create(byte[] cid, long userSectors, long bootSizeMult, long rpmbSizeMult,
+            long maxEnhSizeMult, long hcWpGrpSize, long hcEraseGrpSize, long maxPreLoadSectors, byte extCsdRev,
+            byte writeReliability, byte erasedValue)
+        {
+            var ecsd = new byte[512];
+            BitConverter.GetBytes((uint)maxPreLoadSectors).CopyTo(ecsd, 18);
+            ecsd[17] = 0x03;
+            ecsd[157] = (byte)maxEnhSizeMult;
+            ecsd[158] = (byte)(maxEnhSizeMult >> 8);
+            ecsd[159] = (byte)(maxEnhSizeMult >> 16);
+            ecsd[160] = 0x07;
+            ecsd[166] = 0x05;
+            ecsd[167] = writeReliability;
+            ecsd[168] = (byte)rpmbSizeMult;
+            ecsd[181] = (byte)(erasedValue == 0 ? 0 : 1);
+            ecsd[192] = extCsdRev;
+            ecsd[196] = 0x57;
+            BitConverter.GetBytes((uint)userSectors).CopyTo(ecsd, 212);
+            ecsd[221] = (byte)hcWpGrpSize;
+            ecsd[224] = (byte)hcEraseGrpSize;
+            ecsd[226] = (byte)bootSizeMult;
+            ecsd[231] = 0x55;
+            ecsd[247] = 0x0A;
+            ecsd[248] = 0x0A;
+            ecsd[502] = 0x01;
+            return new EmmcCardProfile { Cid = cid, ExtCsd = ecsd, BaseSectors = userSectors };
+        }
+    }
+
+    public class SimEmmcCard : SimCard
+    {
+        private const int PollsUntilReady = 2;
+        private const uint Ocr = 0x40FF8080;
+        /// <summary>Devices above 2 GB are sector addressed.</summary>
+        private const long ByteModeLimit = 0x400000;
+
+        private static readonly int[] VolatileBytes = { 30, 33, 34, 165, 175, 183, 185, 187 };
+        private static readonly int[] ReadOnlyBytes = { 18, 19, 20, 21, 157, 158, 159, 160, 166, 168, 174, 181, 226 };
+
+        private readonly EmmcCardProfile _profile;
+        private readonly SparseArea[] _areas = new SparseArea[8];
+        private int _polls;
+
+        public SimEmmcCard(string folder, EmmcCardProfile profile) : base(folder)
+        {
+            _profile = profile;
+            byte erased = (byte)(Ecsd[181] == 0 ? 0x00 : 0xFF);
+            for (int i = 0; i < _areas.Length; i++)
+                _areas[i] = new SparseArea(0, erased);
+            SizeAreas();
+            if (folder != null)
+                LoadAreas();
+        }
+
+        /// <summary>The device's extended CSD as it is now.</summary>
+        public byte[] Ecsd => _profile.ExtCsd;
+
+        protected override bool SectorAddressing => _profile.BaseSectors > ByteModeLimit;
+        protected override object Profile => _profile;
+
+        protected override IEnumerable<KeyValuePair<string, SparseArea>> Areas
+        {
+            get
+            {
+                var names = new[] { "user", "boot1", "boot2", "rpmb", "gp1", "gp2", "gp3", "gp4" };
+                return names.Select((name, i) => new KeyValuePair<string, SparseArea>(name, _areas[i]));
+            }
+        }
+
+        /// <summary>The area PARTITION_CONFIG[2:0] selects.</summary>
+        private SparseArea Selected => _areas[Ecsd[179] & 0x07];
+
+        #region Power
+
+        public override void PowerOn()
+        {
+            base.PowerOn();
+            // The power-on write protection ends with the power cycle.
+            Ecsd[173] &= 0xFE;
+            UpdateWpStatus();
+        }
+
+        public override void PowerOff()
+        {
+            if (!Powered)
+                return;
+            CommitPartitions();
+            base.PowerOff();
+        }
+
+        protected override void Reset()
+        {
+            base.Reset();
+            _polls = 0;
+            foreach (int index in VolatileBytes)
+                Ecsd[index] = 0;
+            Ecsd[179] &= 0xF8;
+        }
+
+        /// <summary>
+        /// PARTITION_SETTING_COMPLETED takes effect at the power cycle: the GP areas are created and the
+        /// user area shrinks by them and the enhanced user area. Without it, the layout is dropped.
+        /// </summary>
+        private void CommitPartitions()
+        {
+            if (_profile.PartitionsCommitted)
+                return;
+            if ((Ecsd[155] & 0x01) == 0)
+            {
+                Array.Clear(Ecsd, 52, 2);
+                Array.Clear(Ecsd, 136, 21);
+                return;
+            }
+            long unit = GpUnit;
+            long used = Multiple(140) * unit;
+            for (int gp = 0; gp < 4; gp++)
+                used += Multiple(143 + gp * 3) * unit * ((Ecsd[156] & (2 << gp)) != 0 ? 2 : 1);
+            BitConverter.GetBytes((uint)(_profile.BaseSectors - used)).CopyTo(Ecsd, 212);
+            _profile.PartitionsCommitted = true;
+            SizeAreas();
+        }
+
+        private long GpUnit => (long)Ecsd[221] * Ecsd[224] * 1024;
+
+        private long Multiple(int index) => Ecsd[index] | Ecsd[index + 1] << 8 | Ecsd[index + 2] << 16;
+
+        private void SizeAreas()
+        {
+            _areas[0].Sectors = BitConverter.ToUInt32(Ecsd, 212);
+            _areas[1].Sectors = _areas[2].Sectors = Ecsd[226] * 256L;
+            _areas[3].Sectors = Ecsd[168] * 256L;
+            for (int gp = 0; gp < 4; gp++)
+                _areas[4 + gp].Sectors = _profile.PartitionsCommitted ? Multiple(143 + gp * 3) * GpUnit : 0;
+        }
+
+        #endregion
+
+        #region Commands
+
+        protected override byte[] Handle(byte index, uint argument)
+        {
+            switch (index)
+            {
+                case 0:
+                    if (State != CardState.Ina)
+                        Reset();
+                    return null;
+                case 1: return SendOpCond(argument);
+                case 2:
+                    if (State != CardState.Ready)
+                        return null;
+                    State = CardState.Ident;
+                    return (byte[])_profile.Cid.Clone();
+                case 3:
+                    if (State != CardState.Ident)
+                        return null;
+                    var r1 = R1();
+                    Rca = argument & 0xFFFF0000;
+                    State = CardState.Stby;
+                    return r1;
+                case 9:
+                    return State == CardState.Stby && Addressed(argument) ? Csd() : null;
+                case 7: return Select(argument);
+                case 13:
+                    return State >= CardState.Stby && State != CardState.Ina && Addressed(argument) ? R1() : null;
+                case 6: return Switch(argument);
+                case 8:
+                    if (State != CardState.Tran)
+                        return null;
+                    Queue((byte[])Ecsd.Clone());
+                    return R1();
+                case 16:
+                    return State == CardState.Tran ? R1(argument != BlockSize ? BlockLenError : 0) : null;
+                case 23:
+                    return State == CardState.Tran ? R1() : null;
+                case 17: return StartStream(Selected, argument, false, true);
+                case 18: return StartStream(Selected, argument, false, false);
+                case 24: return StartStream(Selected, argument, true, true);
+                case 25: return StartStream(Selected, argument, true, false);
+                case 12: return StopStream();
+                case 35: return EraseBound(Selected, argument, true);
+                case 36: return EraseBound(Selected, argument, false);
+                case 38: return EraseRange(Selected);
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>CMD1: ready after a few polls when the host's voltage window fits the device.</summary>
+        private byte[] SendOpCond(uint argument)
+        {
+            if (State != CardState.Idle && State != CardState.Ready)
+                return null;
+            if ((argument & Ocr & 0x00FF8080) == 0)
+            {
+                State = CardState.Ina;
+                return null;
+            }
+            uint ocr = SectorAddressing ? Ocr : Ocr & ~0x40000000u;
+            if (++_polls >= PollsUntilReady)
+            {
+                ocr |= 0x80000000;
+                State = CardState.Ready;
+            }
+            return BitConverter.GetBytes(ocr);
+        }
+
+        private static byte[] Csd()
+        {
+            var csd = new byte[16];
+            csd[15] = 0xD0;
+            return csd;
+        }
+
+        /// <summary>CMD6 SWITCH: access 1 set bits, 2 clear bits, 3 write byte; a refused write latches SWITCH_ERROR.</summary>
+        private byte[] Switch(uint argument)
+        {
+            if (State != CardState.Tran)
+                return null;
+            var reply = R1();
+            int access = (int)(argument >> 24) & 0x3;
+            int index = (int)(argument >> 16) & 0xFF;
+            byte value = (byte)(argument >> 8);
+            if (access == 0)
+                return reply;
+            byte old = Ecsd[index];
+            byte next = access == 1 ? (byte)(old | value) : access == 2 ? (byte)(old & ~value) : value;
+            if (!Accepts(index, next))
+            {
+                Latched |= SwitchError;
+                return reply;
+            }
+            switch (index)
+            {
+                case 17:
+                    next = (byte)(old & 0x0F | next & 0x70);
+                    break;
+                case 165:
+                    // Sanitize: the erased ranges are already clean; the device is busy, then clears it.
+                    next = 0;
+                    break;
+            }
+            Ecsd[index] = next;
+            if (index == 173)
+                UpdateWpStatus();
+            return reply;
+        }
+
+        private bool Accepts(int index, byte value)
+        {
+            if (index >= 192 || ReadOnlyBytes.Contains(index))
+                return false;
+            bool layout = index == 52 || index == 53 || (index >= 136 && index <= 156);
+            if (layout && _profile.PartitionsCommitted)
+                return false;
+            if (index == 133 && value > 3)
+                return false;
+            if (index == 179)
+                return _areas[value & 0x07].Sectors > 0 || (value & 0x07) == 0;
+            return true;
+        }
+
+        /// <summary>BOOT_WP_STATUS, 2 bits per boot area: 1 power-on, 2 permanent protection.</summary>
+        private void UpdateWpStatus()
+        {
+            byte area = (byte)((Ecsd[173] & 0x04) != 0 ? 2 : (Ecsd[173] & 0x01) != 0 ? 1 : 0);
+            Ecsd[174] = (byte)(area << 2 | area);
+        }
+
+        #endregion
+    }
+}
