@@ -7,7 +7,10 @@ using System.Linq;
 using System.Reflection;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
+using AlgoFoundation;
+using eMMC;
 using Emmc500;
+using Emmc510;
 using Sd;
 using SdPhy;
 using SdPhy.Simulation;
@@ -48,7 +51,7 @@ namespace Example
             if (usage != null)
             {
                 output.WriteLine(usage);
-                output.WriteLine("usage: <DriverClass> program|verify|read|lfm --card DIR [--region N=FILE[:BYTES]]... [--erase] " +
+                output.WriteLine("usage: <DriverClass> program|verify|read|lfm|report --card DIR [--region N=FILE[:BYTES]]... [--erase] " +
                                  "[--ecsd program|verify|ignore] [--set [Operation.]Property=Value]...");
                 return 2;
             }
@@ -76,7 +79,7 @@ namespace Example
                 return "missing driver class or job";
             _driverClass = args[0];
             _job = args[1];
-            if (!new[] { "program", "verify", "read", "lfm" }.Contains(_job))
+            if (!new[] { "program", "verify", "read", "lfm", "report" }.Contains(_job))
                 return "unknown job " + _job;
             for (int i = 2; i < args.Length; i++)
             {
@@ -141,26 +144,31 @@ namespace Example
             _driver = CreateDriver();
             _out.WriteLine($"Driver {_driver.GetType().Name}: {_driver.Name} (id 0x{_driver.DriverId:X})");
 
-            if (_job == "verify")
+            if (_job == "verify" || _job == "report")
                 _driver.JobProcessEnum = JobProgVerifyProcess.VerifyOnly;
             if (_erase)
                 _driver.JobBceProcessEnum = JobBceProcess.Erase;
             // Without --ecsd a program or verify job ignores the eCSD settings.
-            if (_driver is EmmcAlgo500 && (_ecsd != null || _job == "program" || _job == "verify"))
+            if (_driver is EmmcAlgo500 && (_ecsd != null || _job == "program" || _job == "verify" || _job == "report"))
                 SetEcsdRole();
             foreach (var setting in _settings.Where(s => !s.Target.Contains('.')))
                 SetProperty(_driver, setting.Target, setting.Value);
 
-            _api = new SimSdApi(OpenCard());
+            _api = new SimSdApi(null);
             _driver.SdApi = _api;
             _driver.Init();
+            _api.Card = OpenCard();
 
             foreach (var setting in _settings.Where(s => s.Target.Contains('.')))
             {
                 string[] parts = setting.Target.Split('.', 2);
-                var op = AllOperations().FirstOrDefault(o => o.GetType().Name == parts[0])
-                         ?? throw new ArgumentException($"The driver has no operation {parts[0]}");
-                SetProperty(op, parts[1], setting.Value);
+                // The operations of that class, else those derived from it.
+                var ops = AllOperations().Where(o => o.GetType().Name == parts[0]).ToList();
+                if (ops.Count == 0)
+                    ops = AllOperations().Where(o => IsA(o.GetType(), parts[0])).ToList();
+                if (ops.Count == 0)
+                    throw new ArgumentException($"The driver has no operation {parts[0]}");
+                ops.ForEach(op => SetProperty(op, parts[1], setting.Value));
             }
 
             bool read = _job == "read" || _job == "lfm";
@@ -180,6 +188,8 @@ namespace Example
             RunDefaultOrder(read);
             if (_job == "lfm")
                 PrintSettings();
+            if (_job == "report")
+                _out.WriteLine("Report: " + _driver.CollectDeviceInfo());
             return null;
         }
 
@@ -405,21 +415,30 @@ namespace Example
         private SimCard NewEmmcCard()
         {
             var emmc = _driver as EmmcAlgo500;
+            // A driver for several parts gets the first of them in the socket.
+            var variant = (_driver as EmmcAlgoSuperAlgo)?.EmmcDeviceParameter[0];
+            var chipId = variant?.ChipId ?? _driver.ChipId;
             var cid = new byte[16];
-            cid[15] = _driver.ChipId[0];
+            cid[15] = chipId[0];
             cid[14] = 0x01;
-            cid[13] = _driver.ChipId[1];
-            Array.Copy(_driver.ChipId, 2, cid, 7, Math.Min(6, _driver.ChipId.Length - 2));
+            cid[13] = chipId[1];
+            for (int i = 0; i < 6 && 2 + i < chipId.Length; i++)
+                cid[12 - i] = chipId[2 + i];
             cid[6] = 0x10;
             BitConverter.GetBytes(Path.GetFullPath(_card).GetHashCode()).CopyTo(cid, 2);
             cid[1] = 0xC5;
             cid[0] = 0x01;
             var profile = emmc == null
                 ? EmmcCardProfile.Create(cid, _driver.NumUserPages, 0, 0x20, 0, 1, 1, 0, 8, 0, _driver.BlankState)
-                : EmmcCardProfile.Create(cid, emmc.NumUserPages, emmc.NumBoot1Pages / 256,
-                    emmc.NumRpmbPages == 0 ? 0x20 : emmc.NumRpmbPages / 256, emmc.EnhanceUserAreaMaxSize,
-                    emmc.HighCapWriteProtGroupeSize, emmc.HighCapEraseUnitSize, emmc.MaxPreLoadingDataSize,
+                : EmmcCardProfile.Create(cid, variant?.NumUserPages ?? emmc.NumUserPages, (variant?.NumBoot1Pages ?? emmc.NumBoot1Pages) / 256,
+                    emmc.NumRpmbPages == 0 ? 0x20 : emmc.NumRpmbPages / 256, variant?.EnhUserDataAreaMaxSize ?? emmc.EnhanceUserAreaMaxSize,
+                    emmc.HighCapWriteProtGroupeSize, emmc.HighCapEraseUnitSize, variant?.MaxPreLoadSize ?? emmc.MaxPreLoadingDataSize,
                     (byte)emmc.EmmcVersion, emmc.WriteReliabilitySettingDefaultValue, emmc.BlankState);
+            // The vendor features of the part's maker.
+            profile.BootResize = _driver.Manufacturer == ManufacturerList.SanDisk;
+            profile.SmartSlc = emmc?.EmmcNandMemType == EmmcNandMemoryType.Sdc;
+            if (_driver.Manufacturer == ManufacturerList.Kioxia)
+                profile.VendorRegisters = EmmcCardProfile.HealthyVendorRegisters();
             var card = new SimEmmcCard(_card, profile);
             card.Save();
             return card;
@@ -447,6 +466,14 @@ namespace Example
                 .Concat(new IOperation[] { _driver.EraseOperation, _driver.PowerUp, _driver.PowerDown })
                 .Concat(_driver.MemoryRegions.OfType<MemoryRegionV3>().SelectMany(r => r.Operations))
                 .Where(o => o != null);
+        }
+
+        private static bool IsA(Type type, string name)
+        {
+            for (; type != null; type = type.BaseType)
+                if (type.Name == name)
+                    return true;
+            return false;
         }
 
         /// <summary>Sets an instance property from text: numbers (0x for hex), bool, enum names, strings.</summary>

@@ -377,16 +377,18 @@ namespace Emmc510
             // Calc. image sizes, to know minimum size to force full erase
             var tmp_UserSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
             var tmp_UserSizeTailor = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
-            // Region indexes 3 to 6 are summed here; only these four are added to the user size
-            // below.
-            var tmp_BootOneSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 3).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
-            var tmp_BootTwoSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 4).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
-            var tmp_GenUserOneSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 5).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
-            var tmp_GenUserTwoSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 6).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
+            // Region indexes 1 and 2 are the boot areas, 3 to 6 the general purpose partitions;
+            // all six are added to the user size below.
+            var tmp_BootOneSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 1).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
+            var tmp_BootTwoSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 2).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
+            var tmp_GenUserOneSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 3).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
+            var tmp_GenUserTwoSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 4).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
+            var tmp_GenUserThreeSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 5).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
+            var tmp_GenUserFourSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 6).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
 
             if (IncludeAllPartitionsInPsaSize)
             {
-                tmp_UserSize +=  tmp_BootOneSize + tmp_BootTwoSize + tmp_GenUserOneSize + tmp_GenUserTwoSize;
+                tmp_UserSize +=  tmp_BootOneSize + tmp_BootTwoSize + tmp_GenUserOneSize + tmp_GenUserTwoSize + tmp_GenUserThreeSize + tmp_GenUserFourSize;
             }
             // Integer division drops a partial last page, e.g. 100000 bytes with 32768-byte pages
             // give 3.

@@ -123,9 +123,9 @@ namespace eMMC510
 
             //Send password to enter in vendor mode
             //fifo write cmd (8 bytes)
-            if (response.Status != SdResponseStatus.OK)
+            if (resp.Fail)
             {
-                throw new ViperException(ErrorCodes.InvalidCardStatus, String.Format("DUT{0}: Send Password to enter Mode: {1} ", _parms.DutId, _parms.GetErrorCodeValue(response)));
+                throw new ViperException(ErrorCodes.InvalidCardStatus, String.Format("DUT{0}: Send Password to enter Mode: {1} ", _parms.DutId, resp.ResponseString));
             }
             Logger.Info("  CMD56 - Arg: {0:X8} - Status: {1} ", 1, resp.ResponseString);
 

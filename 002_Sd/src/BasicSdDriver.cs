@@ -81,6 +81,8 @@ namespace Sd
         public bool SdHc { get; set; }
         public bool IsHsType { get; set; }
         public bool SkipClockPin { get; set; }
+        /// <summary>Set by the host when the TurboBoost (double speed) license is available.</summary>
+        public static bool DoubleSpeedLicense { get; set; }
         public SdDataWidth DataWidth { get; set; }
         public SdDataMode DataMode { get; set; }
         public SdClock ClockSpeed { get; set; }

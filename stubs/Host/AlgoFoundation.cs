@@ -76,3 +76,70 @@ namespace AlgoFoundation
         public string Version { get; }
     }
 }
+
+namespace AlgoFoundation
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using Net.Pkcs11Interop.Common;
+    using Net.Pkcs11Interop.HighLevelAPI;
+    using Net.Pkcs11Interop.HighLevelAPI.Factories;
+
+    /// <summary>PKCS#11 mechanisms of the crypto use cases.</summary>
+    public static class AlgoUseCaseMech
+    {
+        private static readonly Pkcs11InteropFactories Factories = new Pkcs11InteropFactories();
+
+        public static IMechanism GetMechanismObject(CKM mechanism)
+        {
+            return Factories.MechanismFactory.Create(mechanism);
+        }
+    }
+
+    /// <summary>PKCS#11 attribute templates of the crypto use cases (EC keys on a named curve).</summary>
+    public static class AlgoUseCaseAttr
+    {
+        private static readonly IObjectAttributeFactory Attributes = new Pkcs11InteropFactories().ObjectAttributeFactory;
+
+        public static List<IObjectAttribute> GetPublicKeyAttributes(string curveOid)
+        {
+            return new List<IObjectAttribute>
+            {
+                Attributes.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
+                Attributes.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC),
+                Attributes.Create(CKA.CKA_TOKEN, true),
+                Attributes.Create(CKA.CKA_VERIFY, true),
+                Attributes.Create(CKA.CKA_EC_PARAMS, EncodeOid(curveOid)),
+            };
+        }
+
+        public static List<IObjectAttribute> GetPrivateKeyAttributes(string curveOid, bool extractable)
+        {
+            return new List<IObjectAttribute>
+            {
+                Attributes.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
+                Attributes.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC),
+                Attributes.Create(CKA.CKA_TOKEN, true),
+                Attributes.Create(CKA.CKA_PRIVATE, true),
+                Attributes.Create(CKA.CKA_SENSITIVE, !extractable),
+                Attributes.Create(CKA.CKA_EXTRACTABLE, extractable),
+                Attributes.Create(CKA.CKA_SIGN, true),
+            };
+        }
+
+        /// <summary>DER encoding of an object identifier such as 1.2.840.10045.3.1.7.</summary>
+        private static byte[] EncodeOid(string oid)
+        {
+            var arcs = oid.Split('.').Select(ulong.Parse).ToArray();
+            var body = new List<byte> { (byte)(arcs[0] * 40 + arcs[1]) };
+            foreach (var arc in arcs.Skip(2))
+            {
+                var base128 = new List<byte> { (byte)(arc & 0x7F) };
+                for (var rest = arc >> 7; rest != 0; rest >>= 7)
+                    base128.Insert(0, (byte)(0x80 | (rest & 0x7F)));
+                body.AddRange(base128);
+            }
+            return new byte[] { 0x06, (byte)body.Count }.Concat(body).ToArray();
+        }
+    }
+}

@@ -29,6 +29,8 @@ namespace SdPhy.Simulation
 
         public long Sectors { get; set; }
         public byte ErasedValue { get; }
+        /// <summary>Sectors written and not erased since.</summary>
+        public int Count => _sectors.Count;
 
         public byte[] Read(long sector)
         {

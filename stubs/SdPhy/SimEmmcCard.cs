@@ -19,6 +19,29 @@ namespace SdPhy.Simulation
         /// <summary>PARTITION_SETTING_COMPLETED took effect: the layout bytes are read-only.</summary>
         public bool PartitionsCommitted { get; set; }
 
+        #region Vendor features of some parts
+
+        /// <summary>Boot and RPMB sizes can be changed with the CMD62 sequence (key, boot, RPMB).</summary>
+        public bool BootResize { get; set; }
+        /// <summary>Boot and RPMB size multiples written with CMD62, applied at the next power cycle.</summary>
+        public int[] PendingBootResize { get; set; }
+        /// <summary>SmartSLC part: writing more user sectors than eCSD[21:18] moves it to TLC mode, eCSD[100] = 1.</summary>
+        public bool SmartSlc { get; set; }
+        /// <summary>Register area (16 pages of 512 bytes) that the CMD56 vendor mode streams; null without that mode.</summary>
+        public byte[] VendorRegisters { get; set; }
+
+        /// <summary>A register area whose pages 0, 14 and 15 hold the values of a healthy device.</summary>
+        public static byte[] HealthyVendorRegisters()
+        {
+            var registers = new byte[16 * 512];
+            Array.Fill(registers, (byte)0xFF, 0x114, 8);
+            Array.Fill(registers, (byte)0xFF, 0x130, 20);
+            registers[0x1A5] = 0x01;
+            return registers;
+        }
+
+        #endregion
+
         /// <summary>A device of the given geometry with the eCSD defaults of an eMMC 5.1 part.</summary>
         public static EmmcCardProfile Create(byte[] cid, long userSectors, long bootSizeMult, long rpmbSizeMult,
             long maxEnhSizeMult, long hcWpGrpSize, long hcEraseGrpSize, long maxPreLoadSectors, byte extCsdRev,
@@ -26,6 +49,7 @@ namespace SdPhy.Simulation
         {
             var ecsd = new byte[512];
             BitConverter.GetBytes((uint)maxPreLoadSectors).CopyTo(ecsd, 18);
+            ecsd[16] = 0x0F;
             ecsd[17] = 0x03;
             ecsd[157] = (byte)maxEnhSizeMult;
             ecsd[158] = (byte)(maxEnhSizeMult >> 8);
@@ -58,10 +82,17 @@ namespace SdPhy.Simulation
 
         private static readonly int[] VolatileBytes = { 30, 33, 34, 165, 175, 183, 185, 187 };
         private static readonly int[] ReadOnlyBytes = { 18, 19, 20, 21, 157, 158, 159, 160, 166, 168, 174, 181, 226 };
+        private const uint BootResizeKey = 0x254DDEC4;
+        private const int TlcModeIndex = 100;
+        private static readonly byte[] VendorModeKey = { 0x0F, 0, 0, 0, 0x15, 0x47, 0x54, 0xDE };
 
         private readonly EmmcCardProfile _profile;
         private readonly SparseArea[] _areas = new SparseArea[8];
         private int _polls;
+        private int _bootResizeStep;
+        private int[] _bootResize;
+        private bool _vendorMode;
+        private byte[] _vendorReply;
 
         public SimEmmcCard(string folder, EmmcCardProfile profile) : base(folder)
         {
@@ -107,6 +138,13 @@ namespace SdPhy.Simulation
             if (!Powered)
                 return;
             CommitPartitions();
+            if (_profile.PendingBootResize != null)
+            {
+                Ecsd[226] = (byte)_profile.PendingBootResize[0];
+                Ecsd[168] = (byte)_profile.PendingBootResize[1];
+                _profile.PendingBootResize = null;
+                SizeAreas();
+            }
             base.PowerOff();
         }
 
@@ -114,6 +152,9 @@ namespace SdPhy.Simulation
         {
             base.Reset();
             _polls = 0;
+            _bootResizeStep = 0;
+            _vendorMode = false;
+            _vendorReply = null;
             foreach (int index in VolatileBytes)
                 Ecsd[index] = 0;
             Ecsd[179] &= 0xF8;
@@ -196,16 +237,79 @@ namespace SdPhy.Simulation
                 case 23:
                     return State == CardState.Tran ? R1() : null;
                 case 17: return StartStream(Selected, argument, false, true);
-                case 18: return StartStream(Selected, argument, false, false);
+                case 18:
+                    if (_vendorMode && State == CardState.Tran)
+                    {
+                        for (int page = 0; page < 16; page++)
+                            Queue(_profile.VendorRegisters.Skip(page * BlockSize).Take(BlockSize).ToArray());
+                        var reply = R1();
+                        State = CardState.Data;
+                        return reply;
+                    }
+                    return StartStream(Selected, argument, false, false);
                 case 24: return StartStream(Selected, argument, true, true);
                 case 25: return StartStream(Selected, argument, true, false);
-                case 12: return StopStream();
+                case 12:
+                    bool wrote = State == CardState.Rcv;
+                    var stop = StopStream();
+                    if (wrote && _profile.SmartSlc && _areas[0].Count > BitConverter.ToUInt32(Ecsd, 18))
+                        Ecsd[TlcModeIndex] = 1;
+                    return stop;
+                case 56: return GeneralCommand(argument);
+                case 62: return BootResizeStep(argument);
                 case 35: return EraseBound(Selected, argument, true);
                 case 36: return EraseBound(Selected, argument, false);
                 case 38: return EraseRange(Selected);
                 default:
                     return null;
             }
+        }
+
+        /// <summary>CMD56 of the register check: arg 0 takes the key block, arg 1 sends the reply.</summary>
+        private byte[] GeneralCommand(uint argument)
+        {
+            if (_profile.VendorRegisters == null || State != CardState.Tran)
+                return null;
+            if (argument == 0)
+                return StartVendorWrite();
+            var reply = R1();
+            if (_vendorReply != null)
+                Queue(_vendorReply);
+            return reply;
+        }
+
+        protected override bool AcceptVendorBlock(byte[] block)
+        {
+            _vendorMode = block.Take(VendorModeKey.Length).SequenceEqual(VendorModeKey);
+            _vendorReply = new byte[BlockSize];
+            _vendorReply[0] = 0x0F;
+            _vendorReply[3] = (byte)(_vendorMode ? 0xA0 : 0x00);
+            State = CardState.Tran;
+            return true;
+        }
+
+        /// <summary>CMD62: the key, then the boot and the RPMB size multiple; a wrong step is a SWITCH_ERROR.</summary>
+        private byte[] BootResizeStep(uint argument)
+        {
+            if (!_profile.BootResize || State != CardState.Tran)
+                return null;
+            var reply = R1();
+            if (_bootResizeStep == 0 && argument != BootResizeKey || argument > 0xFF && _bootResizeStep > 0)
+            {
+                _bootResizeStep = 0;
+                Latched |= SwitchError;
+                return reply;
+            }
+            if (_bootResizeStep == 0)
+                _bootResize = new int[2];
+            else
+                _bootResize[_bootResizeStep - 1] = (int)argument;
+            if (++_bootResizeStep == 3)
+            {
+                _profile.PendingBootResize = _bootResize;
+                _bootResizeStep = 0;
+            }
+            return reply;
         }
 
         /// <summary>CMD1: ready after a few polls when the host's voltage window fits the device.</summary>
@@ -254,6 +358,9 @@ namespace SdPhy.Simulation
             }
             switch (index)
             {
+                case 16:
+                    next = (byte)(old & 0x0F | next & 0x30);
+                    break;
                 case 17:
                     next = (byte)(old & 0x0F | next & 0x70);
                     break;

@@ -19,7 +19,8 @@ namespace SdPhy
             Card = card;
         }
 
-        public SimCard Card { get; }
+        /// <summary>The device in the socket.</summary>
+        public SimCard Card { get; set; }
         public SdClock ClockSpeed { get; set; }
         public SdDataMode DataMode { get; set; }
         public SdDataWidth DataWidth { get; set; }

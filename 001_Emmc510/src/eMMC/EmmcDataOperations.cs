@@ -35,3 +35,24 @@ namespace eMMC
         }
     }
 }
+
+namespace eMMC
+{
+    /// <summary>Reads the user area back, for the Toshiba-style drivers.</summary>
+    [Serializable]
+    public class EmmcReadOperationTos : EmmcReadOperation
+    {
+        public EmmcReadOperationTos(ISdApi api, EmmcParameters parms) : base(api, parms)
+        {
+        }
+    }
+
+    /// <summary>Verifies the user area, for the Toshiba-style drivers.</summary>
+    [Serializable]
+    public class EmmcVerifyOperationTos : EmmcVerifyOperation
+    {
+        public EmmcVerifyOperationTos(ISdApi api, EmmcParameters parms) : base(api, parms)
+        {
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Emmc500;
 using Sd;
 using SdPhy;
@@ -67,6 +68,8 @@ namespace eMMC
         public long UsableUserPartitionSize { get; set; }
         /// <summary>Firmware names (8 ASCII bytes each) of the device generations the erase knows.</summary>
         public byte[] Firmware { get; set; }
+        /// <summary>Resets the PSA state with the vendor CMD56 sequence (Toshiba).</summary>
+        public bool ResetPsaCmd56 { get; set; }
 
         #endregion Public Properties
 
@@ -89,6 +92,16 @@ namespace eMMC
             if (r.Status != SdResponseStatus.Ok)
             {
                 throw new ViperException(ErrorCodes.SdEraseError, $"DUT{DutId}: CMD6 - Sanitize - no response.");
+            }
+        }
+
+        /// <summary>Logs the text, then the buffer in hex, bytesPerLine bytes a line.</summary>
+        public void WriteBufferToLogFile(string startText, byte[] buffer, int bytesPerLine)
+        {
+            Logger.Info(startText);
+            for (int i = 0; buffer != null && i < buffer.Length; i += bytesPerLine)
+            {
+                Logger.Info(string.Concat(buffer.Skip(i).Take(bytesPerLine).Select(b => $"{b:X2} ")));
             }
         }
 
