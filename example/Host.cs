@@ -185,7 +185,10 @@ namespace Example
 
             if (read)
                 _out.WriteLine($"Put(\"algo_{_job}\") -> {_driver.Put("algo_" + _job)}");
-            RunDefaultOrder(read);
+            if (_driver is IDriverOperationQueue queueDriver)
+                RunQueue(queueDriver, read);
+            else
+                RunDefaultOrder(read);
             if (_job == "lfm")
                 PrintSettings();
             if (_job == "report")
@@ -199,11 +202,9 @@ namespace Example
         /// </summary>
         private void RunDefaultOrder(bool read)
         {
-            bool poweredDown = false;
-            RunStep(_driver.PowerUp);
-            try
+            RunPowered(() =>
             {
-                _driver.PreRegionOperations.ForEach(RunStep);
+                _driver.PreRegionOperations.ForEach(op => RunStep(op));
                 if (_erase && !read)
                 {
                     if (_driver.EraseOperation == null)
@@ -211,7 +212,7 @@ namespace Example
                     else
                         RunStep(_driver.EraseOperation);
                 }
-                _driver.PreRegionOperationsSet2.ForEach(RunStep);
+                _driver.PreRegionOperationsSet2.ForEach(op => RunStep(op));
                 foreach (int index in _regions.Select(r => r.Index).Distinct())
                 {
                     if (read)
@@ -223,8 +224,52 @@ namespace Example
                         ConsumeRegion(index, false);
                     }
                 }
-                _driver.PostRegionOperations.ForEach(RunStep);
-                _driver.PostRegionOperationsSet2.ForEach(RunStep);
+                _driver.PostRegionOperations.ForEach(op => RunStep(op));
+                _driver.PostRegionOperationsSet2.ForEach(op => RunStep(op));
+            });
+        }
+
+        /// <summary>
+        /// A driver with its own order: the queue of the program flow (JobProcessEnum 0 program and
+        /// verify, 1 verify only) or of the read flow, for the regions given, run entry by entry.
+        /// </summary>
+        private void RunQueue(IDriverOperationQueue driver, bool read)
+        {
+            var regions = _regions.Select(r => r.Index).Distinct().ToArray();
+            var queue = driver.ConstructOperationQueue(read ? ExecutionFlowType.Read : ExecutionFlowType.Program, regions);
+            _out.WriteLine($"Queue: {string.Join(", ", queue.Select(e => e.Type + (e.Regions == null ? "" : "[" + string.Join(",", e.Regions) + "]")))}");
+            RunPowered(() =>
+            {
+                foreach (var entry in queue)
+                {
+                    switch (entry.Type)
+                    {
+                        case DriverOperationType.Run:
+                        case DriverOperationType.Erase:
+                            RunStep((IRun)entry.Operation, true);
+                            break;
+                        case DriverOperationType.Write:
+                            Array.ForEach(entry.Regions, index => ConsumeRegion(index, true));
+                            break;
+                        case DriverOperationType.Verify:
+                            Array.ForEach(entry.Regions, index => ConsumeRegion(index, false));
+                            break;
+                        case DriverOperationType.Read:
+                            Array.ForEach(entry.Regions, ReadRegion);
+                            break;
+                    }
+                }
+            });
+        }
+
+        /// <summary>PowerUp, the job, PowerDown; on a failure the power is removed all the same.</summary>
+        private void RunPowered(Action job)
+        {
+            bool poweredDown = false;
+            RunStep(_driver.PowerUp);
+            try
+            {
+                job();
                 RunStep(_driver.PowerDown);
                 poweredDown = true;
             }
@@ -242,9 +287,10 @@ namespace Example
             _out.WriteLine(_step);
         }
 
-        private void RunStep(IRun op)
+        /// <summary>Runs an enabled step; a queue's entry runs as the driver queued it.</summary>
+        private void RunStep(IRun op, bool queued = false)
         {
-            if (op == null || !op.Enabled)
+            if (op == null || !(op.Enabled || queued))
                 return;
             Step("Run", op.Name);
             op.Run();
@@ -266,6 +312,7 @@ namespace Example
                     long length = bytes >= 0 ? bytes : RegionBytes(index);
                     range.ByteLength = (length + page - 1) / page * page;
                     range.SubRangeIndexes.Add(new MemorySubRange { ByteLength = length });
+                    range.UserDataStream = new MemoryStream();
                 }
                 else
                 {
@@ -291,8 +338,8 @@ namespace Example
         private void ConsumeRegion(int index, bool write)
         {
             var region = (MemoryRegionV3)_driver.MemoryRegions[index];
-            var op = region.Operations.OfType<IConsumeDataV3>().First(o => o.ModifiesDevice == write);
-            if (!op.Enabled)
+            var op = region.Operations.OfType<IConsumeDataV3>().FirstOrDefault(o => o.ModifiesDevice == write);
+            if (op == null || !op.Enabled || !_driver.MemoryRanges.Any(r => r.MemoryRegionIndex == index))
                 return;
             Step(op.Name, region.Name);
             foreach (var range in _driver.MemoryRanges.Where(r => r.MemoryRegionIndex == index))
@@ -317,7 +364,9 @@ namespace Example
         {
             var region = (MemoryRegionV3)_driver.MemoryRegions[index];
             var op = region.Operations.OfType<IProduceDataV3>().First();
-            var file = _regions.First(r => r.Index == index).File;
+            var file = _regions.FirstOrDefault(r => r.Index == index).File;
+            if (file == null)
+                return;
             Step(op.Name, $"{region.Name} -> {file}");
             using var output = File.Create(file);
             foreach (var range in _driver.MemoryRanges.Where(r => r.MemoryRegionIndex == index))
@@ -436,6 +485,16 @@ namespace Example
                     (byte)emmc.EmmcVersion, emmc.WriteReliabilitySettingDefaultValue, emmc.BlankState);
             // The vendor features of the part's maker.
             profile.BootResize = _driver.Manufacturer == ManufacturerList.SanDisk;
+            // Micron parts report their status and take the version from the header of a Pearl FFU
+            // image; Samsung parts from the first 8 bytes of the image.
+            profile.StatusReport = _driver.Manufacturer == ManufacturerList.Micron;
+            if (_driver.Manufacturer == ManufacturerList.Micron)
+            {
+                profile.FirmwareVersionOffset = 44;
+                profile.FirmwareVersionLength = 4;
+            }
+            if (_driver.Manufacturer == ManufacturerList.Samsung)
+                profile.ExtCsd[254] = 0x63;
             profile.SmartSlc = emmc?.EmmcNandMemType == EmmcNandMemoryType.Sdc;
             if (_driver.Manufacturer == ManufacturerList.Kioxia)
                 profile.VendorRegisters = EmmcCardProfile.HealthyVendorRegisters();
@@ -476,7 +535,7 @@ namespace Example
             return false;
         }
 
-        /// <summary>Sets an instance property from text: numbers (0x for hex), bool, enum names, strings.</summary>
+        /// <summary>Sets an instance property from text: numbers (0x for hex), bool, enum names, strings, bytes as hex pairs (01-02).</summary>
         private void SetProperty(object target, string name, string text)
         {
             var property = target.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
@@ -490,12 +549,14 @@ namespace Example
                 value = text;
             else if (type == typeof(bool))
                 value = bool.Parse(text);
+            else if (type == typeof(byte[]))
+                value = text.Split('-').Select(h => Convert.ToByte(h, 16)).ToArray();
             else if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                 value = Convert.ChangeType(ulong.Parse(text.Substring(2), NumberStyles.HexNumber), type);
             else
                 value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
             property.SetValue(target, value);
-            _out.WriteLine($"Set {target.GetType().Name}.{name} = {value}");
+            _out.WriteLine($"Set {target.GetType().Name}.{name} = {(value is byte[] bytes ? BitConverter.ToString(bytes) : value)}");
         }
 
         #endregion

@@ -34,6 +34,7 @@ namespace Emmc510
          this.MinimumProgrammingPageSize = 32768;
          this.MaxPreLoadingDataSize = 10174463;
          this.PsaSupportEnabled = true;
+         this.PsaManualOnly = false;
          this.PsaAutoOnly = true;
          this.NumUserPages = 30523392;
          this.NumBoot1Pages = 8192;

@@ -51,7 +51,7 @@ namespace Emmc510
         }
 
 
-        [Driver.Configurable("Micron MAX PRELOAD DATA SIZE", ConfigurationAccess.SystemDefault, "eCSD[21:18] - HEX ", ConfigurationPresentation.Hex)]
+        [DataIO.Viper.DriverInterface.Driver.Configurable("Micron MAX PRELOAD DATA SIZE", ConfigurationAccess.SystemDefault, "eCSD[21:18] - HEX ", ConfigurationPresentation.Hex)]
         public long MicronMaxPreLoadingDataSize { get; set; }
         public SfRefreshSelection RefreshSupportEnabled { get; set; }
         public bool MultiplePsaMode { get; set; }

@@ -29,6 +29,13 @@ namespace SdPhy.Simulation
         public bool SmartSlc { get; set; }
         /// <summary>Register area (16 pages of 512 bytes) that the CMD56 vendor mode streams; null without that mode.</summary>
         public byte[] VendorRegisters { get; set; }
+        /// <summary>CMD56 in read mode (argument 1) sends a status report.</summary>
+        public bool StatusReport { get; set; }
+        /// <summary>Erases (CMD38) the device has seen, reported in its status report.</summary>
+        public int EraseCount { get; set; }
+        /// <summary>Where an FFU image carries the firmware version the device reports after the install.</summary>
+        public int FirmwareVersionOffset { get; set; }
+        public int FirmwareVersionLength { get; set; } = 8;
 
         /// <summary>A register area whose pages 0, 14 and 15 hold the values of a healthy device.</summary>
         public static byte[] HealthyVendorRegisters()
@@ -68,6 +75,7 @@ namespace SdPhy.Simulation
             ecsd[231] = 0x55;
             ecsd[247] = 0x0A;
             ecsd[248] = 0x0A;
+            ecsd[493] = 0x01;
             ecsd[502] = 0x01;
             return new EmmcCardProfile { Cid = cid, ExtCsd = ecsd, BaseSectors = userSectors };
         }
@@ -88,6 +96,8 @@ namespace SdPhy.Simulation
 
         private readonly EmmcCardProfile _profile;
         private readonly SparseArea[] _areas = new SparseArea[8];
+        /// <summary>The FFU download area.</summary>
+        private readonly SparseArea _ffu = new SparseArea(0x10000, 0);
         private int _polls;
         private int _bootResizeStep;
         private int[] _bootResize;
@@ -116,7 +126,8 @@ namespace SdPhy.Simulation
             get
             {
                 var names = new[] { "user", "boot1", "boot2", "rpmb", "gp1", "gp2", "gp3", "gp4" };
-                return names.Select((name, i) => new KeyValuePair<string, SparseArea>(name, _areas[i]));
+                return names.Select((name, i) => new KeyValuePair<string, SparseArea>(name, _areas[i]))
+                    .Append(new KeyValuePair<string, SparseArea>("ffu", _ffu));
             }
         }
 
@@ -138,6 +149,7 @@ namespace SdPhy.Simulation
             if (!Powered)
                 return;
             CommitPartitions();
+            InstallFirmware();
             if (_profile.PendingBootResize != null)
             {
                 Ecsd[226] = (byte)_profile.PendingBootResize[0];
@@ -181,6 +193,18 @@ namespace SdPhy.Simulation
             BitConverter.GetBytes((uint)(_profile.BaseSectors - used)).CopyTo(Ecsd, 212);
             _profile.PartitionsCommitted = true;
             SizeAreas();
+        }
+
+        /// <summary>An FFU image downloaded before the power cycle becomes the device's firmware.</summary>
+        private void InstallFirmware()
+        {
+            if (_ffu.Count == 0)
+                return;
+            var header = _ffu.Read(0);
+            Array.Clear(Ecsd, 254, 8);
+            Array.Copy(header, _profile.FirmwareVersionOffset, Ecsd, 254, _profile.FirmwareVersionLength);
+            Ecsd[26] = 0;
+            _ffu.Erase(0, _ffu.Sectors);
         }
 
         private long GpUnit => (long)Ecsd[221] * Ecsd[224] * 1024;
@@ -247,8 +271,8 @@ namespace SdPhy.Simulation
                         return reply;
                     }
                     return StartStream(Selected, argument, false, false);
-                case 24: return StartStream(Selected, argument, true, true);
-                case 25: return StartStream(Selected, argument, true, false);
+                case 24: return StartStream(FfuMode ? _ffu : Selected, argument, true, true);
+                case 25: return StartStream(FfuMode ? _ffu : Selected, argument, true, false);
                 case 12:
                     bool wrote = State == CardState.Rcv;
                     var stop = StopStream();
@@ -259,17 +283,38 @@ namespace SdPhy.Simulation
                 case 62: return BootResizeStep(argument);
                 case 35: return EraseBound(Selected, argument, true);
                 case 36: return EraseBound(Selected, argument, false);
-                case 38: return EraseRange(Selected);
+                case 38:
+                    _profile.EraseCount++;
+                    return EraseRange(Selected);
                 default:
                     return null;
             }
         }
 
-        /// <summary>CMD56 of the register check: arg 0 takes the key block, arg 1 sends the reply.</summary>
+        /// <summary>MODE_CONFIG, eCSD[30] = 1: writes go to the FFU download area.</summary>
+        private bool FfuMode => Ecsd[30] == 0x01;
+
+        /// <summary>
+        /// CMD56. Register check: arg 0 takes the key block, arg 1 sends the reply. Status report:
+        /// arg 1 sends "SSR", version 1, the user sectors holding data, the PSA state and the erase count.
+        /// </summary>
         private byte[] GeneralCommand(uint argument)
         {
-            if (_profile.VendorRegisters == null || State != CardState.Tran)
+            if (State != CardState.Tran)
                 return null;
+            if (_profile.VendorRegisters == null)
+            {
+                if (!_profile.StatusReport || argument != 1)
+                    return null;
+                var report = new byte[BlockSize];
+                new byte[] { 0x53, 0x53, 0x52, 0x01 }.CopyTo(report, 0);
+                BitConverter.GetBytes(_areas[0].Count).CopyTo(report, 4);
+                report[8] = Ecsd[133];
+                BitConverter.GetBytes(_profile.EraseCount).CopyTo(report, 12);
+                var r1 = R1();
+                Queue(report);
+                return r1;
+            }
             if (argument == 0)
                 return StartVendorWrite();
             var reply = R1();

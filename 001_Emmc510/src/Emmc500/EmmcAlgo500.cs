@@ -67,6 +67,9 @@ namespace Emmc500
         public EmmcGeneralUser3MemoryRegion GeneralUser3 { get; set; }
         [XmlIgnore]
         public EmmcGeneralUser4MemoryRegion GeneralUser4 { get; set; }
+        /// <summary>The firmware update region (index 7) of the drivers that offer one.</summary>
+        [XmlIgnore]
+        public MemoryRegionV4 FirmwareUpdate { get; set; }
 
         /// <summary>eCSD job role chosen by the user: ignore, program and verify, verify only.</summary>
         [ProcessAttributes("eCSD Job", "How to process eCSD", typeof(EcsdJobOperation))]
@@ -209,6 +212,10 @@ namespace Emmc500
                 ["content1"] = "CID(127-0):" + string.Concat(Parameters.Cid.Reverse().Select(b => $"{b:X2}-")),
                 ["content2"] = "eCSD(0-511):" + string.Concat(EmmcEcsd.EcsdFinalData.Select(b => $"{b:X2}-")),
             };
+            if (EmmcEcsd.SsrData != null)
+            {
+                info["content3"] = "SSR(0-511):" + string.Concat(EmmcEcsd.SsrData.Select(b => $"{b:X2}-"));
+            }
             return info.ToString(Newtonsoft.Json.Formatting.None);
         }
 

@@ -19,6 +19,8 @@ namespace eMMC
         public byte[] EcsdData { get; private set; }
         public byte[] EcsdTempData { get; private set; }
         public byte[] EcsdFinalData { get; private set; }
+        /// <summary>The device's status report, when it was read.</summary>
+        public byte[] SsrData { get; set; }
 
         /// <summary>Clears the three buffers; the operations read into them in place.</summary>
         public void Init()
@@ -26,6 +28,7 @@ namespace eMMC
             EcsdData = new byte[EcsdSize];
             EcsdTempData = new byte[EcsdSize];
             EcsdFinalData = new byte[EcsdSize];
+            SsrData = null;
         }
     }
 }

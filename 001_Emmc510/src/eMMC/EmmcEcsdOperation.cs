@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
-using AlgoFoundation;
 using SdPhy;
+using AlgoFoundation;
 using ViperExceptions;
 
 namespace eMMC
@@ -124,22 +124,14 @@ namespace eMMC
         /// <summary>CMD6 access/index/value, busy wait, then CMD13 with the SWITCH_ERROR check.</summary>
         protected void Switch(byte access, byte index, byte value, long timeoutMs = 0)
         {
-            uint argument = ((uint)access << 24) | ((uint)index << 16) | ((uint)value << 8);
-            Logger.Info($"DUT{_parms.DutId}: CMD6: eCSD[{index}] access {access} value 0x{value:X2} (arg 0x{argument:X8})");
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument, SdResponseType.R1b);
-            if (_api.WaitForCardNotBusy(timeoutMs == 0 ? _parms.BusyTimeoutMs : timeoutMs))
-                throw new ViperException(ErrorCodes.Timeout, $"DUT{_parms.DutId}: CMD6 - eCSD[{index}] - Time out error.");
-            var status = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
-            if ((status.ResponseData[0] & 0x80) == 0x80)
-                throw new ViperException(ErrorCodes.EmmcSwitchError, $"DUT{_parms.DutId}: CMD6 - Switch error - eCSD[{index}] = 0x{value:X2}");
+            Logger.Info($"DUT{_parms.DutId}: CMD6: eCSD[{index}] access {access} value 0x{value:X2}");
+            EmmcSwitch.Switch(_api, _parms, access, index, value, timeoutMs, $"eCSD[{index}] = 0x{value:X2}");
         }
 
         /// <summary>CMD8 into the given buffer (one of the EmmcEcsdAndCo buffers).</summary>
         protected void ReadExtCsd(byte[] buffer)
         {
-            _api.SendCommand(EmmcCommand.Cmd8SendExtCsd, SdResponseType.R1);
-            if (_api.ReadDataEcsd(1, 512, buffer, _parms.BusyTimeoutMs).Fail)
-                throw new ViperException(ErrorCodes.Timeout, $"DUT{_parms.DutId}: CMD8 - Read eCSD - Time out error.");
+            EmmcSwitch.ReadExtCsd(_api, _parms, buffer);
         }
 
         /// <summary>Writes a byte unless it already holds the value, then verifies the read-back.</summary>

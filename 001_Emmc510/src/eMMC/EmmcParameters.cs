@@ -95,6 +95,12 @@ namespace eMMC
             }
         }
 
+        /// <summary>The bytes as hex pairs separated by '-', e.g. "00-00-63".</summary>
+        public string ByteArrayToString(byte[] bytes)
+        {
+            return BitConverter.ToString(bytes);
+        }
+
         /// <summary>Logs the text, then the buffer in hex, bytesPerLine bytes a line.</summary>
         public void WriteBufferToLogFile(string startText, byte[] buffer, int bytesPerLine)
         {

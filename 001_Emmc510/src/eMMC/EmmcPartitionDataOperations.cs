@@ -1,9 +1,6 @@
 using System;
-using AlgoFoundation;
-using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
-using ViperExceptions;
 
 namespace eMMC
 {
@@ -13,29 +10,16 @@ namespace eMMC
     /// </summary>
     internal static class EmmcPartitionAccess
     {
-        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        private const byte ECsd179Index = 179;
 
         public static void Select(ISdApi api, EmmcParameters parms, byte partitionAccess)
         {
-            Switch(api, parms, 0x01B30000u | (uint)partitionAccess << 8, $"Selection Partition:'{partitionAccess}' - This partition might not be setup");
+            EmmcSwitch.Switch(api, parms, 1, ECsd179Index, partitionAccess, 0, $"Selection Partition:'{partitionAccess}' - This partition might not be setup");
         }
 
         public static void ReturnToUserArea(ISdApi api, EmmcParameters parms, byte partitionAccess)
         {
-            Switch(api, parms, 0x02B30000u | (uint)partitionAccess << 8, $"Un-Select Partition:'{partitionAccess}'");
-        }
-
-        private static void Switch(ISdApi api, EmmcParameters parms, uint argument, string what)
-        {
-            api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument, SdResponseType.R1b);
-            if (api.WaitForCardNotBusy(parms.BusyTimeoutMs))
-                throw new ViperException(ErrorCodes.Timeout, $"DUT{parms.DutId}: CMD6 - {what} - Time out error.");
-            var resp = api.SendCommand(EmmcCommand.Cmd13SendStatus, parms.Rca, SdResponseType.R1);
-            if ((resp.ResponseData[0] & 0x80) == 0x80)
-            {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", parms.DutId, resp.ResponseData[3], resp.ResponseData[2], resp.ResponseData[1], resp.ResponseData[0]);
-                throw new ViperException(ErrorCodes.EmmcSwitchError, $"DUT{parms.DutId}: CMD6 - Switch error - {what}");
-            }
+            EmmcSwitch.Switch(api, parms, 2, ECsd179Index, partitionAccess, 0, $"Un-Select Partition:'{partitionAccess}'");
         }
     }
 
