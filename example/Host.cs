@@ -34,6 +34,8 @@ namespace Example
         private string _ecsd;
         private readonly List<(int Index, string File, long Bytes)> _regions = new List<(int, string, long)>();
         private readonly List<(string Target, string Value)> _settings = new List<(string, string)>();
+        private readonly List<(string Name, int Region, long Offset, long Size)> _serial = new List<(string, int, long, long)>();
+        private bool _serialPlaced;
         private BasicSdDriver _driver;
         private SimSdApi _api;
         private string _step;
@@ -51,7 +53,8 @@ namespace Example
             if (usage != null)
             {
                 output.WriteLine(usage);
-                output.WriteLine("usage: <DriverClass> program|verify|read|lfm|report --card DIR [--region N=FILE[:BYTES]]... [--erase] " +
+                output.WriteLine("usage: <DriverClass> program|verify|read|lfm|report|provision --card DIR [--region N=FILE[:BYTES]]... [--erase] " +
+                                 "[--serial NAME=N@OFFSET:SIZE]... " +
                                  "[--ecsd program|verify|ignore] [--set [Operation.]Property=Value]...");
                 return 2;
             }
@@ -79,7 +82,7 @@ namespace Example
                 return "missing driver class or job";
             _driverClass = args[0];
             _job = args[1];
-            if (!new[] { "program", "verify", "read", "lfm", "report" }.Contains(_job))
+            if (!new[] { "program", "verify", "read", "lfm", "report", "provision" }.Contains(_job))
                 return "unknown job " + _job;
             for (int i = 2; i < args.Length; i++)
             {
@@ -104,6 +107,13 @@ namespace Example
                         _regions.Add(region);
                         i++;
                         break;
+                    case "--serial":
+                        var serial = ParseSerial(value);
+                        if (serial.Name == null)
+                            return "bad --serial " + value;
+                        _serial.Add(serial);
+                        i++;
+                        break;
                     case "--set":
                         int eq = value?.IndexOf('=') ?? -1;
                         if (eq <= 0)
@@ -116,6 +126,16 @@ namespace Example
                 }
             }
             return _card == null ? "missing --card DIR" : null;
+        }
+
+        /// <summary>NAME=N@OFFSET:SIZE: serial data NAME goes to region N at that byte offset.</summary>
+        private static (string Name, int Region, long Offset, long Size) ParseSerial(string text)
+        {
+            var parts = (text ?? string.Empty).Split('=', '@', ':');
+            if (parts.Length != 4 || !int.TryParse(parts[1], out int region) || !long.TryParse(parts[2], out long offset)
+                || !long.TryParse(parts[3], out long size))
+                return (null, 0, 0, 0);
+            return (parts[0], region, offset, size);
         }
 
         /// <summary>N=FILE or N=FILE:BYTES (the byte count of a read).</summary>
@@ -144,22 +164,28 @@ namespace Example
             _driver = CreateDriver();
             _out.WriteLine($"Driver {_driver.GetType().Name}: {_driver.Name} (id 0x{_driver.DriverId:X})");
 
-            if (_job == "verify" || _job == "report")
-                _driver.JobProcessEnum = JobProgVerifyProcess.VerifyOnly;
+            _driver.JobProcessEnum = _job == "provision" ? JobProgVerifyProcessSentrix.SentriXProgrammingVerify
+                : _job == "verify" || _job == "report" ? JobProgVerifyProcess.VerifyOnly : JobProgVerifyProcess.ProgrammingVerify;
             if (_erase)
                 _driver.JobBceProcessEnum = JobBceProcess.Erase;
             // Without --ecsd a program or verify job ignores the eCSD settings.
             if (_driver is EmmcAlgo500 && (_ecsd != null || _job == "program" || _job == "verify" || _job == "report"))
                 SetEcsdRole();
+            // A driver property, or a property of a driver's object such as EmmcAlgoTorsafenData.
             foreach (var setting in _settings.Where(s => !s.Target.Contains('.')))
                 SetProperty(_driver, setting.Target, setting.Value);
+            foreach (var setting in _settings.Where(s => IsDriverObject(s.Target)))
+            {
+                string[] parts = setting.Target.Split('.', 2);
+                SetProperty(_driver.GetType().GetProperty(parts[0]).GetValue(_driver), parts[1], setting.Value);
+            }
 
             _api = new SimSdApi(null);
             _driver.SdApi = _api;
             _driver.Init();
             _api.Card = OpenCard();
 
-            foreach (var setting in _settings.Where(s => s.Target.Contains('.')))
+            foreach (var setting in _settings.Where(s => s.Target.Contains('.') && !IsDriverObject(s.Target)))
             {
                 string[] parts = setting.Target.Split('.', 2);
                 // The operations of that class, else those derived from it.
@@ -176,6 +202,8 @@ namespace Example
 
             var errors = new Collection<DriverValidationError>();
             _driver.Validate(ref errors);
+            foreach (var (name, region, offset, size) in _serial)
+                ((IDriverGetSerialData)_driver).ValidateSerialDataRange(offset, size, name, ref errors);
             // Entries that only inform (FYI, Note, Info) are printed; any other entry stops the job.
             var notes = errors.Where(e => new[] { "FYI", "Note", "Info" }.Any(n => e.Message.StartsWith(n, StringComparison.OrdinalIgnoreCase))).ToList();
             foreach (var error in errors)
@@ -191,7 +219,7 @@ namespace Example
                 RunDefaultOrder(read);
             if (_job == "lfm")
                 PrintSettings();
-            if (_job == "report")
+            if (_job == "report" || _job == "provision")
                 _out.WriteLine("Report: " + _driver.CollectDeviceInfo());
             return null;
         }
@@ -249,6 +277,7 @@ namespace Example
                             RunStep((IRun)entry.Operation, true);
                             break;
                         case DriverOperationType.Write:
+                            PlaceSerialData();
                             Array.ForEach(entry.Regions, index => ConsumeRegion(index, true));
                             break;
                         case DriverOperationType.Verify:
@@ -325,6 +354,50 @@ namespace Example
                     range.UserDataStream = new MemoryStream(padded);
                 }
                 _driver.MemoryRanges.Add(range);
+            }
+            foreach (var (name, region, offset, size) in _serial)
+                CoverSerialRange(region, offset + size);
+        }
+
+        /// <summary>The region's image reaches at least to end, padded with the blank value.</summary>
+        private void CoverSerialRange(int region, long end)
+        {
+            var range = _driver.MemoryRanges.FirstOrDefault(r => r.MemoryRegionIndex == region);
+            if (range == null)
+            {
+                range = new MemoryRange { MemoryRegionIndex = region, UserDataStream = new MemoryStream() };
+                range.SubRangeIndexes.Add(new MemorySubRange());
+                _driver.MemoryRanges.Add(range);
+                _regions.Add((region, null, -1));
+            }
+            if (range.ByteLength >= end)
+                return;
+            long page = _driver.PageSize;
+            var data = ((MemoryStream)range.UserDataStream).ToArray();
+            var padded = new byte[(end + page - 1) / page * page];
+            Array.Fill(padded, _driver.BlankState);
+            data.CopyTo(padded, 0);
+            range.UserDataStream = new MemoryStream(padded);
+            range.ByteLength = padded.Length;
+            range.SubRangeIndexes[0].ByteLength = end;
+        }
+
+        /// <summary>
+        /// The host's part of serial data: the bytes the driver made for this device go into the image
+        /// at their ranges before the regions are programmed.
+        /// </summary>
+        private void PlaceSerialData()
+        {
+            if (_serialPlaced)
+                return;
+            _serialPlaced = true;
+            foreach (var (name, region, offset, size) in _serial)
+            {
+                var data = ((IDriverGetSerialData)_driver).GetSerialData(offset, size, name, out string description);
+                _out.WriteLine($"Serial data: {description} ({data.Length} bytes) -> region {region} @ {offset}");
+                var stream = _driver.MemoryRanges.First(r => r.MemoryRegionIndex == region).UserDataStream;
+                stream.Position = offset;
+                stream.Write(data, 0, (int)Math.Min(data.Length, size));
             }
         }
 
@@ -525,6 +598,12 @@ namespace Example
                 .Concat(new IOperation[] { _driver.EraseOperation, _driver.PowerUp, _driver.PowerDown })
                 .Concat(_driver.MemoryRegions.OfType<MemoryRegionV3>().SelectMany(r => r.Operations))
                 .Where(o => o != null);
+        }
+
+        private bool IsDriverObject(string target)
+        {
+            int dot = target.IndexOf('.');
+            return dot > 0 && _driver.GetType().GetProperty(target.Substring(0, dot))?.PropertyType.IsClass == true;
         }
 
         private static bool IsA(Type type, string name)

@@ -144,20 +144,25 @@ namespace Tests
             Assert.Contains("FAIL: Run: Device Id Check", unknown.Output);
         }
 
-        [Fact]
-        public void D10_TosUseCaseLookupsGiveTheMechanismsAndTemplates()
+        [Theory]
+        [InlineData(typeof(EmmcAlgo510Tos))]
+        [InlineData(typeof(EmmcAlgo510TorsafenSanDisk))]
+        [InlineData(typeof(EmmcAlgoTorsafenMicron))]
+        public void D10_UseCaseLookupsGiveTheMechanismsAndTemplates(System.Type type)
         {
-            var driver = new EmmcAlgo510Tos { SdApi = new SimSdApi(null) };
+            var driver = (Emmc500.EmmcAlgo500)System.Activator.CreateInstance(type);
+            driver.SdApi = new SimSdApi(null);
             driver.Init();
 
-            var mechanism = (IMechanism)driver.GetUseCaseMechanism("CKM_ECDSA_SHA256");
-            var template = (List<IObjectAttribute>)driver.GetUseCaseObjectTemplate("ECDSA_PUBLIC_KEY_TEMPLATE");
+            var useCases = (DataIO.Viper.DriverInterface.Driver.IDriverUseCaseDefinitions)driver;
+            var mechanism = (IMechanism)useCases.GetUseCaseMechanism("CKM_ECDSA_SHA256");
+            var template = (List<IObjectAttribute>)useCases.GetUseCaseObjectTemplate("ECDSA_PUBLIC_KEY_TEMPLATE");
 
             Assert.Equal((ulong)CKM.CKM_ECDSA_SHA256, mechanism.Type);
             Assert.Equal(new byte[] { 0x06, 0x08, 0x2A, 0x86, 0x48, 0xCE, 0x3D, 0x03, 0x01, 0x07 },
                 template.Single(a => a.Type == (ulong)CKA.CKA_EC_PARAMS).GetValueAsByteArray());
-            Assert.Null(driver.GetUseCaseMechanism("CKM_UNKNOWN"));
-            Assert.Null(driver.GetUseCaseObjectTemplate("UNKNOWN_TEMPLATE"));
+            Assert.Null(useCases.GetUseCaseMechanism("CKM_UNKNOWN"));
+            Assert.Null(useCases.GetUseCaseObjectTemplate("UNKNOWN_TEMPLATE"));
         }
 
         [Theory]

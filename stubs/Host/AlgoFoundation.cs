@@ -96,7 +96,10 @@ namespace AlgoFoundation
         }
     }
 
-    /// <summary>PKCS#11 attribute templates of the crypto use cases (EC keys on a named curve).</summary>
+    /// <summary>
+    /// PKCS#11 attribute templates of the crypto use cases (EC keys on a named curve). Generated key
+    /// pairs are session objects; the signing key is a token object.
+    /// </summary>
     public static class AlgoUseCaseAttr
     {
         private static readonly IObjectAttributeFactory Attributes = new Pkcs11InteropFactories().ObjectAttributeFactory;
@@ -107,7 +110,7 @@ namespace AlgoFoundation
             {
                 Attributes.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
                 Attributes.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC),
-                Attributes.Create(CKA.CKA_TOKEN, true),
+                Attributes.Create(CKA.CKA_TOKEN, false),
                 Attributes.Create(CKA.CKA_VERIFY, true),
                 Attributes.Create(CKA.CKA_EC_PARAMS, EncodeOid(curveOid)),
             };
@@ -119,11 +122,23 @@ namespace AlgoFoundation
             {
                 Attributes.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
                 Attributes.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC),
-                Attributes.Create(CKA.CKA_TOKEN, true),
+                Attributes.Create(CKA.CKA_TOKEN, false),
                 Attributes.Create(CKA.CKA_PRIVATE, true),
                 Attributes.Create(CKA.CKA_SENSITIVE, !extractable),
                 Attributes.Create(CKA.CKA_EXTRACTABLE, extractable),
                 Attributes.Create(CKA.CKA_SIGN, true),
+            };
+        }
+
+        /// <summary>The token's EC private key that signs: matched by class, type, curve and CKA_SIGN.</summary>
+        public static List<IObjectAttribute> GetEccSigningKeyAttributes(string curveOid)
+        {
+            return new List<IObjectAttribute>
+            {
+                Attributes.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
+                Attributes.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC),
+                Attributes.Create(CKA.CKA_SIGN, true),
+                Attributes.Create(CKA.CKA_EC_PARAMS, EncodeOid(curveOid)),
             };
         }
 

@@ -199,6 +199,12 @@ namespace Emmc500
             return false;
         }
 
+        /// <summary>True when the job provisions the device (SentriX job processes 4 and 5).</summary>
+        public bool IsSecurityProgrammingEnabled()
+        {
+            return (Convert.ToInt32(JobProcessEnum) & 4) != 0;
+        }
+
         /// <summary>The device's CID and final eCSD as JSON; null before a device was initialised.</summary>
         public override string CollectDeviceInfo()
         {
