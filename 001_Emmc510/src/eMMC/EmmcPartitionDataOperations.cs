@@ -12,14 +12,20 @@ namespace eMMC
     {
         private const byte ECsd179Index = 179;
 
-        public static void Select(ISdApi api, EmmcParameters parms, byte partitionAccess)
+        /// <summary>Selects the partition, then begins the range.</summary>
+        public static void BeginRange(ISdApi api, EmmcParameters parms, byte partitionAccess, Action beginRange)
         {
-            EmmcSwitch.Switch(api, parms, 1, ECsd179Index, partitionAccess, 0, $"Selection Partition:'{partitionAccess}' - This partition might not be setup");
+            if (!parms.Simulate)
+                EmmcSwitch.Switch(api, parms, 1, ECsd179Index, partitionAccess, 0, $"Selection Partition:'{partitionAccess}' - This partition might not be setup");
+            beginRange();
         }
 
-        public static void ReturnToUserArea(ISdApi api, EmmcParameters parms, byte partitionAccess)
+        /// <summary>Ends the range, then returns to the user area.</summary>
+        public static void EndRange(ISdApi api, EmmcParameters parms, byte partitionAccess, Action endRange)
         {
-            EmmcSwitch.Switch(api, parms, 2, ECsd179Index, partitionAccess, 0, $"Un-Select Partition:'{partitionAccess}'");
+            endRange();
+            if (!parms.Simulate)
+                EmmcSwitch.Switch(api, parms, 2, ECsd179Index, partitionAccess, 0, $"Un-Select Partition:'{partitionAccess}'");
         }
     }
 
@@ -41,16 +47,12 @@ namespace eMMC
 
         public new void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            if (!_parms.Simulate)
-                EmmcPartitionAccess.Select(_api, _parms, PartitionAccess);
-            base.BeginRange(region, startSliceIndex);
+            EmmcPartitionAccess.BeginRange(_api, _parms, PartitionAccess, () => base.BeginRange(region, startSliceIndex));
         }
 
         public new void EndRange(int[] rangeCrc)
         {
-            base.EndRange(rangeCrc);
-            if (!_parms.Simulate)
-                EmmcPartitionAccess.ReturnToUserArea(_api, _parms, PartitionAccess);
+            EmmcPartitionAccess.EndRange(_api, _parms, PartitionAccess, () => base.EndRange(rangeCrc));
         }
     }
 
@@ -72,14 +74,12 @@ namespace eMMC
 
         public new void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            EmmcPartitionAccess.Select(_api, _parms, PartitionAccess);
-            base.BeginRange(region, startSliceIndex);
+            EmmcPartitionAccess.BeginRange(_api, _parms, PartitionAccess, () => base.BeginRange(region, startSliceIndex));
         }
 
         public new void EndRange(int[] rangeCrc)
         {
-            base.EndRange(rangeCrc);
-            EmmcPartitionAccess.ReturnToUserArea(_api, _parms, PartitionAccess);
+            EmmcPartitionAccess.EndRange(_api, _parms, PartitionAccess, () => base.EndRange(rangeCrc));
         }
     }
 
@@ -101,16 +101,12 @@ namespace eMMC
 
         public new void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            if (!_parms.Simulate)
-                EmmcPartitionAccess.Select(_api, _parms, PartitionAccess);
-            base.BeginRange(region, startSliceIndex);
+            EmmcPartitionAccess.BeginRange(_api, _parms, PartitionAccess, () => base.BeginRange(region, startSliceIndex));
         }
 
         public new void EndRange(int[] rangeCrc)
         {
-            base.EndRange(rangeCrc);
-            if (!_parms.Simulate)
-                EmmcPartitionAccess.ReturnToUserArea(_api, _parms, PartitionAccess);
+            EmmcPartitionAccess.EndRange(_api, _parms, PartitionAccess, () => base.EndRange(rangeCrc));
         }
     }
 
