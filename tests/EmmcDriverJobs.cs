@@ -180,6 +180,23 @@ namespace Tests
         }
 
         [Fact]
+        public void E7_GenericBackgroundOperationsSettingSetsBit0Only_AndNeverClearsIt()
+        {
+            using var jobs = new JobRunner();
+            var image = jobs.Image("user.bin", 1000);
+
+            var set = jobs.Run("EmmcAlgo510For", "program", "--card", jobs.Card, "--region", "0=" + image, "--ecsd", "program",
+                "--set", "EmmcEcsd163BkopsEnable.Enabled=true", "--set", "EmmcEcsd163BkopsEnable.BkopsEnable=BkopsEnableOn");
+            var clear = jobs.Run("EmmcAlgo510For", "program", "--card", jobs.Card, "--region", "0=" + image, "--ecsd", "program",
+                "--set", "EmmcEcsd163BkopsEnable.Enabled=true", "--set", "EmmcEcsd163BkopsEnable.BkopsEnable=BkopsEnableOff");
+
+            Assert.Equal(0, set.Code);
+            Assert.Equal(0x01, jobs.Ecsd[163]);
+            Assert.Equal(1, clear.Code);
+            Assert.Contains("eCSD[163] BKOPS_EN (R/W) can not be cleared", clear.Output);
+        }
+
+        [Fact]
         public void ForeseePreLoadLimitCountsBytes()
         {
             using var jobs = new JobRunner();
