@@ -168,8 +168,9 @@ namespace Example
                 : _job == "verify" || _job == "report" ? JobProgVerifyProcess.VerifyOnly : JobProgVerifyProcess.ProgrammingVerify;
             if (_erase)
                 _driver.JobBceProcessEnum = JobBceProcess.Erase;
-            // Without --ecsd a program or verify job ignores the eCSD settings.
-            if (_driver is EmmcAlgo500 && (_ecsd != null || _job == "program" || _job == "verify" || _job == "report"))
+            // Without --ecsd a job that is not a read ignores the eCSD settings.
+            bool read = _job == "read" || _job == "lfm";
+            if (_driver is EmmcAlgo500 && (_ecsd != null || !read))
                 SetEcsdRole();
             // A driver property, or a property of a driver's object such as EmmcAlgoTorsafenData.
             foreach (var setting in _settings.Where(s => !s.Target.Contains('.')))
@@ -197,7 +198,6 @@ namespace Example
                 ops.ForEach(op => SetProperty(op, parts[1], setting.Value));
             }
 
-            bool read = _job == "read" || _job == "lfm";
             LoadRanges(read);
 
             var errors = new Collection<DriverValidationError>();
