@@ -23,16 +23,12 @@ namespace DataIO.Viper.DriverBase.Driver
             Name = name;
             NumberOfSlices = numberOfSlices;
             SliceSizeBytes = sliceSizeBytes;
-            StartAddress = startAddress;
-            BlankState = blankState;
             MinimumProgrammingSize = minimumProgrammingSize;
         }
 
         public string Name { get; }
         public long NumberOfSlices { get; }
         public long SliceSizeBytes { get; }
-        public long StartAddress { get; }
-        public byte BlankState { get; }
         /// <summary>Bytes the host hands to a write in one chunk.</summary>
         public long MinimumProgrammingSize { get; }
         public Collection<IOperation> Operations { get; } = new Collection<IOperation>();

@@ -25,7 +25,6 @@ namespace SdPhy
         public SdDataMode DataMode { get; set; }
         public SdDataWidth DataWidth { get; set; }
         public bool SimulateData { get; set; }
-        public uint TuningValue { get; private set; }
 
         /// <summary>The host's cache: bytes the next BeginWriteData or BeginVerifyData uses.</summary>
         public void StageHostData(byte[] data)
@@ -167,9 +166,9 @@ namespace SdPhy
 
         #region Pins, clock, power
 
+        /// <summary>The simulated card samples at every tap, so the delay setting changes nothing.</summary>
         public void SetTuningValue(uint value)
         {
-            TuningValue = value;
         }
 
         /// <summary>True when the line reads high.</summary>

@@ -3,58 +3,48 @@ using DataIO.Viper.DriverBase.Driver;
 
 namespace eMMC
 {
-    /// <summary>A hardware partition other than the user area; PartitionAccess is its PARTITION_CONFIG[2:0].</summary>
-    public abstract class EmmcPartitionMemoryRegion : MemoryRegionV3
-    {
-        protected EmmcPartitionMemoryRegion(byte partitionAccess, string name, long numberOfSlices, long sliceSizeBytes,
-            long startAddress, byte blankState, long minimumProgrammingSize, bool readOnly, int alignment)
-            : base(name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment)
-        {
-            PartitionAccess = partitionAccess;
-        }
+    // The boot and general purpose partitions; the type tells StoreCurrentImageSizes which partition a
+    // range belongs to.
 
-        public byte PartitionAccess { get; }
-    }
-
-    public class EmmcBoot1MemoryRegion : EmmcPartitionMemoryRegion
+    public class EmmcBoot1MemoryRegion : MemoryRegionV3
     {
         public EmmcBoot1MemoryRegion(string name, long numberOfSlices, long sliceSizeBytes, long startAddress, byte blankState,
             long minimumProgrammingSize, bool readOnly = false, int alignment = 0)
-            : base(1, name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
+            : base(name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
     }
 
-    public class EmmcBoot2MemoryRegion : EmmcPartitionMemoryRegion
+    public class EmmcBoot2MemoryRegion : MemoryRegionV3
     {
         public EmmcBoot2MemoryRegion(string name, long numberOfSlices, long sliceSizeBytes, long startAddress, byte blankState,
             long minimumProgrammingSize, bool readOnly = false, int alignment = 0)
-            : base(2, name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
+            : base(name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
     }
 
-    public class EmmcGeneralUser1MemoryRegion : EmmcPartitionMemoryRegion
+    public class EmmcGeneralUser1MemoryRegion : MemoryRegionV3
     {
         public EmmcGeneralUser1MemoryRegion(string name, long numberOfSlices, long sliceSizeBytes, long startAddress, byte blankState,
             long minimumProgrammingSize, bool readOnly = false, int alignment = 0)
-            : base(4, name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
+            : base(name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
     }
 
-    public class EmmcGeneralUser2MemoryRegion : EmmcPartitionMemoryRegion
+    public class EmmcGeneralUser2MemoryRegion : MemoryRegionV3
     {
         public EmmcGeneralUser2MemoryRegion(string name, long numberOfSlices, long sliceSizeBytes, long startAddress, byte blankState,
             long minimumProgrammingSize, bool readOnly = false, int alignment = 0)
-            : base(5, name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
+            : base(name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
     }
 
-    public class EmmcGeneralUser3MemoryRegion : EmmcPartitionMemoryRegion
+    public class EmmcGeneralUser3MemoryRegion : MemoryRegionV3
     {
         public EmmcGeneralUser3MemoryRegion(string name, long numberOfSlices, long sliceSizeBytes, long startAddress, byte blankState,
             long minimumProgrammingSize, bool readOnly = false, int alignment = 0)
-            : base(6, name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
+            : base(name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
     }
 
-    public class EmmcGeneralUser4MemoryRegion : EmmcPartitionMemoryRegion
+    public class EmmcGeneralUser4MemoryRegion : MemoryRegionV3
     {
         public EmmcGeneralUser4MemoryRegion(string name, long numberOfSlices, long sliceSizeBytes, long startAddress, byte blankState,
             long minimumProgrammingSize, bool readOnly = false, int alignment = 0)
-            : base(7, name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
+            : base(name, numberOfSlices, sliceSizeBytes, startAddress, blankState, minimumProgrammingSize, readOnly, alignment) { }
     }
 }

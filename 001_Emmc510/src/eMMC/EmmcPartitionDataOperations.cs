@@ -8,24 +8,35 @@ namespace eMMC
     /// Selects a hardware partition through PARTITION_CONFIG[2:0] (eCSD[179], set bits) before a range
     /// and returns to the user area (clear bits) after it; BOOT_ACK and BOOT_PARTITION_ENABLE stay.
     /// </summary>
-    internal static class EmmcPartitionAccess
+    [Serializable]
+    internal class EmmcPartitionAccess
     {
         private const byte ECsd179Index = 179;
+        private readonly ISdApi _api;
+        private readonly EmmcParameters _parms;
+        private readonly byte _partitionAccess;
+
+        public EmmcPartitionAccess(ISdApi api, EmmcParameters parms, byte partitionAccess)
+        {
+            _api = api;
+            _parms = parms;
+            _partitionAccess = partitionAccess;
+        }
 
         /// <summary>Selects the partition, then begins the range.</summary>
-        public static void BeginRange(ISdApi api, EmmcParameters parms, byte partitionAccess, Action beginRange)
+        public void BeginRange(Action beginRange)
         {
-            if (!parms.Simulate)
-                EmmcSwitch.Switch(api, parms, 1, ECsd179Index, partitionAccess, 0, $"Selection Partition:'{partitionAccess}' - This partition might not be setup");
+            if (!_parms.Simulate)
+                EmmcSwitch.Switch(_api, _parms, 1, ECsd179Index, _partitionAccess, 0, $"Selection Partition:'{_partitionAccess}' - This partition might not be setup");
             beginRange();
         }
 
         /// <summary>Ends the range, then returns to the user area.</summary>
-        public static void EndRange(ISdApi api, EmmcParameters parms, byte partitionAccess, Action endRange)
+        public void EndRange(Action endRange)
         {
             endRange();
-            if (!parms.Simulate)
-                EmmcSwitch.Switch(api, parms, 2, ECsd179Index, partitionAccess, 0, $"Un-Select Partition:'{partitionAccess}'");
+            if (!_parms.Simulate)
+                EmmcSwitch.Switch(_api, _parms, 2, ECsd179Index, _partitionAccess, 0, $"Un-Select Partition:'{_partitionAccess}'");
         }
     }
 
@@ -33,26 +44,21 @@ namespace eMMC
     [Serializable]
     public class EmmcPartitionWriteOperation : EmmcWriteOperation, IConsumeDataV3
     {
-        private readonly ISdApi _api;
-        private readonly EmmcParameters _parms;
+        private readonly EmmcPartitionAccess _partition;
 
         public EmmcPartitionWriteOperation(ISdApi api, EmmcParameters parms, byte partitionAccess) : base(api, parms)
         {
-            _api = api;
-            _parms = parms;
-            PartitionAccess = partitionAccess;
+            _partition = new EmmcPartitionAccess(api, parms, partitionAccess);
         }
-
-        public byte PartitionAccess { get; }
 
         public new void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            EmmcPartitionAccess.BeginRange(_api, _parms, PartitionAccess, () => base.BeginRange(region, startSliceIndex));
+            _partition.BeginRange(() => base.BeginRange(region, startSliceIndex));
         }
 
         public new void EndRange(int[] rangeCrc)
         {
-            EmmcPartitionAccess.EndRange(_api, _parms, PartitionAccess, () => base.EndRange(rangeCrc));
+            _partition.EndRange(() => base.EndRange(rangeCrc));
         }
     }
 
@@ -60,26 +66,21 @@ namespace eMMC
     [Serializable]
     public class EmmcPartitionReadOperation : EmmcReadOperation, IProduceDataV3
     {
-        private readonly ISdApi _api;
-        private readonly EmmcParameters _parms;
+        private readonly EmmcPartitionAccess _partition;
 
         public EmmcPartitionReadOperation(ISdApi api, EmmcParameters parms, byte partitionAccess) : base(api, parms)
         {
-            _api = api;
-            _parms = parms;
-            PartitionAccess = partitionAccess;
+            _partition = new EmmcPartitionAccess(api, parms, partitionAccess);
         }
-
-        public byte PartitionAccess { get; }
 
         public new void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            EmmcPartitionAccess.BeginRange(_api, _parms, PartitionAccess, () => base.BeginRange(region, startSliceIndex));
+            _partition.BeginRange(() => base.BeginRange(region, startSliceIndex));
         }
 
         public new void EndRange(int[] rangeCrc)
         {
-            EmmcPartitionAccess.EndRange(_api, _parms, PartitionAccess, () => base.EndRange(rangeCrc));
+            _partition.EndRange(() => base.EndRange(rangeCrc));
         }
     }
 
@@ -87,26 +88,21 @@ namespace eMMC
     [Serializable]
     public class EmmcPartitionVerifyOperation : EmmcVerifyOperation, IConsumeDataV3
     {
-        private readonly ISdApi _api;
-        private readonly EmmcParameters _parms;
+        private readonly EmmcPartitionAccess _partition;
 
         public EmmcPartitionVerifyOperation(ISdApi api, EmmcParameters parms, byte partitionAccess) : base(api, parms)
         {
-            _api = api;
-            _parms = parms;
-            PartitionAccess = partitionAccess;
+            _partition = new EmmcPartitionAccess(api, parms, partitionAccess);
         }
-
-        public byte PartitionAccess { get; }
 
         public new void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            EmmcPartitionAccess.BeginRange(_api, _parms, PartitionAccess, () => base.BeginRange(region, startSliceIndex));
+            _partition.BeginRange(() => base.BeginRange(region, startSliceIndex));
         }
 
         public new void EndRange(int[] rangeCrc)
         {
-            EmmcPartitionAccess.EndRange(_api, _parms, PartitionAccess, () => base.EndRange(rangeCrc));
+            _partition.EndRange(() => base.EndRange(rangeCrc));
         }
     }
 
