@@ -95,6 +95,38 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData("EmmcAlgo510TorsafenSanDisk")]
+        [InlineData("EmmcAlgoTorsafenMicron")]
+        public void D1_E2_AVerifyOnlyJobWritesNothing(string driver)
+        {
+            using var jobs = new JobRunner();
+            var image = jobs.Image("user.bin", 8192, 1);
+            Assert.Equal(0, jobs.Run(driver, "program", "--card", jobs.Card, "--region", "0=" + image).Code);
+
+            var verify = jobs.Run(driver, "verify", "--card", jobs.Card, "--region", "0=" + jobs.Image("other.bin", 8192, 2));
+
+            Assert.Equal(1, verify.Code);
+            Assert.DoesNotContain("Write", verify.Output.Split('\n').Single(l => l.StartsWith("Queue: ")));
+            Assert.Contains("FAIL: Verify: User Data Area: [error code 17] Page: 0 - Verify mismatch at page 0 byte 0", verify.Output);
+            Assert.Equal(0, jobs.Run(driver, "verify", "--card", jobs.Card, "--region", "0=" + image).Code);
+        }
+
+        [Theory]
+        [InlineData("EmmcAlgo510TorsafenSanDisk")]
+        [InlineData("EmmcAlgoTorsafenMicron")]
+        public void D1_E5_LoadFromMasterTakesTheDeviceSettingsOver(string driver)
+        {
+            using var jobs = new JobRunner();
+            Assert.Equal(0, jobs.Run(driver, "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("user.bin", 4096), "--ecsd", "program",
+                "--set", "EmmcEcsd167WriteRelSetting.Enabled=true", "--set", "EmmcEcsd167WriteRelSetting.WriteReliability=0x05").Code);
+
+            var (code, output) = jobs.Run(driver, "lfm", "--card", jobs.Card, "--region", "0=" + jobs.File("out.bin") + ":4096");
+
+            Assert.Equal(0, code);
+            Assert.Contains("LFM: EmmcEcsd167WriteRelSetting Enabled: WriteReliability=5", output);
+        }
+
+        [Theory]
         [InlineData("EmmcAlgoTorsafenData.TokenLabel=no-such-token", "token 'no-such-token' not found")]
         [InlineData("EmmcAlgoTorsafenData.UserPin=0000", "refused the login: CKR_PIN_INCORRECT")]
         public void D9_AMissingTokenOrAWrongPinIsRefused(string setting, string error)

@@ -368,11 +368,13 @@ namespace Emmc510
                 else
                     throw new ViperException(ErrorCodes.NotFound, string.Format("DUT{0}: Failed adding EmmcPowerDownNotificationSetup operation in Queue.", Parameters.DutId));
 
-                // Verify is queued straight after program, for the same regions. With no regions
-                // enabled, only the setup and closing steps run.
+                // Program is queued only for a job that programs (bit 0 of the job enum set means
+                // verify only); verify follows for the same regions. With no regions enabled, only
+                // the setup and closing steps run.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    DriverOperations.Enqueue(new DriverOperation(DriverOperationType.ProgRegions, enabledRegions));
+                    if ((jobEnum & 1) == 0)
+                        DriverOperations.Enqueue(new DriverOperation(DriverOperationType.ProgRegions, enabledRegions));
                     DriverOperations.Enqueue(new DriverOperation(DriverOperationType.VerifyRegions, enabledRegions));
                 }
 
@@ -403,6 +405,10 @@ namespace Emmc510
 
                 if (PreRegionOperations.Any(x => x is EmmcAlgo500IdCheckOperation && x.Enabled == true))
                     DriverOperations.Enqueue(new DriverOperation(DriverOperationType.PreRegionRun, PreRegionOperations.Single(x => x is EmmcAlgo500IdCheckOperation && x.Enabled == true)));
+
+                // Every Set #2 operation is queued, so that a load from master takes the settings over.
+                foreach (IRun op in PreRegionOperationsSet2)
+                    DriverOperations.Enqueue(new DriverOperation(DriverOperationType.PreRegionRun, op));
 
                 // A read with no enabled regions throws IllegalSyntax and does not return an empty
                 // queue.

@@ -406,9 +406,10 @@ namespace Emmc510
                 // configures the card and writes or verifies no data.
                 if (enabledRegions is {Length: > 0})
                 {
-                    // Verify always follows write on the same regions. The region array is passed
-                    // as-is to both operations.
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Write, null, enabledRegions));
+                    // Write is queued only for a job that programs (bit 0 of the job enum set means
+                    // verify only); verify follows on the same regions.
+                    if ((procProgVerifyBitMask & 1) == 0)
+                        queue.Enqueue(new DriverOperation(DriverOperationType.Write, null, enabledRegions));
                     queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
 
@@ -461,6 +462,9 @@ namespace Emmc510
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations.Single(x => (x is EmmcAlgo500IdCheckOperation && x.Enabled == true))));
                 }
+                // Every Set #2 operation is queued, so that a load from master takes the settings over.
+                foreach (IRun op in this.PreRegionOperationsSet2)
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, op));
                 // Read mode has nothing to do without regions, so an empty or null list is an
                 // error here. Write mode treats the same case differently.
                 if (enabledRegions is {Length: > 0})
