@@ -201,15 +201,14 @@ namespace Example
             LoadRanges(read);
 
             var errors = new Collection<DriverValidationError>();
-            _driver.Validate(ref errors);
+            bool failed = _driver.Validate(ref errors);
             foreach (var (name, region, offset, size) in _serial)
-                ((IDriverGetSerialData)_driver).ValidateSerialDataRange(offset, size, name, ref errors);
-            // Entries that only inform (FYI, Note, Info) are printed; any other entry stops the job.
-            var notes = errors.Where(e => new[] { "FYI", "Note", "Info" }.Any(n => e.Message.StartsWith(n, StringComparison.OrdinalIgnoreCase))).ToList();
+                failed |= ((IDriverGetSerialData)_driver).ValidateSerialDataRange(offset, size, name, ref errors);
+            // Every entry is printed; a Validate that returns true stops the job.
             foreach (var error in errors)
-                _out.WriteLine((notes.Contains(error) ? "Validate note: " : "Validate: ") + error);
-            if (errors.Count > notes.Count)
-                return $"{errors.Count - notes.Count} validation error(s), nothing run";
+                _out.WriteLine("Validate: " + error);
+            if (failed)
+                return "validation error(s), nothing run";
 
             if (read)
                 _out.WriteLine($"Put(\"algo_{_job}\") -> {_driver.Put("algo_" + _job)}");

@@ -166,15 +166,15 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("PsaManualOnly=true", "EmmcAlgo500ProductStateAwarenessOperationManualOnly", 0x02)]
-        [InlineData("PsaAutoOnly=true", "EmmcAlgo500ProductStateAwarenessOperationAutomaticOnly", 0x03)]
-        public void E7_ProductStateAwarenessIsSetUpBeforeAndCompletedAfterTheData(string mode, string operation, int state)
+        [InlineData("PsaManualOnly=true", "EmmcAlgo500ProductStateAwarenessOperationManualOnly", "PsaModeManual", 0x02)]
+        [InlineData("PsaAutoOnly=true", "EmmcAlgo500ProductStateAwarenessOperationAutomaticOnly", "PsaModeAutomatic", 0x03)]
+        public void E7_ProductStateAwarenessIsSetUpBeforeAndCompletedAfterTheData(string mode, string operation, string psaMode, int state)
         {
             using var jobs = new JobRunner();
 
             var (code, output) = jobs.Run(Args(jobs, "program", "--region", "0=" + jobs.Image("user.bin", 51200), "--ecsd", "program",
-                "--set", "PsaManualOnly=false", "--set", mode,
-                "--set", operation + ".Enabled=true", "--set", operation + ".PsaEnablementFlag=PsaEnableOn"));
+                "--set", "PsaManualOnly=false", "--set", mode, "--set", operation + ".Enabled=true",
+                "--set", operation + ".PsaEnablementFlag=PsaEnableOn", "--set", operation + ".PsaModeFlag=" + psaMode));
 
             Assert.Equal(0, code);
             var ecsd = jobs.Ecsd;

@@ -50,6 +50,20 @@ namespace Tests
         }
 
         [Fact]
+        public void E3_AByteAddressedDeviceIsErasedWholeBeforeProgramming()
+        {
+            using var jobs = new JobRunner();
+            Assert.Equal(0, jobs.Run("EmmcAlgo510Kin", "program", "--card", jobs.Card, "--region", "1=" + jobs.Image("old.bin", 20000, 1)).Code);
+
+            var erase = jobs.Run("EmmcAlgo510Kin", "program", "--erase", "--card", jobs.Card, "--region", "1=" + jobs.Image("new.bin", 1000, 2));
+            var read = jobs.Run("EmmcAlgo510Kin", "read", "--card", jobs.Card, "--region", "1=" + jobs.File("out.bin") + ":20000");
+
+            Assert.Equal(0, erase.Code);
+            Assert.Equal(0, read.Code);
+            Assert.Equal(File.ReadAllBytes(jobs.File("new.bin")).Concat(new byte[19000]), File.ReadAllBytes(jobs.File("out.bin")));
+        }
+
+        [Fact]
         public void D5_SmartPartitionResizesBootAndRpmbWithCmd62()
         {
             using var jobs = new JobRunner();
@@ -68,7 +82,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D6_SmartSlcGuardFailsWhenTheDataMovesTheDeviceToTlc_AndThenRefusesTheDevice()
+        public void D6_SmartSlcGuardFailsWhenTheDataMovesTheDeviceToTlc_AndThenRefusesTheDevice_ButReadsIt()
         {
             using var jobs = new JobRunner();
             var profile = EmmcCardProfile.Create(Cid(0x45, 0, 0x44, 0x46, 0x34, 0x30, 0x33, 0x32), 61071360, 32, 32, 1170, 16, 1, 100, 8, 0, 0);
@@ -78,6 +92,7 @@ namespace Tests
             var small = jobs.Run("EmmcAlgo510SdcTlc", "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("small.bin", 40000));
             var large = jobs.Run("EmmcAlgo510SdcTlc", "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("large.bin", 60000));
             var next = jobs.Run("EmmcAlgo510SdcTlc", "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("small.bin", 40000));
+            var read = jobs.Run("EmmcAlgo510SdcTlc", "read", "--card", jobs.Card, "--region", "0=" + jobs.File("out.bin") + ":60000");
 
             Assert.Equal(0, small.Code);
             Assert.Equal(1, large.Code);
@@ -85,6 +100,22 @@ namespace Tests
             Assert.Equal(1, next.Code);
             Assert.Contains("device is in TLC mode", next.Output);
             Assert.DoesNotContain("Program:", next.Output);
+            Assert.Equal(0, read.Code);
+            Assert.Equal(File.ReadAllBytes(jobs.File("large.bin")), File.ReadAllBytes(jobs.File("out.bin")));
+        }
+
+        [Fact]
+        public void D6_E6_SdcTlcOverItsPreLoadLimitFailsValidation_AndNothingRuns()
+        {
+            using var jobs = new JobRunner();
+
+            var (code, output) = jobs.Run("EmmcAlgo510SdcTlc", "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("large.bin", 60000),
+                "--set", "MaxPreLoadingDataSize=100");
+
+            Assert.Equal(1, code);
+            Assert.Contains("Note: The data added in the 'User Data Area' (size from file(s): 0xEC00, optimized data size: 0xEA60) will exceed", output);
+            Assert.Contains("FAIL: validation error(s), nothing run", output);
+            Assert.DoesNotContain("Run:", output);
         }
 
         [Fact]
@@ -93,7 +124,7 @@ namespace Tests
             using var jobs = new JobRunner();
 
             var (code, output) = jobs.Run("EmmcAlgo510Tos", "report", "--card", jobs.Card, "--ecsd", "program",
-                "--set", "DoRegisterCheck=true", "--set", "EmmcAlgoTosCheckRegister.Enabled=true",
+                "--set", "DoRegisterCheck=true",
                 "--set", "EmmcAlgo500SecureRemovalType.Enabled=true", "--set", "EmmcAlgo500SecureRemovalType.SecureRemovalType=OverwriteThenErase");
 
             Assert.Equal(0, code);
@@ -114,7 +145,7 @@ namespace Tests
             new SimEmmcCard(jobs.Card, profile).Save();
 
             var (code, output) = jobs.Run("EmmcAlgo510Tos", "report", "--card", jobs.Card,
-                "--set", "DoRegisterCheck=true", "--set", "EmmcAlgoTosCheckRegister.Enabled=true");
+                "--set", "DoRegisterCheck=true");
 
             Assert.Equal(1, code);
             Assert.Contains("FAIL: Run: Check Controller Register", output);

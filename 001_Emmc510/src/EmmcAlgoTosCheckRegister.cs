@@ -57,7 +57,7 @@ namespace eMMC510
             get { return false; }
         }
 
-        public bool Enabled { get; set; }
+        public bool Enabled { get; set; } = true;
 
         public string Name
         {

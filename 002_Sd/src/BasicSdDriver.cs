@@ -202,17 +202,21 @@ namespace Sd
 
         /// <summary>
         /// Validates every operation of the four lists and the erase operation; true when an error was
-        /// added. The errors decide, as the operations' own return conventions differ.
+        /// added. An entry that only informs (FYI, Note, Info) is no error.
         /// </summary>
         public bool ValidateOperations(ref Collection<DriverValidationError> errors, List<IRun> pre, List<IRun> pre2,
             List<IRun> post, List<IRun> post2)
         {
-            int before = errors.Count;
+            bool hasError = false;
             foreach (var op in AllOperations(pre, pre2, post, post2))
             {
-                op.Validate(errors);
+                int before = errors.Count;
+                bool result = op.Validate(errors);
+                // The eMMC operations return true when they added an error, and false after a note.
+                // The SD operations return true when valid and add no notes: an entry of theirs is an error.
+                hasError |= op.GetType().Assembly == typeof(BasicSdDriver).Assembly ? errors.Count > before : result;
             }
-            return errors.Count > before;
+            return hasError;
         }
 
         /// <summary>

@@ -44,7 +44,6 @@ namespace Emmc500
         public EmmcAlgo500ProductStateAwarenessOperationManualOnly(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, bool enforcePsa = false)
             : base(api, parms, emmcEcsd, enforcePsa)
         {
-            PsaModeFlag = PsaMode.PsaModeManual;
         }
 
         public override bool Validate(Collection<DriverValidationError> errors)
@@ -60,7 +59,6 @@ namespace Emmc500
         public EmmcAlgo500ProductStateAwarenessOperationAutomaticOnly(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, bool enforcePsa = false)
             : base(api, parms, emmcEcsd, enforcePsa)
         {
-            PsaModeFlag = PsaMode.PsaModeAutomatic;
         }
 
         public override bool Validate(Collection<DriverValidationError> errors)

@@ -34,7 +34,8 @@ namespace Emmc500
 
         public override void Run()
         {
-            if (_parms.Simulate || !_tlcStatusCheck)
+            // A read or load-from-master job (the read role) programs nothing, so it is let through.
+            if (_parms.Simulate || !_tlcStatusCheck || _parms.JobType == EcsdJobOperation.Read)
                 return;
             ReadExtCsd(_emmcEcsd.EcsdTempData);
             if (_emmcEcsd.EcsdTempData[ECsdTlcModeIndex] != 0)

@@ -83,6 +83,8 @@ namespace eMMC
                 if (response.Status == SdResponseStatus.Ok && (response.ResponseData[3] & 0x80) != 0)
                 {
                     Array.Copy(response.ResponseData, _parms.Ocr, 4);
+                    // OCR bit 30: sector addressing; a device of 2 GB or less is byte addressed.
+                    _parms.SdHc = (response.ResponseData[3] & 0x40) != 0;
                     return;
                 }
                 if (DateTime.Now > timeOut)

@@ -75,14 +75,16 @@ namespace eMMC
 
         #region Public Methods
 
+        /// <summary>CMD35 with the first sector: its number on a sector addressed device, else its byte address.</summary>
         public void WriteCmd35StartEraseGroup(ISdApi api, uint startEraseGroup)
         {
-            WriteCmd35StartEraseBlk(api, startEraseGroup);
+            WriteCmd35StartEraseBlk(api, SdHc ? startEraseGroup : startEraseGroup * (uint)PageSize);
         }
 
+        /// <summary>CMD36 with the last sector, addressed as CMD35's.</summary>
         public void WriteCmd36EndEraseGroup(ISdApi api, uint endEraseGroup)
         {
-            WriteCmd36EndEraseBlk(api, endEraseGroup);
+            WriteCmd36EndEraseBlk(api, SdHc ? endEraseGroup : endEraseGroup * (uint)PageSize);
         }
 
         /// <summary>CMD6 write byte SANITIZE_START, eCSD[165] = 1. The caller waits for busy.</summary>
