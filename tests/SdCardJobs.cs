@@ -88,6 +88,37 @@ namespace Tests
             Assert.Contains("Verify mismatch at page 136 byte 368", verify.Output);
         }
 
+        [Theory]
+        [InlineData("SdHc=true")]
+        [InlineData("SdHc=false")]
+        public void S2_EraseBeforeProgrammingLeavesTheCardBlankAfterTheNewImage(string capacity)
+        {
+            using var jobs = new JobRunner();
+            string[] Job(string job, params string[] more) => new[] { "BasicSdDriver", job, "--card", jobs.Card,
+                "--set", capacity, "--set", "NumUserPages=0x10000" }.Concat(more).ToArray();
+            Assert.Equal(0, jobs.Run(Job("program", "--region", "0=" + jobs.Image("old.bin", 300000, 1))).Code);
+
+            var erase = jobs.Run(Job("program", "--erase", "--region", "0=" + jobs.Image("new.bin", 20000, 2)));
+            var read = jobs.Run(Job("read", "--region", "0=" + jobs.File("out.bin") + ":300000"));
+
+            Assert.Equal(0, erase.Code);
+            Assert.Contains("Run: Full Chip Erase", erase.Output);
+            Assert.Equal(0, read.Code);
+            Assert.Equal(File.ReadAllBytes(jobs.File("new.bin")).Concat(new byte[280000]), File.ReadAllBytes(jobs.File("out.bin")));
+        }
+
+        [Fact]
+        public void S2_Sdr104RunsAfterTheVoltageSwitch()
+        {
+            using var jobs = new JobRunner();
+            var image = jobs.Image("img.bin", 100000);
+
+            var (code, output) = jobs.Run("BasicSdDriver", "program", "--card", jobs.Card, "--region", "0=" + image, "--set", "ClockSpeed=Speed200M");
+
+            Assert.Equal(0, code);
+            Assert.Contains("Verify: User Data Area", output);
+        }
+
         [Fact]
         public void S3_ReadGivesBackWhatIsOnTheCard()
         {

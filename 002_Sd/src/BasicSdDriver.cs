@@ -142,6 +142,7 @@ namespace Sd
 
             PowerUp = new SdPowerUpOperation(SdApi);
             PowerDown = new SdPowerDownOperation(SdApi, Parameters);
+            EraseOperation = new SdEraseOperation(SdApi, Parameters);
 
             if (!Parameters.IsSdCard)
             {
@@ -151,7 +152,7 @@ namespace Sd
             {
                 // The 1.8 V switch is requested for the clocks that need it; SdInitOperation stops the
                 // clock after CMD11, SdVoltChange raises VIO, SdVoltChangeP2 restarts the clock.
-                bool useSdr = ClockSpeed == SdClock.SD50Mhz || ClockSpeed == SdClock.SD100Mhz;
+                bool useSdr = ClockSpeed == SdClock.SD50Mhz || ClockSpeed == SdClock.SD100Mhz || ClockSpeed == SdClock.Speed200M;
                 PreRegionOperations.Add(new SdInitOperation(SdApi, Parameters, useSdr));
                 PreRegionOperations.Add(new SdVoltChange(SdApi, Parameters));
                 PreRegionOperations.Add(new SdVoltChangeP2(SdApi, Parameters));

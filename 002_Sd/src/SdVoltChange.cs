@@ -24,9 +24,9 @@ namespace Sd
         }
         public void Run()
         {
-            // Only the 50 MHz and 100 MHz modes need 1.8 V signalling. At any other clock speed
-            // this step does nothing.
-            if (_parameters.ClockSpeed == SdClock.SD50Mhz || _parameters.ClockSpeed == SdClock.SD100Mhz)
+            // Only the 50 MHz, 100 MHz and 200 MHz (SDR104) modes need 1.8 V signalling. At any
+            // other clock speed this step does nothing.
+            if (_parameters.ClockSpeed == SdClock.SD50Mhz || _parameters.ClockSpeed == SdClock.SD100Mhz || _parameters.ClockSpeed == SdClock.Speed200M)
             {
                 // Sets only the I/O voltage to 1.8 V and leaves core power as it is.
                 _api.VioAdjOnlyPowerUp( 1.8f);

@@ -27,7 +27,7 @@ namespace Sd
         {
             // This must use the same clock condition as SdVoltChange. Otherwise the clock could be
             // restarted without the voltage change, or not restarted after it.
-            if (_parameters.ClockSpeed == SdClock.SD50Mhz || _parameters.ClockSpeed == SdClock.SD100Mhz)
+            if (_parameters.ClockSpeed == SdClock.SD50Mhz || _parameters.ClockSpeed == SdClock.SD100Mhz || _parameters.ClockSpeed == SdClock.Speed200M)
             {
                 // Waits 10 ms so the new voltage can settle before the clock starts.
                 Thread.Sleep(10);

@@ -191,6 +191,9 @@ namespace SdPhy.Simulation
         /// <summary>The host restarted the clock with the given I/O voltage.</summary>
         public virtual void ClockStarted(float vio) { }
 
+        /// <summary>False when the card's bus speed mode does not carry data at the host clock.</summary>
+        public virtual bool RunsAt(SdClock clock) => true;
+
         #endregion
 
         #region For the card types

@@ -68,6 +68,8 @@ namespace SdPhy
         {
             if (SimulateData)
                 return Ok();
+            if (!Card.RunsAt(ClockSpeed))
+                return Fail(ClockError);
             for (long i = 0; i < blocks; i++)
             {
                 var block = Card.NextOutBlock();
@@ -90,6 +92,8 @@ namespace SdPhy
                 return Ok();
             if (_staged == null || _staged.Length < pages * pageSize)
                 return Fail("Cache holds no data for the write");
+            if (!Card.RunsAt(ClockSpeed))
+                return Fail(ClockError);
             for (long i = 0; i < pages && _writeError == null; i++)
             {
                 var block = new byte[pageSize];
@@ -115,6 +119,8 @@ namespace SdPhy
                 return Ok();
             if (_staged == null || _staged.Length < pages * pageSize)
                 return Fail("Cache holds no data for the verify");
+            if (!Card.RunsAt(ClockSpeed))
+                return Fail(ClockError);
             for (long i = 0; i < pages && _verifyError == null; i++)
             {
                 var block = Card.NextOutBlock();
@@ -221,6 +227,8 @@ namespace SdPhy
         }
 
         #endregion
+
+        private string ClockError => $"CRC error: the card does not carry data at {ClockSpeed}";
 
         private static SdApiResponse Ok() => new SdApiResponse { Fail = false, ResponseString = "OK" };
 

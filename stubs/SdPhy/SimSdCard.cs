@@ -40,6 +40,8 @@ namespace SdPhy.Simulation
         private int _polls;
         private bool _s18Accepted;
         private bool _switchingVoltage;
+        /// <summary>Function group 1 of CMD6: 0 default, 1 high speed, 2 SDR50, 3 SDR104, 4 DDR50.</summary>
+        private uint _busSpeed;
 
         public SimSdCard(string folder, SdCardProfile profile) : base(folder)
         {
@@ -66,6 +68,7 @@ namespace SdPhy.Simulation
             _polls = 0;
             _s18Accepted = false;
             _switchingVoltage = false;
+            _busSpeed = 0;
         }
 
         public override void PowerOn()
@@ -75,6 +78,9 @@ namespace SdPhy.Simulation
         }
 
         public override bool PinLow(string pin) => _switchingVoltage;
+
+        /// <summary>The 200M clock (SDR104) carries data only in the SDR104 mode.</summary>
+        public override bool RunsAt(SdClock clock) => clock != SdClock.Speed200M || _busSpeed == 3;
 
         public override void ClockStarted(float vio)
         {
@@ -143,8 +149,14 @@ namespace SdPhy.Simulation
                 case 6:
                     if (State != CardState.Tran)
                         return null;
+                    // The UHS-I modes (SDR50, SDR104, DDR50) only at 1.8 V signalling; 0xF: not switched.
+                    uint function = argument & 0xF;
+                    if (function >= 2 && function <= 4 && !LowVoltageSignalling)
+                        function = 0xF;
+                    else if ((argument & 0x80000000) != 0 && function != 0xF)
+                        _busSpeed = function;
                     var switchStatus = new byte[64];
-                    switchStatus[16] = (byte)(argument & 0xF);
+                    switchStatus[16] = (byte)function;
                     Queue(switchStatus);
                     return R1();
                 case 19:
