@@ -557,13 +557,15 @@ namespace Example
                     (byte)emmc.EmmcVersion, emmc.WriteReliabilitySettingDefaultValue, emmc.BlankState);
             // The vendor features of the part's maker.
             profile.BootResize = _driver.Manufacturer == ManufacturerList.SanDisk;
-            // Micron parts report their status and take the version from the header of a Pearl FFU
-            // image; Samsung parts from the first 8 bytes of the image.
+            // Micron parts report their status, take the version from the header of a Pearl FFU
+            // image and size the boot areas from eCSD[127:125]; Samsung parts take the version from
+            // the first 8 bytes of the image.
             profile.StatusReport = _driver.Manufacturer == ManufacturerList.Micron;
             if (_driver.Manufacturer == ManufacturerList.Micron)
             {
                 profile.FirmwareVersionOffset = 44;
                 profile.FirmwareVersionLength = 4;
+                profile.ExtendedBootSize = true;
             }
             if (_driver.Manufacturer == ManufacturerList.Samsung)
                 profile.ExtCsd[254] = 0x63;

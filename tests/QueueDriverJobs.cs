@@ -161,5 +161,47 @@ namespace Tests
             Assert.Equal(0, report.Code);
             Assert.Contains("\"content3\":\"SSR(0-511):53-53-52-01-28-00-00-00-02-00-00-00-03-00-00-00", report.Output);
         }
+
+        [Fact]
+        public void D3_D4_TheVerifyRoleComparesTheRefreshAndExceptionEventSettingsWithTheDevice()
+        {
+            using var jobs = new JobRunner();
+            var image = jobs.Image("user.bin", 1000);
+            string[] suppression = { "--set", "EmmcAlgoMicronExceptionEventBitSuppression.Enabled=true" };
+            string[] refresh = { "--set", "RefreshSupportEnabled=RefreshOtp", "--set", "EmmcAlgoMicronRefreshSetup.Enabled=true",
+                "--set", "EmmcAlgoMicronRefreshSetup.RefreshConfig=RefreshEnabledNoRtc" };
+            string[] verify = { Micron, "verify", "--card", jobs.Card, "--region", "0=" + image, "--ecsd", "verify" };
+
+            var program = jobs.Run([Micron, "program", "--card", jobs.Card, "--region", "0=" + image, "--ecsd", "program", .. refresh,
+                .. suppression, "--set", "EmmcAlgoMicronExceptionEventBitSuppression.ExceptionEventBitSuppressionConfig=Enabled"]);
+            var same = jobs.Run([.. verify, .. refresh]);
+            var otherDelay = jobs.Run([.. verify, "--set", "EmmcAlgoMicronRefreshUpdate.Enabled=true"]);
+            var otherSuppression = jobs.Run([.. verify, .. suppression]);
+
+            Assert.Equal(0, program.Code);
+            Assert.Equal(0, same.Code);
+            Assert.Contains("eCSD[72] Delay 1 (R/W) Expected: 0x64 - from eMMC 0x34", otherDelay.Output);
+            Assert.Contains("eCSD[124] Exception Event Bit Suppression (R/W/E) Expected: Disabled - from eMMC 1", otherSuppression.Output);
+        }
+
+        [Fact]
+        public void E7_MicronEnlargesTheBootAreasThroughEcsd127To125()
+        {
+            using var jobs = new JobRunner();
+            // 32 MB, above the device's 31.5 MB boot areas.
+            var image = jobs.Image("boot.bin", 32 << 20);
+            string[] partition = { "--card", jobs.Card, "--set", "EmmcAlgoNornetraPartitionBootConfigSkipPreCheck.Enabled=true",
+                "--set", "EmmcAlgoNornetraPartitionBootConfigSkipPreCheck.ModifyBootAreaSize=true",
+                "--set", "EmmcAlgoNornetraPartitionBootConfigSkipPreCheck.BootSizeMultiple=0x100",
+                "--set", "EmmcAlgoNornetraPartitionBootConfigSkipPreCheck.PartSettingCompleted=NotifyDevice0x1" };
+
+            var program = jobs.Run([Micron, "program", "--region", "1=" + image, "--ecsd", "program", .. partition]);
+            var read = jobs.Run([Micron, "read", "--region", "1=" + jobs.File("out.bin") + ":" + (32 << 20), .. partition]);
+
+            Assert.Equal(0, program.Code);
+            Assert.Equal(new byte[] { 0x00, 0x01, 0x00 }, jobs.Ecsd.Skip(125).Take(3));
+            Assert.Equal(0, read.Code);
+            Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(jobs.File("out.bin")));
+        }
     }
 }

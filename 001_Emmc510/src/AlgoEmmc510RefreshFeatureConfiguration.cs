@@ -223,11 +223,11 @@ namespace Emmc510
 
                     break;
 
-                // VerifyDevice does not read the eCSD itself; it checks whatever EcsdTempData
-                // already holds.
+                // VerifyDevice reads the device's current eCSD and checks it.
                 case EcsdJobOperation.VerifyDevice: // case added to be compliant with SetUp-file but could also be combined with LoadSetupDevice
                     if (Enabled)
                     {
+                        ReadExtCsd();
                         VerifySettings(newValue71, newValue72, newValue73);
 
                         Logger.Info("DUT{0}: Verify of Refresh with values: {1:X2}-{2:X2}-{3:X2} passed", _parms.DutId, newValue71, newValue72, newValue73);
@@ -536,6 +536,7 @@ namespace Emmc510
                 case EcsdJobOperation.VerifyDevice: // case added to be compliant with SetUp-file but could also be combined with LoadSetupDevice
                     if (Enabled)
                     {
+                        ReadExtCsd();
                         VerifySettings(newValue72, newValue73);
 
                         Logger.Info("DUT{0}: Verify of Refresh with values: {1:X2}-{2:X2} passed", _parms.DutId, newValue72, newValue73);

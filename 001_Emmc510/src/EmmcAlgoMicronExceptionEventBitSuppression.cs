@@ -128,9 +128,12 @@ namespace eMMC510
                     }
                     break;
                 case EcsdJobOperation.VerifyOnly:
-                    // This path sends no CMD8. It compares whatever EcsdTempData already holds,
-                    // and this class fills that buffer only in ReadExtCsd.
-                    if (Enabled)  VerifySettings();
+                    // This path reads the device's current eCSD and compares it.
+                    if (Enabled)
+                    {
+                        ReadExtCsd();
+                        VerifySettings();
+                    }
                     break;
                 case EcsdJobOperation.LoadConfigNotRequired:  
                     break;

@@ -25,6 +25,8 @@ namespace SdPhy.Simulation
         public bool BootResize { get; set; }
         /// <summary>Boot and RPMB size multiples written with CMD62, applied at the next power cycle.</summary>
         public int[] PendingBootResize { get; set; }
+        /// <summary>A size multiple in eCSD[127:125] larger than BOOT_SIZE_MULT sizes both boot areas from the next power-up.</summary>
+        public bool ExtendedBootSize { get; set; }
         /// <summary>SmartSLC part: writing more user sectors than eCSD[21:18] moves it to TLC mode, eCSD[100] = 1.</summary>
         public bool SmartSlc { get; set; }
         /// <summary>Register area (16 pages of 512 bytes) that the CMD56 vendor mode streams; null without that mode.</summary>
@@ -155,8 +157,8 @@ namespace SdPhy.Simulation
                 Ecsd[226] = (byte)_profile.PendingBootResize[0];
                 Ecsd[168] = (byte)_profile.PendingBootResize[1];
                 _profile.PendingBootResize = null;
-                SizeAreas();
             }
+            SizeAreas();
             base.PowerOff();
         }
 
@@ -192,7 +194,6 @@ namespace SdPhy.Simulation
                 used += Multiple(143 + gp * 3) * unit * ((Ecsd[156] & (2 << gp)) != 0 ? 2 : 1);
             BitConverter.GetBytes((uint)(_profile.BaseSectors - used)).CopyTo(Ecsd, 212);
             _profile.PartitionsCommitted = true;
-            SizeAreas();
         }
 
         /// <summary>An FFU image downloaded before the power cycle becomes the device's firmware.</summary>
@@ -214,7 +215,10 @@ namespace SdPhy.Simulation
         private void SizeAreas()
         {
             _areas[0].Sectors = BitConverter.ToUInt32(Ecsd, 212);
-            _areas[1].Sectors = _areas[2].Sectors = Ecsd[226] * 256L;
+            // The rule defined for this stand-in: BOOT_SIZE_MULT, eCSD[226], is one byte and cannot hold
+            // the larger boot areas of an ExtendedBootSize part, which takes them from eCSD[127:125].
+            long bootMultiple = _profile.ExtendedBootSize ? Math.Max(Ecsd[226], Multiple(125)) : Ecsd[226];
+            _areas[1].Sectors = _areas[2].Sectors = bootMultiple * 256L;
             _areas[3].Sectors = Ecsd[168] * 256L;
             for (int gp = 0; gp < 4; gp++)
                 _areas[4 + gp].Sectors = _profile.PartitionsCommitted ? Multiple(143 + gp * 3) * GpUnit : 0;

@@ -9,7 +9,8 @@ namespace eMMC
 {
     /// <summary>
     /// Checks that the images fit the device's partitions as they are after the partition setup:
-    /// user area against SEC_COUNT, boot areas against BOOT_SIZE_MULT, GP1-4 against GP_SIZE_MULT.
+    /// user area against SEC_COUNT, boot areas against BOOT_SIZE_MULT or the larger size a device holds
+    /// in eCSD[127:125], GP1-4 against GP_SIZE_MULT.
     /// The user image size comes from Validate through PutData (command 1).
     /// </summary>
     [Serializable]
@@ -70,16 +71,17 @@ namespace eMMC
             var algo = _parms.BaseAlgoRef;
             long gpUnit = (long)ecsd[221] * ecsd[224] * 1024;
             CheckFits("User Data Area", _userPages, BitConverter.ToUInt32(ecsd, 212));
-            CheckFits("Boot Area Partition 1", algo.ActualImageSizesBoot1, ecsd[226] * 256L);
-            CheckFits("Boot Area Partition 2", algo.ActualImageSizesBoot2, ecsd[226] * 256L);
-            CheckFits("General Purpose Partition 1", algo.ActualImageSizesGeneralUser1, GpMult(ecsd, 143) * gpUnit);
-            CheckFits("General Purpose Partition 2", algo.ActualImageSizesGeneralUser2, GpMult(ecsd, 146) * gpUnit);
-            CheckFits("General Purpose Partition 3", algo.ActualImageSizesGeneralUser3, GpMult(ecsd, 149) * gpUnit);
-            CheckFits("General Purpose Partition 4", algo.ActualImageSizesGeneralUser4, GpMult(ecsd, 152) * gpUnit);
+            long bootPages = Math.Max(ecsd[226], SizeMultiple(ecsd, 125)) * 256L;
+            CheckFits("Boot Area Partition 1", algo.ActualImageSizesBoot1, bootPages);
+            CheckFits("Boot Area Partition 2", algo.ActualImageSizesBoot2, bootPages);
+            CheckFits("General Purpose Partition 1", algo.ActualImageSizesGeneralUser1, SizeMultiple(ecsd, 143) * gpUnit);
+            CheckFits("General Purpose Partition 2", algo.ActualImageSizesGeneralUser2, SizeMultiple(ecsd, 146) * gpUnit);
+            CheckFits("General Purpose Partition 3", algo.ActualImageSizesGeneralUser3, SizeMultiple(ecsd, 149) * gpUnit);
+            CheckFits("General Purpose Partition 4", algo.ActualImageSizesGeneralUser4, SizeMultiple(ecsd, 152) * gpUnit);
             Logger.Info($"DUT{_parms.DutId}: All images fit their partitions");
         }
 
-        private static long GpMult(byte[] ecsd, int index)
+        private static long SizeMultiple(byte[] ecsd, int index)
         {
             return ecsd[index] | ecsd[index + 1] << 8 | ecsd[index + 2] << 16;
         }
