@@ -5,12 +5,14 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using eMMC;
 using Emmc500;
 using Emmc510;
+using Net.Pkcs11Interop.HighLevelAPI;
 using Sd;
 using SdPhy;
 using SdPhy.Simulation;
@@ -39,6 +41,14 @@ namespace Example
         private BasicSdDriver _driver;
         private SimSdApi _api;
         private string _step;
+
+        static Host()
+        {
+            // The machine's part: Debian ships the dynamic loader that Pkcs11Interop asks for only as
+            // libdl.so.2.
+            NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly, (name, assembly, path) =>
+                name == "libdl" && NativeLibrary.TryLoad("libdl.so.2", out var handle) ? handle : IntPtr.Zero);
+        }
 
         private Host(TextWriter output)
         {
@@ -579,16 +589,13 @@ namespace Example
 
         private void SetEcsdRole()
         {
-            var property = _driver.GetType().GetProperty("EcsdJobOperation")
-                           ?? throw new ArgumentException("The driver has no eCSD settings");
-            int value = (_ecsd ?? "ignore") switch
+            ((EmmcAlgo500)_driver).EcsdJobOperation = (_ecsd ?? "ignore") switch
             {
-                "program" => 0x20,
-                "verify" => 0x30,
-                "ignore" => 0x10,
+                "program" => EcsdJobOperation.LoadAndConfigure,
+                "verify" => EcsdJobOperation.VerifyOnly,
+                "ignore" => EcsdJobOperation.LoadConfigNotRequired,
                 _ => throw new ArgumentException("--ecsd takes program, verify or ignore"),
             };
-            property.SetValue(_driver, Enum.ToObject(property.PropertyType, value));
         }
 
         private IEnumerable<IOperation> AllOperations()

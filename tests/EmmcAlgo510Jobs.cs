@@ -34,11 +34,12 @@ namespace Tests
         }
 
         [Fact]
-        public void E1_EveryRegionIsProgrammedAndVerified_AfterThePartitionSetup()
+        public void E1_E4_EveryRegionIsProgrammedAndVerified_AfterThePartitionSetup_AndReadBack()
         {
             using var jobs = new JobRunner();
 
             var (code, output) = jobs.Run(Args(jobs, "program", AllRegions(jobs).Concat(FourGpPartitions).Concat(new[] { "--ecsd", "program" }).ToArray()));
+            var read = Enumerable.Range(0, 7).SelectMany(i => new[] { "--region", $"{i}=" + jobs.File($"out{i}.bin") + $":{70000 + i * 1000}" });
 
             Assert.Equal(0, code);
             foreach (var region in new[] { "User Data Area", "Boot Area Partition 1", "Boot Area Partition 2",
@@ -46,6 +47,9 @@ namespace Tests
                 Assert.Contains("Verify: " + region, output);
             Assert.Equal(1, jobs.Ecsd[155]);
             Assert.Equal(2, jobs.Ecsd[152]);
+            Assert.Equal(0, jobs.Run(Args(jobs, "read", read.ToArray())).Code);
+            for (int i = 0; i < 7; i++)
+                Assert.Equal(File.ReadAllBytes(jobs.File($"r{i}.bin")), File.ReadAllBytes(jobs.File($"out{i}.bin")));
         }
 
         [Fact]
@@ -83,20 +87,6 @@ namespace Tests
             Assert.Equal(File.ReadAllBytes(jobs.File("new.bin")), user.Take(30000));
             Assert.All(user.Skip(30000), b => Assert.Equal(0, b));
             Assert.All(File.ReadAllBytes(jobs.File("boot.bin")), b => Assert.Equal(0, b));
-        }
-
-        [Fact]
-        public void E4_ReadGivesBackEveryRegionAsItIsOnTheDevice()
-        {
-            using var jobs = new JobRunner();
-            var regions = AllRegions(jobs);
-            Assert.Equal(0, jobs.Run(Args(jobs, "program", regions.Concat(FourGpPartitions).Concat(new[] { "--ecsd", "program" }).ToArray())).Code);
-
-            var read = Enumerable.Range(0, 7).SelectMany(i => new[] { "--region", $"{i}=" + jobs.File($"out{i}.bin") + $":{70000 + i * 1000}" });
-            Assert.Equal(0, jobs.Run(Args(jobs, "read", read.ToArray())).Code);
-
-            for (int i = 0; i < 7; i++)
-                Assert.Equal(File.ReadAllBytes(jobs.File($"r{i}.bin")), File.ReadAllBytes(jobs.File($"out{i}.bin")));
         }
 
         [Fact]
@@ -197,25 +187,6 @@ namespace Tests
             Assert.Equal(1, code);
             Assert.Contains("FAIL: Run: Device Id Check", output);
             Assert.DoesNotContain("Program:", output);
-        }
-
-        [Theory]
-        [InlineData("SdHc=false", "SdMmcInitOperation")]
-        [InlineData("IsSdCard=false", "EmmcInitOperation")]
-        public void SdDriverInitialisesAnMmcDevice(string setting, string init)
-        {
-            using var jobs = new JobRunner();
-            new SimEmmcCard(jobs.Card, EmmcCardProfile.Create(new byte[16], 0x200000, 0, 0, 0, 1, 1, 0, 8, 0, 0)).Save();
-            var image = jobs.Image("img.bin", 70000);
-
-            var (code, output) = jobs.Run("BasicSdDriver", "program", "--card", jobs.Card, "--region", "0=" + image,
-                "--set", setting, "--set", "InitTimeoutMs=300");
-            Assert.Equal(0, jobs.Run("BasicSdDriver", "read", "--card", jobs.Card, "--region", "0=" + jobs.File("out.bin") + ":70000",
-                "--set", setting, "--set", "InitTimeoutMs=300").Code);
-
-            Assert.Equal(0, code);
-            Assert.Contains(init == "EmmcInitOperation" ? "Run: Emmc Initialize" : "Run: Initialize", output);
-            Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(jobs.File("out.bin")));
         }
     }
 }

@@ -238,5 +238,17 @@ namespace Tests
             Assert.Equal(1, code);
             Assert.Contains("1000018: This device pre-burn data size limited to", output);
         }
+
+        [Fact]
+        public void E6_TosCountsTheBootImagesIntoThePreLoadSize()
+        {
+            using var jobs = new JobRunner();
+
+            var (code, output) = jobs.Run("EmmcAlgo510Tos", "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("user.bin", 1000),
+                "--region", "1=" + jobs.Image("boot.bin", 70000), "--set", "MaxPreLoadingDataSize=100");
+
+            Assert.Equal(1, code);
+            Assert.Contains("User image of 138 pages optimized data size", output);
+        }
     }
 }

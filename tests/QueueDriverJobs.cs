@@ -163,6 +163,20 @@ namespace Tests
         }
 
         [Fact]
+        public void E7_McxLtSetsUpTheAutomaticPsa()
+        {
+            using var jobs = new JobRunner();
+            const string psa = "EmmcAlgo500ProductStateAwarenessOperationAutomaticOnly";
+
+            var (code, output) = jobs.Run("EmmcAlgo510McxLt", "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("user.bin", 51200),
+                "--ecsd", "program", "--set", psa + ".Enabled=true", "--set", psa + ".PsaEnablementFlag=PsaEnableOn",
+                "--set", psa + ".PsaModeFlag=PsaModeAutomatic");
+
+            Assert.Equal(0, code);
+            Assert.Equal(3, jobs.Ecsd[133]);
+        }
+
+        [Fact]
         public void D3_D4_TheVerifyRoleComparesTheRefreshAndExceptionEventSettingsWithTheDevice()
         {
             using var jobs = new JobRunner();

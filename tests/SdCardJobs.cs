@@ -148,5 +148,24 @@ namespace Tests
             driver.PreRegionOperations.ForEach(op => op.Run());
             Assert.Equal(CardState.Tran, card.State);
         }
+
+        [Theory]
+        [InlineData("SdHc=false", "SdMmcInitOperation")]
+        [InlineData("IsSdCard=false", "EmmcInitOperation")]
+        public void S1_SdDriverInitialisesAnMmcDevice(string setting, string init)
+        {
+            using var jobs = new JobRunner();
+            new SimEmmcCard(jobs.Card, EmmcCardProfile.Create(new byte[16], 0x200000, 0, 0, 0, 1, 1, 0, 8, 0, 0)).Save();
+            var image = jobs.Image("img.bin", 70000);
+
+            var (code, output) = jobs.Run("BasicSdDriver", "program", "--card", jobs.Card, "--region", "0=" + image,
+                "--set", setting, "--set", "InitTimeoutMs=300");
+            Assert.Equal(0, jobs.Run("BasicSdDriver", "read", "--card", jobs.Card, "--region", "0=" + jobs.File("out.bin") + ":70000",
+                "--set", setting, "--set", "InitTimeoutMs=300").Code);
+
+            Assert.Equal(0, code);
+            Assert.Contains(init == "EmmcInitOperation" ? "Run: Emmc Initialize" : "Run: Initialize", output);
+            Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(jobs.File("out.bin")));
+        }
     }
 }

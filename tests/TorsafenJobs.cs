@@ -77,7 +77,7 @@ namespace Tests
             var block = File.ReadAllBytes(jobs.File("boot.bin"));
             AsnDecoder.ReadEncodedValue(block.AsSpan(4096), AsnEncodingRules.DER, out _, out _, out int length);
             var certificateBytes = block.Skip(4096).Take(length).ToArray();
-            using var certificate = new X509Certificate2(certificateBytes);
+            using var certificate = X509CertificateLoader.LoadCertificate(certificateBytes);
             Assert.Equal("CN=CERT-000000000000000000000000000001", certificate.Subject);
             var reader = new AsnReader(certificateBytes, AsnEncodingRules.DER).ReadSequence();
             var signed = reader.ReadEncodedValue().ToArray();

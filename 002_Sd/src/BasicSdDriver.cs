@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Xml.Serialization;
-using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
@@ -16,12 +15,6 @@ namespace Sd
     [Serializable]
     public class BasicSdDriver : AlgoBase
     {
-        #region Private Fields
-
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
-
-        #endregion Private Fields
-
         #region Constructors
 
         /// <summary>Constructor</summary>

@@ -57,10 +57,7 @@ namespace Sd
 
         public bool RunSerial => false;
 
-        public virtual bool Test(Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors) { return false; }
-        public byte[] GetData(byte[] dat) { return null; }
         public byte[] PutData(byte[] dat) { return null; }
-        public string Get(string msg) { return null; }
         public string Put(string cmd) { return null; }
     }
 }

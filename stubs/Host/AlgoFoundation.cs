@@ -1,4 +1,5 @@
-// Stand-in for the host SDK's AlgoFoundation: error codes and the small catalogue types drivers use.
+// Stand-in for the host SDK's AlgoFoundation: error codes, the small catalogue types drivers use, and the
+// PKCS#11 use-case helpers (AlgoUseCaseMech, AlgoUseCaseAttr: mechanisms and EC key templates).
 using System;
 
 namespace AlgoFoundation

@@ -33,8 +33,6 @@ namespace DataIO.Viper.DriverInterface.Driver
         bool ModifiesDevice { get; }
         bool RunSerial { get; }
         bool Validate(Collection<DriverValidationError> errors);
-        bool Test(Collection<DriverValidationError> errors);
-        string Get(string msg);
         string Put(string cmd);
     }
 
@@ -42,7 +40,6 @@ namespace DataIO.Viper.DriverInterface.Driver
     public interface IRun : IOperation
     {
         void Run();
-        byte[] GetData(byte[] dat);
         byte[] PutData(byte[] dat);
     }
 

@@ -1,11 +1,10 @@
 // Device stand-in: the common mechanics of a simulated SD/MMC card behind SimSdApi (card status,
-// states, busy, the data streams of CMD17/18/24/25/12, sparse sector storage, erase). Its state is
+// states, the data streams of CMD17/18/24/25/12, sparse sector storage, erase). Its state is
 // kept in a folder so that separate runs see the same card.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace SdPhy.Simulation
@@ -13,7 +12,7 @@ namespace SdPhy.Simulation
     /// <summary>Card states as CURRENT_STATE of the card status (bits 12:9).</summary>
     public enum CardState
     {
-        Idle = 0, Ready = 1, Ident = 2, Stby = 3, Tran = 4, Data = 5, Rcv = 6, Prg = 7, Ina = 15,
+        Idle = 0, Ready = 1, Ident = 2, Stby = 3, Tran = 4, Data = 5, Rcv = 6, Ina = 15,
     }
 
     /// <summary>Sectors of one area; sectors never written read as the erased value.</summary>
@@ -84,10 +83,8 @@ namespace SdPhy.Simulation
 
         #region Card status bits
         public const uint OutOfRange = 1u << 31;
-        public const uint AddressError = 1u << 30;
         public const uint BlockLenError = 1u << 29;
         public const uint EraseSeqError = 1u << 28;
-        public const uint WpViolation = 1u << 26;
         public const uint IllegalCommand = 1u << 22;
         public const uint ReadyForData = 1u << 8;
         public const uint SwitchError = 1u << 7;
@@ -110,8 +107,6 @@ namespace SdPhy.Simulation
         public bool Powered { get; private set; }
         public CardState State { get; protected set; } = CardState.Idle;
         public uint Rca { get; protected set; }
-        /// <summary>Milliseconds the card stays busy after the last command.</summary>
-        public long BusyMs { get; set; }
         /// <summary>Status bits reported once with the next response.</summary>
         protected uint Latched { get; set; }
         /// <summary>Sector addressing (SDHC / eMMC sector mode) instead of byte addressing.</summary>
@@ -211,7 +206,6 @@ namespace SdPhy.Simulation
         {
             State = CardState.Idle;
             Rca = 0;
-            BusyMs = 0;
             Latched = 0;
             _out.Clear();
             _streamArea = null;
@@ -220,10 +214,7 @@ namespace SdPhy.Simulation
 
         protected uint Status()
         {
-            uint status = (uint)State << 9 | Latched;
-            if (State != CardState.Prg && BusyMs == 0)
-                status |= ReadyForData;
-            return status;
+            return (uint)State << 9 | Latched | ReadyForData;
         }
 
         /// <summary>R1: the status before the command changes the state; latched bits are cleared.</summary>
@@ -285,7 +276,7 @@ namespace SdPhy.Simulation
             return reply;
         }
 
-        /// <summary>CMD12: ends a stream; after a write the card is busy programming.</summary>
+        /// <summary>CMD12: ends a stream; after a write the card is saved.</summary>
         protected byte[] StopStream()
         {
             if (State != CardState.Data && State != CardState.Rcv)

@@ -414,7 +414,7 @@ namespace SdPhy.Simulation
                     next = (byte)(old & 0x0F | next & 0x70);
                     break;
                 case 165:
-                    // Sanitize: the erased ranges are already clean; the device is busy, then clears it.
+                    // Sanitize: the erased ranges are already clean; the start byte clears.
                     next = 0;
                     break;
             }

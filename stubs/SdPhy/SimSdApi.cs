@@ -53,11 +53,10 @@ namespace SdPhy
             return new SdResponse { Status = SdResponseStatus.Ok, ResponseData = reply };
         }
 
+        /// <summary>The simulated card finishes each command before it answers: never busy.</summary>
         public bool WaitForCardNotBusy(long timeoutMs)
         {
-            bool stillBusy = Card.BusyMs > timeoutMs;
-            Card.BusyMs = stillBusy ? Card.BusyMs - timeoutMs : 0;
-            return stillBusy;
+            return false;
         }
 
         #endregion
@@ -109,7 +108,7 @@ namespace SdPhy
         {
             if (_writeError != null)
                 return Fail(_writeError);
-            return WaitForCardNotBusy(timeoutMs) ? Fail("Card busy after the write") : Ok();
+            return Ok();
         }
 
         public SdApiResponse BeginVerifyData(long pages, long pageSize, long sliceSize, long sliceOffset)

@@ -67,16 +67,12 @@ namespace eMMC510.Torsafen
         public string PublicKeysBlobChecksum { get; set; }
         [XmlIgnore]
         public int DeviceCertificateLen { get; set; }
-        /// <summary>The driver whose job this is.</summary>
-        [XmlIgnore]
-        public EmmcAlgo500 Algo { get; private set; }
 
         #endregion
 
-        /// <summary>Binds the data to the driver and clears the blocks of the last device.</summary>
+        /// <summary>Clears the blocks of the last device; the driver calls it in its Init.</summary>
         public void Init(EmmcAlgo500 algo)
         {
-            Algo = algo;
             SecurityBlock = new byte[SecurityBlockSize];
             PublicKeysBlob = new byte[0];
             PublicKeysBlobChecksum = string.Empty;

@@ -19,9 +19,9 @@ namespace eMMC
 
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
-        protected const byte Cmd6AccessSetBits = 0x1;
-        protected const byte Cmd6AccessClearBits = 0x2;
-        protected const byte Cmd6AccessWriteByte = 0x3;
+        protected internal const byte Cmd6AccessSetBits = 0x1;
+        protected internal const byte Cmd6AccessClearBits = 0x2;
+        protected internal const byte Cmd6AccessWriteByte = 0x3;
 
         protected readonly ISdApi _api;
         protected readonly EmmcParameters _parms;
@@ -73,22 +73,7 @@ namespace eMMC
             return false;
         }
 
-        public virtual bool Test(Collection<DriverValidationError> errors)
-        {
-            return false;
-        }
-
-        public virtual byte[] GetData(byte[] dat)
-        {
-            return null;
-        }
-
         public virtual byte[] PutData(byte[] dat)
-        {
-            return null;
-        }
-
-        public string Get(string msg)
         {
             return null;
         }

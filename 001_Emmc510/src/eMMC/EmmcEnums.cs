@@ -124,7 +124,7 @@ namespace eMMC
     /// <summary>CMD6 access field.</summary>
     public enum SwitchModeFlag
     {
-        CommandSet = 0, SetBits = 1, ClearBits = 2, WriteEcsdByte = 3,
+        WriteEcsdByte = 3,
     }
 
     /// <summary>Command codes of the eMMC operations.</summary>

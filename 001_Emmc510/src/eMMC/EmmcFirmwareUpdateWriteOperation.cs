@@ -61,7 +61,7 @@ namespace eMMC
                 throw new ViperException(ErrorCodes.NotSupported, $"DUT{_parms.DutId}: eCSD[169] - FW updates are disabled on this device");
 
             Logger.Info($"DUT{_parms.DutId}: FFU - enter FFU mode");
-            EmmcSwitch.Switch(_api, _parms, 3, ECsd30ModeConfigIndex, 0x01, 0, "MODE_CONFIG = FFU");
+            EmmcSwitch.Switch(_api, _parms, EmmcEcsdOperation.Cmd6AccessWriteByte, ECsd30ModeConfigIndex, 0x01, 0, "MODE_CONFIG = FFU");
             uint ffuArg = BitConverter.ToUInt32(ecsd, ECsd487FfuArgIndex);
             base.BeginRange(region, ffuArg + startSliceIndex);
         }
@@ -73,7 +73,7 @@ namespace eMMC
                 return;
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                 throw new ViperException(ErrorCodes.Timeout, $"DUT{_parms.DutId}: FFU - CMD12 - Time out error.");
-            EmmcSwitch.Switch(_api, _parms, 3, ECsd30ModeConfigIndex, 0x00, 0, "MODE_CONFIG = Normal");
+            EmmcSwitch.Switch(_api, _parms, EmmcEcsdOperation.Cmd6AccessWriteByte, ECsd30ModeConfigIndex, 0x00, 0, "MODE_CONFIG = Normal");
 
             // The device installs the new firmware at the power cycle; the init refreshes EcsdData.
             Logger.Info($"DUT{_parms.DutId}: FFU - install - Cycle Power ");

@@ -27,7 +27,7 @@ namespace eMMC
         public void BeginRange(Action beginRange)
         {
             if (!_parms.Simulate)
-                EmmcSwitch.Switch(_api, _parms, 1, ECsd179Index, _partitionAccess, 0, $"Selection Partition:'{_partitionAccess}' - This partition might not be setup");
+                EmmcSwitch.Switch(_api, _parms, EmmcEcsdOperation.Cmd6AccessSetBits, ECsd179Index, _partitionAccess, 0, $"Selection Partition:'{_partitionAccess}' - This partition might not be setup");
             beginRange();
         }
 
@@ -36,7 +36,7 @@ namespace eMMC
         {
             endRange();
             if (!_parms.Simulate)
-                EmmcSwitch.Switch(_api, _parms, 2, ECsd179Index, _partitionAccess, 0, $"Un-Select Partition:'{_partitionAccess}'");
+                EmmcSwitch.Switch(_api, _parms, EmmcEcsdOperation.Cmd6AccessClearBits, ECsd179Index, _partitionAccess, 0, $"Un-Select Partition:'{_partitionAccess}'");
         }
     }
 
