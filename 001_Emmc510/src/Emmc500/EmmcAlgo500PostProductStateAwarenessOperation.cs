@@ -43,7 +43,9 @@ namespace Emmc500
         protected override void Verify()
         {
             if (_parms.PsaModeFlags == 0)
+            {
                 return;
+            }
             ReadExtCsd(_emmcEcsd.EcsdTempData);
             ExpectByte(_emmcEcsd.EcsdTempData, ECsd133Index, _parms.PsaModeFlags == 1 ? PreSolderingPostWrites : AutoPreSoldering);
             Logger.Info($"DUT{_parms.DutId}: PSA state eCSD[133] = 0x{_emmcEcsd.EcsdTempData[ECsd133Index]:X2}");

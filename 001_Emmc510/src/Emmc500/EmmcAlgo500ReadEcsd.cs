@@ -25,7 +25,9 @@ namespace Emmc500
         public override void Run()
         {
             if (_parms.Simulate)
+            {
                 return;
+            }
             ReadExtCsd(_emmcEcsd.EcsdData);
             var ecsd = _emmcEcsd.EcsdData;
             Logger.Info($"   DUT{_parms.DutId} - eCSD: REV[192] = {ecsd[192]}, SEC_COUNT[215:212] = 0x{BitConverter.ToUInt32(ecsd, 212):X8}, " +

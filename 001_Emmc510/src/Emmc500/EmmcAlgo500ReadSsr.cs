@@ -31,7 +31,9 @@ namespace Emmc500
         public override void Run()
         {
             if (_parms.Simulate)
+            {
                 return;
+            }
             var response = _api.SendCommand(SdCommand.CMD56, Cmd56ReadMode, SdResponseType.R1);
             if (response.Status != SdResponseStatus.Ok || _api.ReadPageWithFifo(out byte[] ssr, false).Fail)
             {

@@ -36,10 +36,14 @@ namespace Emmc500
         {
             // A read or load-from-master job (the read role) programs nothing, so it is let through.
             if (_parms.Simulate || !_tlcStatusCheck || _parms.JobType == EcsdJobOperation.Read)
+            {
                 return;
+            }
             ReadExtCsd(_emmcEcsd.EcsdTempData);
             if (_emmcEcsd.EcsdTempData[ECsdTlcModeIndex] != 0)
+            {
                 throw new ViperException(ErrorCodes.IncorrectDeviceType, $"DUT{_parms.DutId}: {TlcMessage}");
+            }
             Logger.Info($"DUT{_parms.DutId}: device is in SmartSLC mode");
         }
 

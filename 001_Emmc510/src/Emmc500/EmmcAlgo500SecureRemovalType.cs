@@ -62,8 +62,10 @@ namespace Emmc500
             }
             byte supported = (byte)(_emmcEcsd.EcsdData[ECsd16Index] & 0x0F);
             if ((supported & (1 << (int)SecureRemovalType)) == 0)
+            {
                 throw new ViperException(ErrorCodes.NotSupported,
                     $"DUT{_parms.DutId}: eCSD[16] - secure removal type {SecureRemovalType} is not supported - supported types 0x{supported:X}");
+            }
             Switch(Cmd6AccessWriteByte, ECsd16Index, (byte)(supported | (byte)SecureRemovalType << 4));
 
             Logger.Info($"DUT{_parms.DutId} Secure removal type - Cycle Power ");
@@ -76,8 +78,10 @@ namespace Emmc500
         protected override void Verify()
         {
             if (Configured != (byte)SecureRemovalType)
+            {
                 throw new ViperException(ErrorCodes.ViolationOfTest,
                     $"DUT{_parms.DutId}: eCSD[16] secure removal type Expected: {SecureRemovalType} - from eMMC {(SfValueSecureRemoval)Configured}");
+            }
         }
 
         protected override void LoadFromDevice()

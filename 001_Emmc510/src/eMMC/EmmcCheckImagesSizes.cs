@@ -89,8 +89,10 @@ namespace eMMC
         private void CheckFits(string partition, long imagePages, long partitionPages)
         {
             if (imagePages > partitionPages)
+            {
                 throw new ViperException(ErrorCodes.MemoryOutOfBounds,
                     $"DUT{_parms.DutId}: Image of {imagePages} pages does not fit {partition} of {partitionPages} pages");
+            }
         }
     }
 }

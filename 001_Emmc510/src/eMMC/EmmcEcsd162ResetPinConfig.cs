@@ -46,8 +46,10 @@ namespace eMMC
             byte current = (byte)(_emmcEcsd.EcsdData[ECsd162Index] & ECsd162Mask);
             // Once set to 1 or 2 the register can not be changed any more.
             if (current != 0 && current != (byte)ResetPinFunction)
+            {
                 throw new ViperException(ErrorCodes.ViolationOfTest,
                     $"DUT{_parms.DutId}: eCSD[162] RST_n_FUNCTION is one time programmable and already 0x{current:X} - Expected: 0x{(byte)ResetPinFunction:X}");
+            }
             ProgramByte(ECsd162Index, (byte)ResetPinFunction, ECsd162Mask);
         }
 
@@ -66,8 +68,10 @@ namespace eMMC
         public override bool Validate(Collection<DriverValidationError> errors)
         {
             if (!Enabled && ResetPinFunction != SfValueResetPin.TemporarilyDisabled)
+            {
                 errors.Add(new DriverValidationError(ECsd162Index,
                     "FYI: eCSD[162] feature is set, but operation is not enabled. This configuration will not be touched."));
+            }
             return false;
         }
     }

@@ -51,8 +51,10 @@ namespace eMMC
                 return;
             }
             if (current != 0)
+            {
                 throw new ViperException(ErrorCodes.InvalidArgument,
                     $"eCSD[163] BKOPS_EN (R/W) can not be cleared - Expected: {BkopsEnable} - from eMMC {current}");
+            }
             Switch(Cmd6AccessSetBits, ECsd163Index, ECsd163BkopsMaskBit0);
             ReadExtCsd(_emmcEcsd.EcsdTempData);
             ExpectByte(_emmcEcsd.EcsdTempData, ECsd163Index, ECsd163BkopsMaskBit0, ECsd163BkopsMaskBit0);
@@ -74,8 +76,10 @@ namespace eMMC
         public override bool Validate(Collection<DriverValidationError> errors)
         {
             if (!Enabled && BkopsEnable == SfValueBkops.BkopsEnableOn)
+            {
                 errors.Add(new DriverValidationError(ECsd163Index,
                     "FYI: eCSD[163] Bit0 feature is set, but operation is not enabled. This configuration will not be touched."));
+            }
             return false;
         }
     }

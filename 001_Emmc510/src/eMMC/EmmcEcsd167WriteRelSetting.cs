@@ -38,8 +38,10 @@ namespace eMMC
         {
             if ((_emmcEcsd.EcsdData[ECsd167Index] & ECsd167Mask) != (WriteReliability & ECsd167Mask)
                 && (_emmcEcsd.EcsdData[ECsd166Index] & 0x01) == 0)
+            {
                 throw new ViperException(ErrorCodes.ViolationOfTest,
                     $"DUT{_parms.DutId}: eCSD[166] HS_CTRL_REL is not set - eCSD[167] WR_REL_SET can not be changed");
+            }
             ProgramByte(ECsd167Index, WriteReliability, ECsd167Mask);
         }
 

@@ -57,8 +57,10 @@ namespace eMMC
         public override bool Validate(Collection<DriverValidationError> errors)
         {
             if (!Enabled && UpdateDisable == SfValueFwUpdate.FwUpdateDisabled)
+            {
                 errors.Add(new DriverValidationError(ECsd169Index,
                     "FYI: eCSD[169] feature is set, but operation is not enabled. This configuration will not be touched."));
+            }
             return false;
         }
     }

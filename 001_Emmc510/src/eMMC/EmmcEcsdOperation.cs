@@ -48,7 +48,9 @@ namespace eMMC
         public virtual void Run()
         {
             if (_parms.Simulate)
+            {
                 return;
+            }
             switch (_parms.JobType)
             {
                 case EcsdJobOperation.LoadConfigNotRequired:
@@ -62,7 +64,9 @@ namespace eMMC
                     break;
                 case EcsdJobOperation.ReadOnly:
                     if (_parms.LoadType == LoadOperationFlag.LoadFromMaster)
+                    {
                         LoadFromDevice();
+                    }
                     break;
             }
         }
@@ -137,8 +141,10 @@ namespace eMMC
         protected void ExpectByte(byte[] ecsd, byte index, byte expected, byte mask = 0xFF)
         {
             if ((ecsd[index] & mask) != (expected & mask))
+            {
                 throw new ViperException(ErrorCodes.ViolationOfTest,
                     $"DUT{_parms.DutId}: {Name}: eCSD[{index}] Expected: 0x{expected & mask:X2} - from eMMC 0x{ecsd[index] & mask:X2}");
+            }
         }
 
         #endregion

@@ -56,9 +56,13 @@ namespace eMMC
             EmmcSwitch.ReadExtCsd(_api, _parms, _emmcEcsd.EcsdTempData);
             var ecsd = _emmcEcsd.EcsdTempData;
             if ((ecsd[ECsd493SupportedModesIndex] & 0x01) == 0)
+            {
                 throw new ViperException(ErrorCodes.NotSupported, $"DUT{_parms.DutId}: eCSD[493] - device does not support FFU");
+            }
             if ((ecsd[ECsd169FwConfigIndex] & 0x01) != 0)
+            {
                 throw new ViperException(ErrorCodes.NotSupported, $"DUT{_parms.DutId}: eCSD[169] - FW updates are disabled on this device");
+            }
 
             Logger.Info($"DUT{_parms.DutId}: FFU - enter FFU mode");
             EmmcSwitch.Switch(_api, _parms, EmmcEcsdOperation.Cmd6AccessWriteByte, ECsd30ModeConfigIndex, 0x01, 0, "MODE_CONFIG = FFU");
@@ -70,9 +74,13 @@ namespace eMMC
         {
             base.EndRange(rangeCrc);
             if (_parms.Simulate)
+            {
                 return;
+            }
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
+            {
                 throw new ViperException(ErrorCodes.Timeout, $"DUT{_parms.DutId}: FFU - CMD12 - Time out error.");
+            }
             EmmcSwitch.Switch(_api, _parms, EmmcEcsdOperation.Cmd6AccessWriteByte, ECsd30ModeConfigIndex, 0x00, 0, "MODE_CONFIG = Normal");
 
             // The device installs the new firmware at the power cycle; the init refreshes EcsdData.
@@ -83,14 +91,18 @@ namespace eMMC
 
             var ecsd = _emmcEcsd.EcsdData;
             if (ecsd[ECsd26FfuStatusIndex] != 0)
+            {
                 throw new ViperException(ErrorCodes.ProgrammingError,
                     $"DUT{_parms.DutId}: eCSD[26] FFU_STATUS = 0x{ecsd[ECsd26FfuStatusIndex]:X2} - firmware update failed");
+            }
             var version = ecsd.Skip(ECsd254FirmwareVersionIndex).Take(8).ToArray();
             Logger.Info($"DUT{_parms.DutId}: FFU - firmware version eCSD[254-261]: {_parms.ByteArrayToString(version)}");
             var expected = _parms.BaseAlgoRef?.FfuFileVersion;
             if (expected != null && expected.Any(b => b != 0) && !expected.SequenceEqual(version))
+            {
                 throw new ViperException(ErrorCodes.VerifyFailed,
                     $"DUT{_parms.DutId}: eCSD[254-261] firmware version {_parms.ByteArrayToString(version)} - Expected: {_parms.ByteArrayToString(expected)}");
+            }
         }
     }
 }

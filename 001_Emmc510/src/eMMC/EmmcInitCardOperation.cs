@@ -35,7 +35,9 @@ namespace eMMC
         public override void Run()
         {
             if (_parms.Simulate)
+            {
                 return;
+            }
 
             _api.ClockSpeed = SdClock.Speed400k;
             _api.DataMode = SdDataMode.GenericSerial;
@@ -46,7 +48,9 @@ namespace eMMC
 
             var cid = _api.SendCommand(SdCommand.CMD2SendCid, 0, SdResponseType.R2_136);
             if (cid.Status != SdResponseStatus.Ok)
+            {
                 throw new ViperException(ErrorCodes.InitializeCard, $"DUT{_parms.DutId}: CMD2 - no CID from device.");
+            }
             _parms.Cid = cid.ResponseData;
 
             _parms.Rca = HostRca;
@@ -54,7 +58,9 @@ namespace eMMC
             _parms.Csd = _api.SendCommand(SdCommand.SendCsd, _parms.Rca, SdResponseType.R2_136).ResponseData;
             var select = _api.SendCommand(SdCommand.SelectCard, _parms.Rca, SdResponseType.R1b_48);
             if (select.Status != SdResponseStatus.Ok || _api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
+            {
                 throw new ViperException(ErrorCodes.InitializeCard, $"DUT{_parms.DutId}: CMD7 - device not selected.");
+            }
 
             ReadExtCsd(_emmcEcsd.EcsdData);
 
@@ -62,7 +68,9 @@ namespace eMMC
             Switch(Cmd6AccessWriteByte, ECsd185HsTimingIndex, (byte)((_parms.InterfaceDriveStrength & 0x0F) << 4 | 0x01));
             byte width = (byte)(_parms.DataWidth == SdDataWidth.Byte8 ? 2 : _parms.DataWidth == SdDataWidth.Bits004 ? 1 : 0);
             if (width != 0 && _parms.DataMode == SdDataMode.DdrMode)
+            {
                 width += 4;
+            }
             Switch(Cmd6AccessWriteByte, ECsd183BusWidthIndex, width);
 
             _api.ClockSpeed = _parms.ClockSpeed;
@@ -88,7 +96,9 @@ namespace eMMC
                     return;
                 }
                 if (DateTime.Now > timeOut)
+                {
                     throw new ViperException(ErrorCodes.CardTimedOut, $"DUT{_parms.DutId}: CMD1 - device timed out during initialize.");
+                }
                 Thread.Sleep(1);
             }
         }

@@ -27,7 +27,9 @@ namespace eMMC
         public void BeginRange(Action beginRange)
         {
             if (!_parms.Simulate)
+            {
                 EmmcSwitch.Switch(_api, _parms, EmmcEcsdOperation.Cmd6AccessSetBits, ECsd179Index, _partitionAccess, 0, $"Selection Partition:'{_partitionAccess}' - This partition might not be setup");
+            }
             beginRange();
         }
 
@@ -36,7 +38,9 @@ namespace eMMC
         {
             endRange();
             if (!_parms.Simulate)
+            {
                 EmmcSwitch.Switch(_api, _parms, EmmcEcsdOperation.Cmd6AccessClearBits, ECsd179Index, _partitionAccess, 0, $"Un-Select Partition:'{_partitionAccess}'");
+            }
         }
     }
 

@@ -24,7 +24,9 @@ namespace eMMC
         public override void Run()
         {
             if (_parms.Simulate)
+            {
                 return;
+            }
             ReadExtCsd(_emmcEcsd.EcsdFinalData);
             _parms.WriteBufferToLogFile($"DUT{_parms.DutId} - final eCSD (0-511):", _emmcEcsd.EcsdFinalData);
         }

@@ -39,7 +39,9 @@ namespace eMMC
             {
                 crc ^= b;
                 for (int bit = 0; bit < 8; bit++)
+                {
                     crc = (crc & 1) != 0 ? crc >> 1 ^ 0xEDB88320 : crc >> 1;
+                }
             }
             return ~crc;
         }

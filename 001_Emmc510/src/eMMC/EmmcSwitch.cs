@@ -14,10 +14,14 @@ namespace eMMC
             uint argument = ((uint)access << 24) | ((uint)index << 16) | ((uint)value << 8);
             api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument, SdResponseType.R1b);
             if (api.WaitForCardNotBusy(timeoutMs == 0 ? parms.BusyTimeoutMs : timeoutMs))
+            {
                 throw new ViperException(ErrorCodes.Timeout, $"DUT{parms.DutId}: CMD6 - {what} - Time out error.");
+            }
             var status = api.SendCommand(EmmcCommand.Cmd13SendStatus, parms.Rca, SdResponseType.R1);
             if ((status.ResponseData[0] & 0x80) == 0x80)
+            {
                 throw new ViperException(ErrorCodes.EmmcSwitchError, $"DUT{parms.DutId}: CMD6 - Switch error - {what}");
+            }
         }
 
         /// <summary>CMD8 into the given buffer (one of the EmmcEcsdAndCo buffers).</summary>
@@ -25,7 +29,9 @@ namespace eMMC
         {
             api.SendCommand(EmmcCommand.Cmd8SendExtCsd, SdResponseType.R1);
             if (api.ReadDataEcsd(1, 512, buffer, parms.BusyTimeoutMs).Fail)
+            {
                 throw new ViperException(ErrorCodes.Timeout, $"DUT{parms.DutId}: CMD8 - Read eCSD - Time out error.");
+            }
         }
     }
 }
