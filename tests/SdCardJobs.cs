@@ -88,14 +88,17 @@ namespace Tests
             Assert.Contains("Verify mismatch at page 136 byte 368", verify.Output);
         }
 
+        /// <summary>An MMC device (IsSdCard=false) is erased by erase group, byte addressed up to 2 GB.</summary>
         [Theory]
-        [InlineData("SdHc=true")]
-        [InlineData("SdHc=false")]
-        public void S2_EraseBeforeProgrammingLeavesTheCardBlankAfterTheNewImage(string capacity)
+        [InlineData("SdHc=true", "0x10000")]
+        [InlineData("SdHc=false", "0x10000")]
+        [InlineData("IsSdCard=false", "0x10000")]
+        [InlineData("IsSdCard=false", "0x760000")]
+        public void S2_EraseBeforeProgrammingLeavesTheCardBlankAfterTheNewImage(string device, string pages)
         {
             using var jobs = new JobRunner();
             string[] Job(string job, params string[] more) => new[] { "BasicSdDriver", job, "--card", jobs.Card,
-                "--set", capacity, "--set", "NumUserPages=0x10000" }.Concat(more).ToArray();
+                "--set", device, "--set", "NumUserPages=" + pages }.Concat(more).ToArray();
             Assert.Equal(0, jobs.Run(Job("program", "--region", "0=" + jobs.Image("old.bin", 300000, 1))).Code);
 
             var erase = jobs.Run(Job("program", "--erase", "--region", "0=" + jobs.Image("new.bin", 20000, 2)));

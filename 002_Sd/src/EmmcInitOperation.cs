@@ -121,6 +121,8 @@ namespace Sd
                 // not ready.
                 if ((resp.Status != SdResponseStatus.Timeout) && (resp.ResponseData != null) && ((resp.ResponseData[3] & 0x80) != 0)) // Card has completed its power-up 
                 {
+                    // OCR bit 30: sector addressing; a device of 2 GB or less is byte addressed.
+                    _parms.SdHc = (resp.ResponseData[3] & 0x40) != 0;
                     break; // SUCCESS!
                 }
                 else

@@ -6,9 +6,10 @@ using ViperExceptions;
 namespace Sd
 {
     /// <summary>
-    /// Full chip erase before programming: CMD32 and CMD33 with the first and the last block of the
-    /// user area (block numbers on a high capacity card, byte addresses otherwise), then CMD38 and
-    /// the wait until the card has finished, at most EraseTimeoutMs.
+    /// Full chip erase before programming: CMD32 and CMD33 (CMD35 and CMD36 on an MMC device) with the
+    /// first and the last block of the user area (block numbers on a high capacity card, byte
+    /// addresses otherwise), then CMD38 and the wait until the card has finished, at most
+    /// EraseTimeoutMs.
     /// </summary>
     [Serializable]
     public class SdEraseOperation : DataIO.Viper.DriverInterface.Driver.IRun, DataIO.Viper.DriverInterface.Driver.IOperation
@@ -26,8 +27,17 @@ namespace Sd
         {
             uint lastBlock = (uint)(_parameters.NumUserPages - 1);
             uint blockBytes = _parameters.SdHc ? 1u : (uint)_parameters.PageSize;
-            _parameters.WriteCmd32StartEraseBlk(_api, 0);
-            _parameters.WriteCmd33EndEraseBlk(_api, lastBlock * blockBytes);
+            if (_parameters.IsSdCard)
+            {
+                _parameters.WriteCmd32StartEraseBlk(_api, 0);
+                _parameters.WriteCmd33EndEraseBlk(_api, lastBlock * blockBytes);
+            }
+            else
+            {
+                // An MMC device erases by erase group: CMD35 and CMD36 with the same addresses.
+                _parameters.WriteCmd35StartEraseBlk(_api, 0);
+                _parameters.WriteCmd36EndEraseBlk(_api, lastBlock * blockBytes);
+            }
             // CMD38 argument 0: erase.
             _parameters.WriteCmd38Erase(_api, 0);
             if (_api.WaitForCardNotBusy(_parameters.EraseTimeoutMs))
