@@ -88,21 +88,23 @@ namespace Tests
             Assert.Contains("Verify mismatch at page 136 byte 368", verify.Output);
         }
 
-        /// <summary>An MMC device (IsSdCard=false) is erased by erase group, byte addressed up to 2 GB.</summary>
+        /// <summary>An MMC device (IsSdCard=false, or found by the SD init's fallback) is erased by erase group,
+        /// byte addressed up to 2 GB.</summary>
         [Theory]
         [InlineData("SdHc=true", "0x10000")]
         [InlineData("SdHc=false", "0x10000")]
         [InlineData("IsSdCard=false", "0x10000")]
         [InlineData("IsSdCard=false", "0x760000")]
-        public void S2_EraseBeforeProgrammingLeavesTheCardBlankAfterTheNewImage(string device, string pages)
+        [InlineData("IsSdCard=false", "0x760000", "SdHc=false")]
+        public void S2_EraseBeforeProgrammingLeavesTheCardBlankAfterTheNewImage(string device, string pages, string init = null)
         {
             using var jobs = new JobRunner();
-            string[] Job(string job, params string[] more) => new[] { "BasicSdDriver", job, "--card", jobs.Card,
-                "--set", device, "--set", "NumUserPages=" + pages }.Concat(more).ToArray();
-            Assert.Equal(0, jobs.Run(Job("program", "--region", "0=" + jobs.Image("old.bin", 300000, 1))).Code);
+            string[] Job(string job, string setting, params string[] more) => new[] { "BasicSdDriver", job, "--card", jobs.Card,
+                "--set", setting, "--set", "NumUserPages=" + pages, "--set", "InitTimeoutMs=" + (init == null ? 3000 : 300) }.Concat(more).ToArray();
+            Assert.Equal(0, jobs.Run(Job("program", device, "--region", "0=" + jobs.Image("old.bin", 300000, 1))).Code);
 
-            var erase = jobs.Run(Job("program", "--erase", "--region", "0=" + jobs.Image("new.bin", 20000, 2)));
-            var read = jobs.Run(Job("read", "--region", "0=" + jobs.File("out.bin") + ":300000"));
+            var erase = jobs.Run(Job("program", init ?? device, "--erase", "--region", "0=" + jobs.Image("new.bin", 20000, 2)));
+            var read = jobs.Run(Job("read", init ?? device, "--region", "0=" + jobs.File("out.bin") + ":300000"));
 
             Assert.Equal(0, erase.Code);
             Assert.Contains("Run: Full Chip Erase", erase.Output);

@@ -290,6 +290,8 @@ namespace Sd
                         // Copies into the existing Ocr array, which must already hold at least 4
                         // bytes.
                         Array.Copy(response.ResponseData, _parameters.Ocr, 4);
+                        // OCR bit 30: sector addressing; a device of 2 GB or less is byte addressed.
+                        _parameters.SdHc = (response.ResponseData[3] & 0x40) != 0;
                         break; // card is ready for identification, goto card state 2
                     }
                 }
