@@ -100,7 +100,7 @@ namespace Tests
         {
             using var jobs = new JobRunner();
             string[] Job(string job, string setting, params string[] more) => new[] { "BasicSdDriver", job, "--card", jobs.Card,
-                "--set", setting, "--set", "NumUserPages=" + pages, "--set", "InitTimeoutMs=" + (init == null ? 3000 : 300) }.Concat(more).ToArray();
+                "--set", setting, "--set", "NumUserPages=" + pages, "--set", "InitTimeoutMs=300" }.Concat(more).ToArray();
             Assert.Equal(0, jobs.Run(Job("program", device, "--region", "0=" + jobs.Image("old.bin", 300000, 1))).Code);
 
             var erase = jobs.Run(Job("program", init ?? device, "--erase", "--region", "0=" + jobs.Image("new.bin", 20000, 2)));
