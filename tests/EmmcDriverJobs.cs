@@ -105,17 +105,22 @@ namespace Tests
         }
 
         [Fact]
-        public void D6_E6_SdcTlcOverItsPreLoadLimitFailsValidation_AndNothingRuns()
+        public void D6_E6_SdcTlcOverItsPreLoadLimitFailsValidation_AndNothingRuns_UnlessTheTlcCheckIsOff()
         {
             using var jobs = new JobRunner();
 
             var (code, output) = jobs.Run("EmmcAlgo510SdcTlc", "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("large.bin", 60000),
                 "--set", "MaxPreLoadingDataSize=100");
+            var withoutCheck = jobs.Run("EmmcAlgo510SdcTlc", "program", "--card", jobs.Card, "--region", "0=" + jobs.File("large.bin"),
+                "--set", "MaxPreLoadingDataSize=100", "--set", "TlcStatusCheck=false");
 
             Assert.Equal(1, code);
             Assert.Contains("Note: The data added in the 'User Data Area' (size from file(s): 0xEC00, optimized data size: 0xEA60) will exceed", output);
             Assert.Contains("FAIL: validation error(s), nothing run", output);
             Assert.DoesNotContain("Run:", output);
+            Assert.Equal(0, withoutCheck.Code);
+            Assert.Contains("will exceed", withoutCheck.Output);
+            Assert.Contains("Program: User Data Area", withoutCheck.Output);
         }
 
         [Fact]

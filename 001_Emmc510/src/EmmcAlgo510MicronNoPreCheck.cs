@@ -195,12 +195,12 @@ namespace Emmc510
             /* set up all the parts for the process */
             PartNames = CreatePartNamesListFromPartNamesString(PartNamesString);
 
-            // Turbo boost is the default, which gives 26 MHz. Setting SkipTurboBoost selects 52
+            // Turbo boost is the default, which gives 52 MHz. Setting SkipTurboBoost selects 26
             // MHz instead.
-            ClockSpeed = SdClock.Clock26MHz;
+            ClockSpeed = SdClock.Clock52MHz;
             if (SkipTurboBoost == true)
             {
-                ClockSpeed = SdClock.Clock52MHz;
+                ClockSpeed = SdClock.Clock26MHz;
             }
 
             // Parameters captures the property values at this point. Changes to these properties

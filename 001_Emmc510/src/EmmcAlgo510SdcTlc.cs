@@ -70,6 +70,9 @@ namespace Emmc510
             // Driver Feature String
             DriverFeature = "User Data Area, Boot Partition 1 & 2 and General User Partition 1 to 4, Boot Configuration, Reset Pin Configuration, Background Debug Operation, FW Config, PowerDown Notification";
 
+            // The check is on unless the job's setting turns it off before Init.
+            TlcStatusCheck = true;
+
             // Build footnotes string with calculations
             FootNotes = $"Enable Erase to reset the SmartSLC Mode. \nHowever Erase will not return a chip into SmartSLC mode once a chip entered TLC mode.\nIt is advised to program the chip in SmartSLC mode - TLC mode is not recommended for pre-programming.\n\nMax. Pre-Load-Data Size: ~{MaxPreLoadingDataSize * 100 / NumUserPages}% - { MaxPreLoadingDataSize * PageSize / 1048576} MByte.";
         }
@@ -105,10 +108,6 @@ namespace Emmc510
             // The licensed boost clock is used only when the license flag is set. Otherwise the
             // clock is fixed at 200 MHz.
             ClockSpeed = DoubleSpeedLicense ? SdClock.sdClockLicensedBoost : SdClock.sdClock200MHz;
-
-            // This always enables the check on Init and overwrites any value the property held
-            // before Init ran.
-            TlcStatusCheck = true;
 
             // Create operation parameters
             Parameters = new EmmcParameters

@@ -283,10 +283,9 @@ namespace eMMC510.Nornetra
                     this.SelectPartition(i);
 
                     uint startUnit = 0;
-                    // The first chunk ends at incEraseSize, not incEraseSize - 1, so the first two
-                    // ranges overlap by one unit. Later ranges start exactly at the previous start
-                    // plus step.
-                    uint endUnit = incEraseSize;
+                    // The first chunk ends at incEraseSize - 1; each later range starts and ends
+                    // one step further.
+                    uint endUnit = incEraseSize - 1;
                     uint step = incEraseSize;
                     if (incEraseSize == 0)
                     {
