@@ -154,6 +154,21 @@ namespace Tests
             Assert.Equal(CardState.Tran, card.State);
         }
 
+        /// <summary>With the OCR bit 31 workaround the ACMD41 polls run to the deadline; an MMC device that never
+        /// answered them is taken to the MMC path (whose CMD1 loop the workaround keeps from ending).</summary>
+        [Fact]
+        public void S1_WithTheOcrBit31WorkaroundAnMmcDeviceWithoutAcmd41AnswerTakesTheMmcPath()
+        {
+            using var jobs = new JobRunner();
+            new SimEmmcCard(jobs.Card, EmmcCardProfile.Create(new byte[16], 0x200000, 0, 0, 0, 1, 1, 0, 8, 0, 0)).Save();
+
+            var (code, output) = jobs.Run("BasicSdDriver", "program", "--card", jobs.Card, "--region", "0=" + jobs.Image("img.bin", 4096),
+                "--set", "SdHc=false", "--set", "InitTimeoutMs=300", "--set", "SdMmcInitOperation.FpgaBit31Issue=true");
+
+            Assert.Equal(1, code);
+            Assert.Contains("FAIL: Run: Initialize: [error code 1] DUT0: CMD1 - InitCard - Time out error.", output);
+        }
+
         [Theory]
         [InlineData("SdHc=false", "SdMmcInitOperation")]
         [InlineData("IsSdCard=false", "EmmcInitOperation")]

@@ -72,6 +72,7 @@ namespace Sd
             else value += ((uint)0x01 << 8);
 
             _api.SendCommand(SdCommand.SwitchFunc, value, SdResponseType.R1b_48, false);
+            _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
         }
 
         private void GetCsd()

@@ -90,6 +90,8 @@ namespace Sd
             }
 
             var cardIsLocked = (response.ResponseData[3] & 0x02) > 0;
+            if (cardIsLocked)
+                UnlockCard();
         }
 
         private void UnlockCard()

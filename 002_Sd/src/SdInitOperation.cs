@@ -94,8 +94,8 @@ namespace Sd
 
             } while (DateTime.Now <= timeOut);
 
-            // timed out & no fpga OCR card busy bug?
-            if (FpgaBit31Issue == false && !cardReady)
+            // timed out & no fpga OCR card busy bug, or no answer to the last ACMD41?
+            if ((FpgaBit31Issue == false || response.Status == SdPhy.SdResponseStatus.TimedOut || response.ResponseData == null) && !cardReady)
             {
                 throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.CardTimedOut, $"DUT{_parameters.DutId}: ACMD41 - card timed out during initialize.");
             }

@@ -352,8 +352,8 @@ namespace Sd
                 }
             
             } while (DateTime.Now <= timeOut);
-            if (FpgaBit31Issue == false)
-            {   // timed out & no fpga OCR card busy bug?
+            if (FpgaBit31Issue == false || response.Status == SdPhy.SdResponseStatus.TimedOut || response.ResponseData == null)
+            {   // timed out & no fpga OCR card busy bug, or no answer to the last ACMD41?
                 if (!cardReady)
                 {
                     // A timeout is taken as a non-SD card: returns true to request the MMC path
@@ -363,7 +363,7 @@ namespace Sd
                 }
             }
             // With FpgaBit31Issue set, the loop always reaches the deadline and capacity comes
-            // from the final response, which may be null after a timeout.
+            // from the final response.
             if ((response.ResponseData[3] & 0x40) == 0x40)
             {
                 Logger.Info($@"DUT{_parameters.DutId} - InitalizeCard SdHcDeteced = true");
@@ -383,9 +383,9 @@ namespace Sd
 
             SdPhy.SdResponse response = _api.SendCommand(SdCommand.SendIntCond, vhs, SdPhy.SdResponseType.SdCmd8Response, true);
 
-            // Unlike the SD-only path, no CMD8 answer is allowed here; it marks an SD 1.x or MMC
-            // card rather than an error.
-            if (response.Status == SdPhy.SdResponseStatus.TimedOut)
+            // Unlike the SD-only path, no CMD8 answer (or one without its four bytes) is allowed
+            // here; it marks an SD 1.x or MMC card rather than an error.
+            if (response.Status == SdPhy.SdResponseStatus.TimedOut || response.ResponseData == null || response.ResponseData.Length < 4)
             {
                 _parameters.Sd20 = false;
                 return;

@@ -95,7 +95,7 @@ namespace Sd
             {
                 // The command is the read-multi-block command, even though the log text says
                 // CMD25.
-                SdResponse res = _api.SendCommand( SdCommand.ReadMultiBlock, address, SdResponseType.Long);
+                SdResponse res = _api.SendCommand( SdCommand.ReadMultiBlock, address, SdResponseType.Short);
 
                 Console.WriteLine("   DUT{0} - CMD25 Stat (31-0): {1:X} {2:X} {3:X} {4:X} @ startSliceIndex:{5:X}, offset:{6:X}", _parameters.DutId, res.ResponseData[3], res.ResponseData[2], res.ResponseData[1], res.ResponseData[0], startSliceIndex, address);
 

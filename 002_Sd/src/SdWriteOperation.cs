@@ -114,7 +114,7 @@ namespace Sd
 
             if (!_parameters.Simulate)
             {
-                SdResponse res = _api.SendCommand( SdCommand.WriteMultBlock, address, SdResponseType.Long);
+                SdResponse res = _api.SendCommand( SdCommand.WriteMultBlock, address, SdResponseType.Short);
 
                 Console.WriteLine("CMD25 Stat (31-0): {0:X} {1:X} {2:X} {3:X} - STATE: {4}", res.ResponseData[3], res.ResponseData[2], res.ResponseData[1], res.ResponseData[0], _parameters.GetCurrentStateString(res));
 
