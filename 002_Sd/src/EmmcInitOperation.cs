@@ -173,7 +173,7 @@ namespace Sd
 
         private void SelectCard()
         {
-            var response = _api.SendCommand(SdCommand.SelectCard, _parms.Rca, SdResponseType.R1b_48, false);
+            _api.SendCommand(SdCommand.SelectCard, _parms.Rca, SdResponseType.R1b_48, false);
             // CMD7 answers with R1b, so the card may hold busy until BusyTimeoutMs runs out.
             _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
         }

@@ -224,13 +224,13 @@ namespace Sd
             {
                 // Tap indexes 32..63 reuse delays 0..31 with bit 17 set; tap 40 becomes delay 8
                 // plus bit 17.
-                var delayInTape = (idx >= 32 ? (uint)idx - 32 : (uint)idx);
-                bool is17tape = idx > 31;
+                var delayInTap = (idx >= 32 ? (uint)idx - 32 : (uint)idx);
+                bool isUpperTap = idx > 31;
 
                 // The delay sits at bit 10 and up; 0xff puts all eight lines on the same delay
                 // during the sweep.
-                tuningValue = (uint)delayInTape << 10 | 0xff;
-                if (is17tape) { tuningValue |= (1 << 17); }
+                tuningValue = (uint)delayInTap << 10 | 0xff;
+                if (isUpperTap) { tuningValue |= (1 << 17); }
                 _api.SetTuningValue(tuningValue);
 
                 _api.SendCommand(SdCommand.SendTuningBlock, SdResponseType.R1_48, false);

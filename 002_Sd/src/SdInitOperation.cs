@@ -42,15 +42,15 @@ namespace Sd
         private void InitializeCard()
         {
             const uint ocrValueSdDefault = 0x00FC0000; //-- Sd default
-            var a = ocrValueSdDefault;
+            var ocrArgument = ocrValueSdDefault;
 
             if (_parameters.SdHc)
             {
                 // Bit 30 asks for high capacity; bit 24 (0x01000000) additionally requests the 1.8
                 // V switch when SDR is wanted. Later the switch is only attempted if that bit was
                 // sent.
-                a = _useSdr ? 0x51FC0000u : 0x50FC0000u; //-- Sdhc
-                Console.WriteLine(@"   DUT{0} - OCR: {1:X8}", _parameters.DutId, a);
+                ocrArgument = _useSdr ? 0x51FC0000u : 0x50FC0000u; //-- Sdhc
+                Console.WriteLine(@"   DUT{0} - OCR: {1:X8}", _parameters.DutId, ocrArgument);
             }
 
             var numTries = 0;
@@ -65,7 +65,7 @@ namespace Sd
                 // CMD55 Response type - R1
                 _api.SendCommand(SdCommand.AppCmd, SdPhy.SdResponseType.SdStatusResponse, true);
                 // ACMD41
-                response = _api.SendCommand(SdAppCommand.SendOpCond, a, SdPhy.SdResponseType.R3, true);
+                response = _api.SendCommand(SdAppCommand.SendOpCond, ocrArgument, SdPhy.SdResponseType.R3, true);
 
                 // A timed-out or empty response is skipped, not treated as failure; only the
                 // deadline ends the loop.
@@ -107,7 +107,7 @@ namespace Sd
                 Console.WriteLine(@"   DUT{0} - Card is SDHC/SDXC", _parameters.DutId);
 
                 //-- Test for UHS-I support?
-                if (((_parameters.ClockSpeed == SdPhy.SdClock.Mhz25) || (_parameters.ClockSpeed == SdPhy.SdClock.Mhz05) || (_parameters.ClockSpeed == SdPhy.SdClock.Speed200M)) && (((a & 0x1000000) != 0) && (response.ResponseData[3] & 0x01) == 0x01))
+                if (((_parameters.ClockSpeed == SdPhy.SdClock.Mhz25) || (_parameters.ClockSpeed == SdPhy.SdClock.Mhz05) || (_parameters.ClockSpeed == SdPhy.SdClock.Speed200M)) && (((ocrArgument & 0x1000000) != 0) && (response.ResponseData[3] & 0x01) == 0x01))
                 {
                     //-- Now we must Switch voltage to test for UHS-I support
                     Console.WriteLine(@"   DUT{0} - Switching Voltage", _parameters.DutId);

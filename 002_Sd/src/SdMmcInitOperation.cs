@@ -35,7 +35,7 @@ namespace Sd
         {
             _api.ClockSpeed = SdPhy.SdClock.Mhz025;
             _api.DataMode = SdPhy.SdDataMode.Idle;
-            // Starts by assuming high capacity so the first ACMD41 asks for it; InitalizeCard
+            // Starts by assuming high capacity so the first ACMD41 asks for it; InitializeCard
             // overwrites this from the card's answer.
             _parameters.SdHc = true;
 
@@ -46,9 +46,9 @@ namespace Sd
             CheckSd20Support();
             // A true result means ACMD41 timed out; the retry runs with SdHc already cleared, so
             // it asks without the capacity bit.
-            var needsMmc = InitalizeCard();
+            var needsMmc = InitializeCard();
             if( needsMmc)
-                needsMmc = InitalizeCard(); // try twice
+                needsMmc = InitializeCard(); // try twice
             if(needsMmc)
             {
                 // CMD0 GO_IDLE_STATE Response type - NA
@@ -262,7 +262,6 @@ namespace Sd
         private bool InitMmc()
         {
             uint ocr = 0x00FF8000;  
-            var a = ocr;
             var timeOut = DateTime.Now + TimeSpan.FromMilliseconds(_parameters.InitTimeoutMs);
             SdPhy.SdResponse response;
             var numTries = 0;
@@ -273,7 +272,7 @@ namespace Sd
             while(true)
             {
                 Thread.Sleep(1);
-                response = _api.SendCommand(SdCommand.CMD1SendOpCond, a, SdPhy.SdResponseType.R3, true);
+                response = _api.SendCommand(SdCommand.CMD1SendOpCond, ocr, SdPhy.SdResponseType.R3, true);
 
                 if (response.Status != SdPhy.SdResponseStatus.TimedOut
                     && response.ResponseData != null)
@@ -308,14 +307,14 @@ namespace Sd
             return false;
         }
 
-        private bool InitalizeCard()
+        private bool InitializeCard()
         {
             const uint ocrValueSdDefault = 0x00FC0000; //-- Sd default
-            var a = ocrValueSdDefault;
+            var ocrArgument = ocrValueSdDefault;
 
             if (_parameters.SdHc)
             {
-                a = 0x50FC0000; //-- Sdhc     
+                ocrArgument = 0x50FC0000; //-- Sdhc     
             }
 
             var numTries = 0;
@@ -328,7 +327,7 @@ namespace Sd
                 // CMD55 Response type - R1
                 _api.SendCommand(SdCommand.AppCmd, SdPhy.SdResponseType.SdStatusResponse, true);
                 // ACMD41 Response type - R3 - Send Operation Condition Register
-                response = _api.SendCommand(SdAppCommand.SendOpCond, a, SdPhy.SdResponseType.R3, true);
+                response = _api.SendCommand(SdAppCommand.SendOpCond, ocrArgument, SdPhy.SdResponseType.R3, true);
                 // The 100 ms pause paces the polls, so a timeout of T ms gives roughly T/100
                 // attempts.
                 Thread.Sleep(100);

@@ -114,7 +114,7 @@ namespace Sd
             if (!_parameters.Simulate)
             {
                 // Stop Transmission ends the open multi-block read. Its response is not checked.
-                SdResponse res = _api.SendCommand( SdCommand.StopTrans, _parameters.Rca, SdResponseType.Short);
+                _api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdResponseType.Short);
             }
         }
 

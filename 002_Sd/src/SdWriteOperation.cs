@@ -131,7 +131,7 @@ namespace Sd
             if (!_parameters.Simulate)
             {
                 // Stop Transmission closes the multi-block write. Its response is not checked.
-                SdResponse res = _api.SendCommand( SdCommand.StopTrans, _parameters.Rca, SdResponseType.Short);
+                _api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdResponseType.Short);
             }
         }
 
