@@ -229,7 +229,7 @@ namespace Sd
 
                 // The delay sits at bit 10 and up; 0xff puts all eight lines on the same delay
                 // during the sweep.
-                tuningValue = (uint)delayInTap << 10 | 0xff;
+                tuningValue = delayInTap << 10 | 0xff;
                 if (isUpperTap) { tuningValue |= (1 << 17); }
                 _api.SetTuningValue(tuningValue);
 

@@ -201,7 +201,7 @@ namespace Sd
 
             // R6 carries the new RCA in bytes 3 and 2; it is shifted into the upper 16 bits, the
             // form later commands take as argument. Example: bytes 3=0x12, 2=0x34 give 0x12340000.
-            _parameters.Rca = ((uint)response.ResponseData[2] + ((uint)response.ResponseData[3] << 8)) << 16;
+            _parameters.Rca = (response.ResponseData[2] + ((uint)response.ResponseData[3] << 8)) << 16;
             // CMD9 - Response type - R2 - Send CSD Register
             var responseCmd9 = _api.SendCommand(SdCommand.SendCsd, _parameters.Rca, SdPhy.SdResponseType.SdCidResponse, false);
             _parameters.Csd = responseCmd9.ResponseData;
