@@ -115,7 +115,7 @@ namespace Emmc510
             {
                 SdHc               = SdHc,
                 PageSize           = base.PageSize,
-                DataWidth          = (SdDataWidth) DataWidth,
+                DataWidth          = DataWidth,
                 DataMode           = DataMode,
                 ClockSpeed         = ClockSpeed,
                 InitTimeoutMs      = InitTimeoutMs,

@@ -828,7 +828,7 @@ namespace Emmc510
         /// </summary>
         bool IsChipAlreadyConfigured()
         {
-            UInt32 _expBootSizeMultiple = (UInt32)_emmcEcsd.EcsdData[226];
+            UInt32 _expBootSizeMultiple = _emmcEcsd.EcsdData[226];
 
             UInt32 _expEnhUserDataStartAddress = (UInt32)(_emmcEcsd.EcsdData[136] + (_emmcEcsd.EcsdData[137] << 8) + (_emmcEcsd.EcsdData[138] << 16) + (_emmcEcsd.EcsdData[139] << 24));
             UInt32 _expEnhUserDataAreaSize = (UInt32)(_emmcEcsd.EcsdData[140] + (_emmcEcsd.EcsdData[141] << 8) + (_emmcEcsd.EcsdData[142] << 16));
@@ -1206,7 +1206,7 @@ namespace Emmc510
             {
                 // This is raw command 62, not CMD6. The timeout and error texts still say CMD6
                 // only because they were copied from the other write helpers.
-                _api.SendCommand((byte)62, cmdArgArray[cnt], SdResponseType.R1B, false);
+                _api.SendCommand(62, cmdArgArray[cnt], SdResponseType.R1B, false);
                 var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
                 if (dataWait)
                 {

@@ -101,7 +101,7 @@ namespace Emmc510
       {
         SdHc = SdHc,
         PageSize = PageSize,
-        DataWidth = (SdDataWidth) DataWidth,
+        DataWidth = DataWidth,
         DataMode = DataMode,
         ClockSpeed = ClockSpeed,
         InitTimeoutMs = InitTimeoutMs,
@@ -181,8 +181,8 @@ namespace Emmc510
         MemoryRegions.Add(GeneralUser4);
       }
 
-      PowerUp = new EmmcPowerUpOperation(SdApi, (EmmcParameters) Parameters);
-      PowerDown = new EmmcPowerDownOperation(SdApi, (EmmcParameters) Parameters);
+      PowerUp = new EmmcPowerUpOperation(SdApi, Parameters);
+      PowerDown = new EmmcPowerDownOperation(SdApi, Parameters);
 
       // The card-init operation must be added first, because the erase and partition-config steps
       // below fetch it as PreRegionOperations[0].

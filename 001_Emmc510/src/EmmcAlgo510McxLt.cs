@@ -100,7 +100,7 @@ namespace Emmc510
          {
             SdHc = this.SdHc,
             PageSize = this.PageSize,
-            DataWidth = (SdPhy.SdDataWidth)this.DataWidth,
+            DataWidth = this.DataWidth,
             DataMode = this.DataMode,
             ClockSpeed = this.ClockSpeed,
             InitTimeoutMs = this.InitTimeoutMs,
@@ -223,9 +223,9 @@ namespace Emmc510
          this.PreRegionOperationsSet2.Add(new eMMC.EmmcPowerDownNotificationSetup(this.SdApi, this.Parameters, this.EmmcEcsd));
 
          //    Main (Array Access) Operations
-         ((DataIO.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcWriteOperation(this.SdApi, this.Parameters, 0));
-         ((DataIO.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcReadOperation(this.SdApi, this.Parameters));
-         ((DataIO.Viper.DriverBase.Driver.MemoryRegionV3)this.UserV4).Operations.Add(new eMMC.EmmcVerifyOperation(this.SdApi, this.Parameters));
+         this.UserV4.Operations.Add(new eMMC.EmmcWriteOperation(this.SdApi, this.Parameters, 0));
+         this.UserV4.Operations.Add(new eMMC.EmmcReadOperation(this.SdApi, this.Parameters));
+         this.UserV4.Operations.Add(new eMMC.EmmcVerifyOperation(this.SdApi, this.Parameters));
 
          if (this.NumBoot1Pages != 0)
          {

@@ -209,7 +209,7 @@ namespace Emmc510
             {
                 SdHc = SdHc,
                 PageSize = PageSize,
-                DataWidth = (SdDataWidth)DataWidth,
+                DataWidth = DataWidth,
                 DataMode = DataMode,
                 ClockSpeed = ClockSpeed,
                 InitTimeoutMs = InitTimeoutMs,
@@ -302,7 +302,7 @@ namespace Emmc510
             // reads exactly one such page as the header.
             var flashSize = 512; // Page size for FW Updates is 512Bytes
 
-            FirmwareUpdate = new EmmcAlgoFirmwareUpdate("Firmware Update", (long)flashSize, topLevel, SdApi, Parameters, EmmcEcsd, PowerDown, PowerUp, PreRegionOperations[0]);
+            FirmwareUpdate = new EmmcAlgoFirmwareUpdate("Firmware Update", flashSize, topLevel, SdApi, Parameters, EmmcEcsd, PowerDown, PowerUp, PreRegionOperations[0]);
             // Added eighth, so this becomes region index 7, which ExtractHeaderFromImage looks
             // for.
             MemoryRegions.Add(FirmwareUpdate);
@@ -442,16 +442,16 @@ namespace Emmc510
             // The queue always starts with PreRegionOperations[0], the card init. It relies on
             // Init adding init, ECSD read and ID check in that exact order, so reordering those
             // Adds changes what runs here.
-            queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[0], null));
+            queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, PreRegionOperations[0], null));
 
             // The ECSD read at index 1 is queued only for the reprogramming (read) flow. The
             // programming flow goes straight from init to the ID check.
             if (type == ExecutionFlowType.ReprogrammingFirst)
             {
-                queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[1], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, PreRegionOperations[1], null));
             }
 
-            queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)PreRegionOperations[2], null));
+            queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, PreRegionOperations[2], null));
 
             /* Add special operations required to program the Firmware Update region. */
             if ((ExecutionFlowType.ProgrammingFirst == type) && ((int)DriverProcessType.DriverProcessNormal == value))
@@ -468,7 +468,7 @@ namespace Emmc510
             {
                 //Algo V3 - Execute DriverFrameworkMethodType.EraseMemoryOperations from MemoryRanges
                 //Do Not Construct Algo V3 Download Operation for this particular method .
-                queue.Enqueue(new DriverOperation(DriverOperationType.OpCustomExecute, (DataIO.Viper.DriverInterface.Driver.IOperation)EraseOperation, null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.OpCustomExecute, EraseOperation, null));
             }
 
             /* Add Set#2 operations which have been enabled. */
@@ -476,9 +476,9 @@ namespace Emmc510
             {
                 // In the reprogramming flow every Set #2 operation is queued, even a disabled one.
                 // In the programming flow only enabled ones are queued.
-                if (((DataIO.Viper.DriverInterface.Driver.IOperation)op).Enabled || type == ExecutionFlowType.ReprogrammingFirst)
+                if (op.Enabled || type == ExecutionFlowType.ReprogrammingFirst)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)op, null)); // Set #2 download with miscellaneous settings
+                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, op, null)); // Set #2 download with miscellaneous settings
                 }
             }
 
@@ -615,17 +615,17 @@ namespace Emmc510
 
             foreach (IRun op in PostRegionOperations)
             {
-                if (((DataIO.Viper.DriverInterface.Driver.IOperation)op).Enabled)
+                if (op.Enabled)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)op, null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, op, null));
                 }
             }
 
             foreach (IRun op in PostRegionOperationsSet2)
             {
-                if (((DataIO.Viper.DriverInterface.Driver.IOperation)op).Enabled)
+                if (op.Enabled)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, (DataIO.Viper.DriverInterface.Driver.IOperation)op, null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.OpDownloadNoV, op, null));
 
                 }
             }

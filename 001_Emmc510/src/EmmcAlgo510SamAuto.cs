@@ -152,7 +152,7 @@ namespace Emmc510
             {
                 SdHc = this.SdHc, // true for anything larger than SDSC (2GB)
                 PageSize = this.PageSize,
-                DataWidth = (SdDataWidth)this.DataWidth,
+                DataWidth = this.DataWidth,
                 DataMode = this.DataMode,
                 ClockSpeed = this.ClockSpeed,
                 InitTimeoutMs = this.InitTimeoutMs,
@@ -315,7 +315,7 @@ namespace Emmc510
                 FirmwareUpdate = new MemoryRegionV4("Firmware Update", 1024, PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0, networkPathConstantsFw);
                 // This region is added to MemoryRegions only when a firmware file type is chosen.
                 MemoryRegions.Add(FirmwareUpdate);
-                ((MemoryRegionV3)FirmwareUpdate).Operations.Add(new EmmcFirmwareUpdateWriteOperation(SdApi, Parameters, EmmcEcsd, PowerDown, PowerUp, PreRegionOperations[0] as EmmcInitCardOperation));
+                FirmwareUpdate.Operations.Add(new EmmcFirmwareUpdateWriteOperation(SdApi, Parameters, EmmcEcsd, PowerDown, PowerUp, PreRegionOperations[0] as EmmcInitCardOperation));
             }
         }
 

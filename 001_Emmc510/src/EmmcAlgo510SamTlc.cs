@@ -75,7 +75,7 @@ namespace Emmc510
       {
         SdHc = this.SdHc,
         PageSize = this.PageSize,
-        DataWidth = (SdPhy.SdDataWidth)this.DataWidth,
+        DataWidth = this.DataWidth,
         DataMode = this.DataMode,
         ClockSpeed = this.ClockSpeed,
         InitTimeoutMs = this.InitTimeoutMs,

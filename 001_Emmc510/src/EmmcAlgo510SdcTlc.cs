@@ -114,7 +114,7 @@ namespace Emmc510
             {
                 SdHc = SdHc,
                 PageSize = PageSize,
-                DataWidth = (SdDataWidth)DataWidth,
+                DataWidth = DataWidth,
                 DataMode = DataMode,
                 ClockSpeed = ClockSpeed,
                 InitTimeoutMs = InitTimeoutMs,
@@ -285,7 +285,7 @@ namespace Emmc510
             // of every range in region index 0, the User Data Area. The comparisons below divide
             // it by PageSize with integer division, so a partial page past the limit is not
             // counted as exceeding it.
-            long numberOfUserPagesNeededToPreload = MemoryRanges.Where((range) => range.MemoryRegionIndex == 0).Sum((range) => range.SubRangeIndexes.Sum((t) => (long)t.ByteLength)); // total amount of bytes that need to be programmed for the part
+            long numberOfUserPagesNeededToPreload = MemoryRanges.Where((range) => range.MemoryRegionIndex == 0).Sum((range) => range.SubRangeIndexes.Sum((t) => t.ByteLength)); // total amount of bytes that need to be programmed for the part
             // This is the plain byte sum of the same User ranges. When it differs from the
             // optimized total above, the warning at 300 prints both figures.
             long numberOfUserPagesNeededRawData = MemoryRanges.Where((range) => range.MemoryRegionIndex == 0).Sum((range) => range.ByteLength);  // Aligned checksum'ed bytes from the image

@@ -121,7 +121,7 @@ namespace Emmc510
             {
                 SdHc = SdHc,
                 PageSize = PageSize,
-                DataWidth = (SdDataWidth)DataWidth,
+                DataWidth = DataWidth,
                 DataMode = DataMode,
                 ClockSpeed = ClockSpeed,
                 InitTimeoutMs = InitTimeoutMs,

@@ -131,7 +131,7 @@ namespace Emmc510
             {
                 SdHc = SdHc,
                 PageSize = PageSize,
-                DataWidth = (SdPhy.SdDataWidth)DataWidth,
+                DataWidth = DataWidth,
                 DataMode = DataMode,
                 ClockSpeed = ClockSpeed,
                 InitTimeoutMs = InitTimeoutMs,

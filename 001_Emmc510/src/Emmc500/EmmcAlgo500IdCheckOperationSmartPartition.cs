@@ -292,7 +292,7 @@ namespace Emmc500
 
         private byte VerifyBootSize()
         {
-            byte bootSizeFromDevice = (byte)(_emmcEcsd.EcsdData[226]);
+            byte bootSizeFromDevice = _emmcEcsd.EcsdData[226];
             // BOOT_SIZE_MULT counts 128 KB units; converted to pages. Example: 32 * 128 * 1024 /
             // 512 = 8192 pages. PageSize must be nonzero.
             long bootSizeFromDeviceTemp = bootSizeFromDevice * 128 * 1024 / _parms.PageSize; // mult of 128 KB

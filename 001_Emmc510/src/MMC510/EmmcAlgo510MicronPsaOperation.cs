@@ -314,7 +314,7 @@ namespace MMC510
             {
                 // if the device requires Product State Awareness and data has been added,
                 // but the eCSD[17] - Product State Awareness Setup is not enabled - issue an info
-                if ((_enforcePsa == true) && (_psaDatasize != 0) && (Convert.ToInt32(((BasicSdDriver)_parms.BaseAlgoRef).JobProcessEnum) == 0))
+                if ((_enforcePsa == true) && (_psaDatasize != 0) && (Convert.ToInt32(_parms.BaseAlgoRef.JobProcessEnum) == 0))
                 {
                     errors.Add(new DriverValidationError(0, "INFO: eCSD[17] - This device requires Product State Awareness to be enabled."));
                 }

@@ -780,7 +780,7 @@ namespace eMMC510.Nornetra
                 }
 
                 // The boot area may only grow, never shrink below the device's current size.
-                if ((long)BootSizeMultiple < _parms.BaseAlgoRef.NumBoot1Pages / 256)
+                if (BootSizeMultiple < _parms.BaseAlgoRef.NumBoot1Pages / 256)
                 {
                     errors.Add(new DriverValidationError(125,
                         $"Boot Size Multiple 0x{BootSizeMultiple:X} can not be smaller than initial size of: 0x{_parms.BaseAlgoRef.NumBoot1Pages / 256:X}"));
@@ -835,7 +835,7 @@ namespace eMMC510.Nornetra
                     // NumBoot1Pages.
                     var bsize = _parms.BaseAlgoRef.NumBoot1Pages;
 
-                    if (_parms.BaseAlgoRef.ActualImageSizesBoot1 > (long)bsize)
+                    if (_parms.BaseAlgoRef.ActualImageSizesBoot1 > bsize)
                     {
                         errors.Add(new DriverValidationError(125, $"Data in Boot Partition 1 of 0x{_parms.BaseAlgoRef.ActualImageSizesBoot1 * 512:X} exceeds the Boot Partition 1 size of 0x{bsize * 512:X}."));
                         configErr = true;
@@ -846,7 +846,7 @@ namespace eMMC510.Nornetra
                 {
                     var bsize = _parms.BaseAlgoRef.NumBoot1Pages;
 
-                    if (_parms.BaseAlgoRef.ActualImageSizesBoot2 > (long)bsize)
+                    if (_parms.BaseAlgoRef.ActualImageSizesBoot2 > bsize)
                     {
                         errors.Add(new DriverValidationError(125, $"Data in Boot Partition 2 of 0x{_parms.BaseAlgoRef.ActualImageSizesBoot2 * 512:X} exceeds the Boot Partition 2 size of 0x{bsize * 512:X}."));
                         configErr = true;
@@ -1223,7 +1223,7 @@ namespace eMMC510.Nornetra
             }
 
             // Set Extended attribute
-            if ((int)ExtGpp1Attr != 0 || (int)ExtGpp2Attr != 0)
+            if (ExtGpp1Attr != 0 || ExtGpp2Attr != 0)
             {
                 Logger.Info("   DUT{0} - CMD6 Set Ext Attribut Gpp1 and Gpp2: 0x{1:X} ", _parms.DutId, ((byte)ExtGpp1Attr + (byte)ExtGpp2Attr) << 8);
                 // Index 0x34 is eCSD[52]; the GPP1 and GPP2 values are added to form one byte.
@@ -1244,7 +1244,7 @@ namespace eMMC510.Nornetra
                 }
             }
 
-            if ((int)ExtGpp3Attr != 0 || (int)ExtGpp4Attr != 0)
+            if (ExtGpp3Attr != 0 || ExtGpp4Attr != 0)
             {
                 Logger.Info("   DUT{0} - CMD6 Set Ext Attribut Gpp3 and Gpp4: 0x{1:X} ", _parms.DutId, ((byte)ExtGpp3Attr + (byte)ExtGpp4Attr) << 8);
                 // Index 0x35 is eCSD[53], for GPP3 and GPP4.
@@ -1270,9 +1270,9 @@ namespace eMMC510.Nornetra
             uint[] comcmd6 = new uint[3];
 
             // Indices 0x7D to 0x7F are eCSD[125..127], written low byte first.
-            comcmd6[0] = (uint)((0x037D_0000) + ((BootSizeMultiple & 0xFF) << 8));
-            comcmd6[1] = (uint)((0x037E_0000) + (((BootSizeMultiple >> 8) & 0xFF) << 8));
-            comcmd6[2] = (uint)((0x037F_0000) + (((BootSizeMultiple >> 16) & 0xFF) << 8));
+            comcmd6[0] = 0x037D_0000 + ((BootSizeMultiple & 0xFF) << 8);
+            comcmd6[1] = 0x037E_0000 + (((BootSizeMultiple >> 8) & 0xFF) << 8);
+            comcmd6[2] = 0x037F_0000 + (((BootSizeMultiple >> 16) & 0xFF) << 8);
 
             for (uint i = 0; i < 3; i++)
             {
@@ -1318,10 +1318,10 @@ namespace eMMC510.Nornetra
             uint bootBankSize = (uint)(ecsdData[125] + (ecsdData[126] << 8) + (ecsdData[127] << 16));
             int enhStartaArea = ecsdData[136] + (ecsdData[137] << 8) + (ecsdData[138] << 16) + (ecsdData[139] << 24);
             uint enhSize = (uint)(ecsdData[140] + (ecsdData[141] << 8) + (ecsdData[142] << 16));
-            long gppSize1 = (long)(ecsdData[143] + (ecsdData[144] << 8) + (ecsdData[145] << 16));
-            long gppSize2 = (long)(ecsdData[146] + (ecsdData[147] << 8) + (ecsdData[148] << 16));
-            long gppSize3 = (long)(ecsdData[149] + (ecsdData[150] << 8) + (ecsdData[151] << 16));
-            long gppSize4 = (long)(ecsdData[152] + (ecsdData[153] << 8) + (ecsdData[154] << 16));
+            long gppSize1 = ecsdData[143] + (ecsdData[144] << 8) + (ecsdData[145] << 16);
+            long gppSize2 = ecsdData[146] + (ecsdData[147] << 8) + (ecsdData[148] << 16);
+            long gppSize3 = ecsdData[149] + (ecsdData[150] << 8) + (ecsdData[151] << 16);
+            long gppSize4 = ecsdData[152] + (ecsdData[153] << 8) + (ecsdData[154] << 16);
             byte enhAttr0 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
             byte enhAttr1 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp1Mask);
             byte enhAttr2 = (byte)(ecsdData[156] & ECsd156PartitionEnhancedAttributGpp2Mask);
@@ -1506,12 +1506,12 @@ namespace eMMC510.Nornetra
         {
             byte enhAttr = (byte)(_emmcEcsd.EcsdData[156] & 0x01);
 
-            EnhUserDataStartAddress = (uint)(_emmcEcsd.EcsdData[136]);
+            EnhUserDataStartAddress = _emmcEcsd.EcsdData[136];
             EnhUserDataStartAddress += (uint)(_emmcEcsd.EcsdData[137] << 8);
             EnhUserDataStartAddress += (uint)(_emmcEcsd.EcsdData[138] << 16);
             EnhUserDataStartAddress += (uint)(_emmcEcsd.EcsdData[139] << 24);
 
-            EnhUserDataAreaSize = (uint)(_emmcEcsd.EcsdData[140]);
+            EnhUserDataAreaSize = _emmcEcsd.EcsdData[140];
             EnhUserDataAreaSize += (uint)(_emmcEcsd.EcsdData[141] << 8);
             EnhUserDataAreaSize += (uint)(_emmcEcsd.EcsdData[142] << 16);
 
@@ -1537,7 +1537,7 @@ namespace eMMC510.Nornetra
             byte extAttrGpp1 = (byte)(_emmcEcsd.EcsdData[52] & 0x0F);
             int enhAttrGpp1 = (byte)(_emmcEcsd.EcsdData[156] & 0x02) >> 1;
 
-            GenPurposePartition1Size = (uint)(_emmcEcsd.EcsdData[143]);
+            GenPurposePartition1Size = _emmcEcsd.EcsdData[143];
             GenPurposePartition1Size += (uint)(_emmcEcsd.EcsdData[144] << 8);
             GenPurposePartition1Size += (uint)(_emmcEcsd.EcsdData[145] << 16);
 
@@ -1567,7 +1567,7 @@ namespace eMMC510.Nornetra
             byte extAttrGpp2 = (byte)((_emmcEcsd.EcsdData[52] & 0xF0) >> 4);
             int enhAttrGpp2 = (byte)(_emmcEcsd.EcsdData[156] & 0x04) >> 2;
 
-            GenPurposePartition2Size = (uint)(_emmcEcsd.EcsdData[146]);
+            GenPurposePartition2Size = _emmcEcsd.EcsdData[146];
             GenPurposePartition2Size += (uint)(_emmcEcsd.EcsdData[147] << 8);
             GenPurposePartition2Size += (uint)(_emmcEcsd.EcsdData[148] << 16);
 
@@ -1599,7 +1599,7 @@ namespace eMMC510.Nornetra
             byte extAttrGpp3 = (byte)(_emmcEcsd.EcsdData[53] & 0x0F);
             int enhAttrGpp3 = (byte)(_emmcEcsd.EcsdData[156] & 0x08) >> 3;
 
-            GenPurposePartition3Size = (uint)(_emmcEcsd.EcsdData[149]);
+            GenPurposePartition3Size = _emmcEcsd.EcsdData[149];
             GenPurposePartition3Size += (uint)(_emmcEcsd.EcsdData[150] << 8);
             GenPurposePartition3Size += (uint)(_emmcEcsd.EcsdData[151] << 16);
 
@@ -1633,7 +1633,7 @@ namespace eMMC510.Nornetra
             byte extAttrGpp4 = (byte)((_emmcEcsd.EcsdData[53] & 0xF0) >> 4);
             int enhAttrGpp4 = (byte)(_emmcEcsd.EcsdData[156] & 0x10) >> 4;
 
-            GenPurposePartition4Size = (uint)(_emmcEcsd.EcsdData[152]);
+            GenPurposePartition4Size = _emmcEcsd.EcsdData[152];
             GenPurposePartition4Size += (uint)(_emmcEcsd.EcsdData[153] << 8);
             GenPurposePartition4Size += (uint)(_emmcEcsd.EcsdData[154] << 16);
 
