@@ -358,12 +358,12 @@ namespace Emmc510
          }
 
          //// Configure device.
-         foreach (IRun ioper in this.PreRegionOperationsSet2)
+         foreach (IRun op in this.PreRegionOperationsSet2)
          {
             // In fill mode every configuration step is queued, whether enabled or not.
-            if (ioper.Enabled || (type == ExecutionFlowType.Fill_PLD))
+            if (op.Enabled || (type == ExecutionFlowType.Fill_PLD))
 
-            operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunStandAlone, ioper, null));
+            operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunStandAlone, op, null));
          }
 
          if (type == ExecutionFlowType.DeviceImage)
@@ -492,19 +492,19 @@ namespace Emmc510
          }
 
          //// Shutdown target device.
-         foreach (IRun ioper in this.PostRegionOperations)
+         foreach (IRun op in this.PostRegionOperations)
          {
-            if (ioper.Enabled)
+            if (op.Enabled)
             {
-               operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunStandAlone, ioper, null));
+               operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunStandAlone, op, null));
             }
          }
 
-         foreach (IRun ioper in this.PostRegionOperationsSet2)
+         foreach (IRun op in this.PostRegionOperationsSet2)
          {
-            if (ioper.Enabled)
+            if (op.Enabled)
             {
-               operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunStandAlone, ioper, null));
+               operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunStandAlone, op, null));
             }
          }
 

@@ -438,13 +438,13 @@ namespace Emmc510
                 hasErrors = true;
             }
 
-            // sizei sums the sub-range byte lengths and sizein sums the whole range lengths, both
-            // for region 0 (User) only.
-            var sizei = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
-            var sizein = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
+            // sumBytesInUserDataArea sums the sub-range byte lengths and totalMemoryBytes sums the whole
+            // range lengths, both for region 0 (User) only.
+            var sumBytesInUserDataArea = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
+            var totalMemoryBytes = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
             // Integer division, so a trailing partial page is not counted. For example, 40000
             // bytes with a 32768-byte page gives 1.
-            DataSizeInImages = sizei / PageSize;
+            DataSizeInImages = sumBytesInUserDataArea / PageSize;
 
             // The page count must be set before it is handed to the set-2 operations.
             if (ProvideDataToPreRegionOperation(ref errors, DataSizeInImages, PreRegionOperationsSet2))
@@ -460,7 +460,7 @@ namespace Emmc510
 
             // Check total data against Pre-Loading max size
             //
-            if (MaxPreLoadDataSizeCheck(ref errors, sizei, sizein, Parameters))
+            if (MaxPreLoadDataSizeCheck(ref errors, sumBytesInUserDataArea, totalMemoryBytes, Parameters))
             {
                 hasErrors = true;
             }

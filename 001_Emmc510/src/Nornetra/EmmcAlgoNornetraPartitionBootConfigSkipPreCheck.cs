@@ -1199,13 +1199,13 @@ namespace eMMC510.Nornetra
             }
 
             // Set Enhanced Attribute
-            var uencs = (int)EnhGpp1Attr + (int)EnhGpp2Attr + (int)EnhGpp3Attr + (int)EnhGpp4Attr + (int)EnhUSerAttr;
-            if (uencs != 0)
+            var enhPart = (int)EnhGpp1Attr + (int)EnhGpp2Attr + (int)EnhGpp3Attr + (int)EnhGpp4Attr + (int)EnhUSerAttr;
+            if (enhPart != 0)
             {
-                Logger.Info("   DUT{0} - CMD6 Set Enhancement: 0x{1:X} ", _parms.DutId, uencs);
-                // uencs * 256 places the combined bit byte into argument bits 15:8 for index 0x9C
+                Logger.Info("   DUT{0} - CMD6 Set Enhancement: 0x{1:X} ", _parms.DutId, enhPart);
+                // enhPart * 256 places the combined bit byte into argument bits 15:8 for index 0x9C
                 // (156).
-                comcmd6[0] = (uint)(0x039C_0000 + (uencs * 256));
+                comcmd6[0] = (uint)(0x039C_0000 + (enhPart * 256));
 
                 _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, comcmd6[0], SdResponseType.Format1B);
                 if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))

@@ -48,9 +48,6 @@ namespace eMMC510.SamsungAuto
 
         public void Run()
         {
-            // This value is read but not used.
-            byte verStus = _emmcEcsd.EcsdData[126];
-
             // Only these job types compare the firmware. Every other job type does nothing.
             switch (_parms.JobType)
             {

@@ -66,7 +66,7 @@ namespace eMMC510.SamsungAuto
         public void Run()
         {
             // Masked value from the eCSD copy taken before this step runs.
-            byte verStus = (byte)(_emmcEcsd.EcsdData[126] & ECsd126RefreshMask);
+            byte fromChip126 = (byte)(_emmcEcsd.EcsdData[126] & ECsd126RefreshMask);
 
             switch (_parms.JobType)
             {
@@ -78,7 +78,7 @@ namespace eMMC510.SamsungAuto
                     Logger.Info("DUT{0}   Ecsd126 - Refresh Register ", _parms.DutId);
                     // CMD6 is sent only when the current setting differs, so a device already at
                     // the target value is not written.
-                    if (verStus != (byte)RefreshValue)
+                    if (fromChip126 != (byte)RefreshValue)
                     {
                         Logger.Info("DUT{0}: CMD6: Refresh Settings with value: {1}", _parms.DutId, (byte)RefreshValue);
 
@@ -117,9 +117,9 @@ namespace eMMC510.SamsungAuto
 
                 case EcsdJobOperation.TestScreenUpdateData:
                     Logger.Info("DUT{0}   eCSD[126] - Verify only - Refresh Settings = {1}  ", _parms.DutId, RefreshValue);
-                    if (verStus != (byte)RefreshValue)
+                    if (fromChip126 != (byte)RefreshValue)
                     {
-                        throw new ViperException(ErrorCodes.VerifyFailed, string.Format("eCSD[126] Refresh Settings (R/W/E) Expected: {0} - from eMMC {1}", RefreshValue, verStus));
+                        throw new ViperException(ErrorCodes.VerifyFailed, string.Format("eCSD[126] Refresh Settings (R/W/E) Expected: {0} - from eMMC {1}", RefreshValue, fromChip126));
                     }
                     Logger.Info("DUT{0}: CMD6: Verify of Refresh Settings with value: {1} passed", _parms.DutId, (byte)RefreshValue);
 
@@ -131,23 +131,23 @@ namespace eMMC510.SamsungAuto
                     // branch, so the previous settings are kept.
                     if (_parms.LoadType == LoadOperationFlag.WriteScreen)
                     {
-                        if (verStus == 0)
+                        if (fromChip126 == 0)
                         {
                             RefreshValue = SfValueRefresh.RefreshOff;
                             Enabled = false;
                         }
-                        else if (verStus == 1)
+                        else if (fromChip126 == 1)
                         {
                             RefreshValue = SfValueRefresh.RefreshPatrolRead_0X1;
                             Enabled = true;
                         }
-                        else if (verStus == 2)
+                        else if (fromChip126 == 2)
                         {
                             RefreshValue = SfValueRefresh.RefreshDataRefresh_0X2;
                             Enabled = true;
                         }
 
-                        Logger.Info("   DUT{0} - Refresh Settings = {1} - {2}", _parms.DutId, verStus, RefreshValue);
+                        Logger.Info("   DUT{0} - Refresh Settings = {1} - {2}", _parms.DutId, fromChip126, RefreshValue);
                         Logger.Info("   DUT{0} - Refresh Settings enable flag = {1}", _parms.DutId, Enabled);
                     }
                     break;
