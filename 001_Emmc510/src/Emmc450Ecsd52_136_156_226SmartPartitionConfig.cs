@@ -837,8 +837,8 @@ namespace Emmc510
             UInt32 _expGenPurposePartition3Size = (UInt32)(_emmcEcsd.EcsdData[149] + (_emmcEcsd.EcsdData[150] << 8) + (_emmcEcsd.EcsdData[151] << 16));
             UInt32 _expGenPurposePartition4Size = (UInt32)(_emmcEcsd.EcsdData[152] + (_emmcEcsd.EcsdData[153] << 8) + (_emmcEcsd.EcsdData[154] << 16));
 
-            byte _expEnhUserAttr = (byte)(_emmcEcsd.EcsdData[156] & 0x1F);
-            byte _expPartSetting = (byte)(_emmcEcsd.EcsdData[155] & 0x01);
+            byte _expEnhUserAttr = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionAttributeMask);
+            byte _expPartSetting = (byte)(_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask);
 
             // These sums rebuild the exact eCSD[156], [52] and [53] bytes the job would write, so
             // they can be compared byte for byte with the device. This only holds while the enum

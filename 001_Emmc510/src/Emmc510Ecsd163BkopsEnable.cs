@@ -105,7 +105,7 @@ namespace eMMC510
         public void Run()
         {
             // The cached copy is used as it stands. No CMD8 is sent before comparing.
-            byte eCsdValue = (byte)(_emmcEcsd.EcsdData[163] & ECsd163BkopsMask); // Mask Bit0 & bit1
+            byte eCsdValue = (byte)(_emmcEcsd.EcsdData[ECsd163Index] & ECsd163BkopsMask); // Mask Bit0 & bit1
             switch (_parms.JobType)
             {
                 case EcsdJobOperation.LoadConfigNotRequired:
@@ -169,7 +169,7 @@ namespace eMMC510
                     // The readback goes into EcsdTempData, so EcsdData still holds the value from
                     // before programming.
                     ReadExtCsd();
-                    byte eCsdAfterValue = (byte)(_emmcEcsd.EcsdTempData[163] & ECsd163BkopsMask);
+                    byte eCsdAfterValue = (byte)(_emmcEcsd.EcsdTempData[ECsd163Index] & ECsd163BkopsMask);
                     // Both bits are compared against the combined target, so a MANUAL_EN write
                     // that did not take effect is also caught here.
                     if (eCsdAfterValue != programValue)

@@ -239,7 +239,6 @@ namespace Emmc510
             // Area, because User is the first region added to MemoryRegions in Init. Adding a
             // region before User would change which data this check measures.
             var totalSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
-            var userAreaPreLoadSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
             // Integer division drops any trailing partial page, so DataSizeInImages can be up to
             // one page short of totalSize.
             DataSizeInImages = totalSize / PageSize;

@@ -365,7 +365,6 @@ namespace Emmc510
             long gen_usr2SizeInImages = MemoryRanges.Where(range => range.MemoryRegionIndex == 4).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));//usr_gen2
             long gen_usr3SizeInImages = MemoryRanges.Where(range => range.MemoryRegionIndex == 5).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));//usr_gen3
             long gen_usr4SizeInImages = MemoryRanges.Where(range => range.MemoryRegionIndex == 6).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));//usr_gen4
-            long gen_userSizeInImages = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);//user
 
             //when include all partition
             if (IncludeAllPartitionsInPsaSize)

@@ -95,7 +95,7 @@ namespace eMMC510
         {
             // This is the cached EcsdData value, masked to bit 0. It decides whether a write is
             // needed.
-            byte eCsdValue = (byte)(_emmcEcsd.EcsdData[124] & E_CSD124_MASK);
+            byte eCsdValue = (byte)(_emmcEcsd.EcsdData[E_CSD124_INDEX] & E_CSD124_MASK);
 
             switch (_parms.JobType)
             {
@@ -182,7 +182,7 @@ namespace eMMC510
         /// </summary>
         private void VerifySettings()
         {
-            byte eCsdValue = (byte)(_emmcEcsd.EcsdTempData[124] & E_CSD124_MASK);
+            byte eCsdValue = (byte)(_emmcEcsd.EcsdTempData[E_CSD124_INDEX] & E_CSD124_MASK);
             if (eCsdValue != (byte)ExceptionEventBitSuppressionConfig)
             {
                 throw new ViperException(ErrorCodes.ViolationOfTest,

@@ -516,10 +516,6 @@ namespace Emmc510
                 .Where(range => range.MemoryRegionIndex == 6)
                 .Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
 
-            long respectiveSize = MemoryRanges
-                .Where(range => range.MemoryRegionIndex == 0)
-                .Sum(range => range.ByteLength);
-
             // When set, boot and general-purpose partition data count toward the size passed to
             // the pre-region checks, not only the user area.
             if (this.IncludeAllPartitionsInPsaSize)

@@ -1504,7 +1504,7 @@ namespace eMMC510.Nornetra
         /// </summary>
         private bool StoreEnhUserParameter()
         {
-            byte enhAttr = (byte)(_emmcEcsd.EcsdData[156] & 0x01);
+            byte enhAttr = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributUserMask);
 
             EnhUserDataStartAddress = _emmcEcsd.EcsdData[136];
             EnhUserDataStartAddress += (uint)(_emmcEcsd.EcsdData[137] << 8);
@@ -1534,14 +1534,14 @@ namespace eMMC510.Nornetra
         {
             // Low nibble of eCSD[52]. Values above 2 cannot be shown as an enum value and cause an
             // exception.
-            byte extAttrGpp1 = (byte)(_emmcEcsd.EcsdData[52] & 0x0F);
-            int enhAttrGpp1 = (byte)(_emmcEcsd.EcsdData[156] & 0x02) >> 1;
+            byte extAttrGpp1 = (byte)(_emmcEcsd.EcsdData[52] & ECsd52GenPurposePartExtendedAttributGpp1Mask);
+            int enhAttrGpp1 = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributGpp1Mask) >> 1;
 
             GenPurposePartition1Size = _emmcEcsd.EcsdData[143];
             GenPurposePartition1Size += (uint)(_emmcEcsd.EcsdData[144] << 8);
             GenPurposePartition1Size += (uint)(_emmcEcsd.EcsdData[145] << 16);
 
-            EnhGpp1Attr = ((_emmcEcsd.EcsdData[156] & 0x02) != 0) ? SfValueEnhGpp1.Enhanced : SfValueEnhGpp1.Default;
+            EnhGpp1Attr = ((_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributGpp1Mask) != 0) ? SfValueEnhGpp1.Enhanced : SfValueEnhGpp1.Default;
 
             if (extAttrGpp1 == 0x00)
                 ExtGpp1Attr = SfValueExtGpp1.Default;
@@ -1564,8 +1564,8 @@ namespace eMMC510.Nornetra
         private bool StoreGen2UserParameter()
         {
             // Shifted down for the 0 to 2 check, then mapped to the pre-shifted enum value.
-            byte extAttrGpp2 = (byte)((_emmcEcsd.EcsdData[52] & 0xF0) >> 4);
-            int enhAttrGpp2 = (byte)(_emmcEcsd.EcsdData[156] & 0x04) >> 2;
+            byte extAttrGpp2 = (byte)((_emmcEcsd.EcsdData[52] & ECsd52GenPurposePartExtendedAttributGpp2Mask) >> 4);
+            int enhAttrGpp2 = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributGpp2Mask) >> 2;
 
             GenPurposePartition2Size = _emmcEcsd.EcsdData[146];
             GenPurposePartition2Size += (uint)(_emmcEcsd.EcsdData[147] << 8);
@@ -1596,8 +1596,8 @@ namespace eMMC510.Nornetra
         }
         private bool StoreGen3UserParameter()
         {
-            byte extAttrGpp3 = (byte)(_emmcEcsd.EcsdData[53] & 0x0F);
-            int enhAttrGpp3 = (byte)(_emmcEcsd.EcsdData[156] & 0x08) >> 3;
+            byte extAttrGpp3 = (byte)(_emmcEcsd.EcsdData[53] & ECsd53GenPurposePartExtendedAttributGpp3Mask);
+            int enhAttrGpp3 = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributGpp3Mask) >> 3;
 
             GenPurposePartition3Size = _emmcEcsd.EcsdData[149];
             GenPurposePartition3Size += (uint)(_emmcEcsd.EcsdData[150] << 8);
@@ -1630,8 +1630,8 @@ namespace eMMC510.Nornetra
         private bool StoreGen4UserParameter()
         {
             // High nibble of eCSD[53], handled like GPP2.
-            byte extAttrGpp4 = (byte)((_emmcEcsd.EcsdData[53] & 0xF0) >> 4);
-            int enhAttrGpp4 = (byte)(_emmcEcsd.EcsdData[156] & 0x10) >> 4;
+            byte extAttrGpp4 = (byte)((_emmcEcsd.EcsdData[53] & ECsd53GenPurposePartExtendedAttributGpp4Mask) >> 4);
+            int enhAttrGpp4 = (byte)(_emmcEcsd.EcsdData[156] & ECsd156PartitionEnhancedAttributGpp4Mask) >> 4;
 
             GenPurposePartition4Size = _emmcEcsd.EcsdData[152];
             GenPurposePartition4Size += (uint)(_emmcEcsd.EcsdData[153] << 8);
