@@ -795,10 +795,9 @@ namespace Emmc510
         {
             UInt32 cmdArg = 0x03AF0100;  // ACCESS=3  INDEX=175 VALUE=0x01   CmdSet=0
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1B, false);
-            var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
             // WaitForCardNotBusy returning true is treated as a timeout here, and the method
             // throws.
-            if (dataWait)
+            if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed, string.Format("DUT{0}: CMD6 - Set High-density earse group definition - Time out error.", _parms.DutId));
             }
@@ -919,8 +918,7 @@ namespace Emmc510
                 for (UInt32 cnt = 0; cnt < 4; cnt++)
                 {
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[cnt], SdResponseType.R1B, false);
-                    var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                    if (dataWait)
+                    if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                     {
                         throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                             string.Format("DUT{0}: CMD6 - Set Enhanced User Area Start Address - Time out error.", _parms.DutId));
@@ -946,8 +944,7 @@ namespace Emmc510
                 for (UInt32 cnt = 0; cnt < 3; cnt++)
                 {
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[cnt], SdResponseType.R1B, false);
-                    var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                    if (dataWait)
+                    if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                     {
                         throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                             string.Format("DUT{0}: CMD6 - Set Enhanced User Area Size - Time out error.", _parms.DutId));
@@ -979,8 +976,7 @@ namespace Emmc510
                 for (UInt32 cnt = 0; cnt < 3; cnt++)
                 {
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[cnt], SdResponseType.R1B, false);
-                    var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                    if (dataWait)
+                    if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                     {
                         throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                             string.Format("DUT{0}: CMD6 - Set General Purpose Partition Size 1 - Time out error.", _parms.DutId));
@@ -1012,8 +1008,7 @@ namespace Emmc510
                 for (UInt32 cnt = 0; cnt < 3; cnt++)
                 {
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[cnt], SdResponseType.R1B, false);
-                    var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                    if (dataWait)
+                    if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                     {
                         throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                             string.Format("DUT{0}: CMD6 - Set General Purpose Partition Size 2 - Time out error.", _parms.DutId));
@@ -1045,8 +1040,7 @@ namespace Emmc510
                 for (UInt32 cnt = 0; cnt < 3; cnt++)
                 {
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[cnt], SdResponseType.R1B, false);
-                    var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                    if (dataWait)
+                    if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                     {
                         throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                             string.Format("DUT{0}: CMD6 - Set General Purpose Partition Size 3 - Time out error.", _parms.DutId));
@@ -1077,8 +1071,7 @@ namespace Emmc510
                 for (UInt32 cnt = 0; cnt < 3; cnt++)
                 {
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[cnt], SdResponseType.R1B, false);
-                    var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                    if (dataWait)
+                    if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                     {
                         throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                             string.Format("DUT{0}: CMD6 - Set General Purpose Partition Size 4 - Time out error.", _parms.DutId));
@@ -1109,8 +1102,7 @@ namespace Emmc510
                 // away from its bit position corrupts this write.
                 cmdArgArray[0] = (UInt32)(0x039C0000 + (enhPart * 0x100));  //ACCESS=3  INDEX=156  VALUE=0xXX   CmdSet=0
                 _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[0], SdResponseType.R1B, false);
-                var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                if (dataWait)
+                if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                         string.Format("DUT{0}: CMD6 - Set Enhancement attributes - Time out error.", _parms.DutId));
@@ -1140,8 +1132,7 @@ namespace Emmc510
                 // NonPersistent for GPP2 gives 0x21, and the argument becomes 0x03342100.
                 cmdArgArray[0] = 0x03340000 + (((uint)((byte)ExtGpp1Attr + (byte)ExtGpp2Attr)) << 8);  //ACCESS=3  INDEX=52  VALUE=0xXX   CmdSet=0
                 _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[0], SdResponseType.R1B, false);
-                var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                if (dataWait)
+                if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                         string.Format("DUT{0}: CMD6 - Set General Purpose Partition 1&2 - Extended attribute - Time out error.", _parms.DutId));
@@ -1168,8 +1159,7 @@ namespace Emmc510
                 // nibble and GPP4 in the high nibble.
                 cmdArgArray[0] = 0x03350000 + (((uint)((byte)ExtGpp3Attr + (byte)ExtGpp4Attr)) << 8);  //ACCESS=3  INDEX=53  VALUE=0xXX   CmdSet=0
                 _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArgArray[0], SdResponseType.R1B, false);
-                var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                if (dataWait)
+                if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                         string.Format("DUT{0}: CMD6 - Set General Purpose Partition 3&4 - Extended attribute - Time out error.", _parms.DutId));
@@ -1207,8 +1197,7 @@ namespace Emmc510
                 // This is raw command 62, not CMD6. The timeout and error texts still say CMD6
                 // only because they were copied from the other write helpers.
                 _api.SendCommand(62, cmdArgArray[cnt], SdResponseType.R1B, false);
-                var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-                if (dataWait)
+                if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                         string.Format("DUT{0}: CMD6 - Set BootSizeMultiple - Time out error.", _parms.DutId));
@@ -1236,8 +1225,7 @@ namespace Emmc510
             // byte.
             UInt32 cmdArg = 0x019B0100; //ACCESS=1  INDEX=155  VALUE=0x01   CmdSet=0
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1B, false);
-            var dataWait = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
-            if (dataWait)
+            if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.DeviceFailed,
                     string.Format("DUT{0}: CMD6 - Set Partition Settings Completed - Time out error.", _parms.DutId));

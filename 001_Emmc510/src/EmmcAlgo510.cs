@@ -295,32 +295,33 @@ namespace Emmc510
       StoreCurrentImageSizes(MemoryRanges, PageSize);
 
       // The sizes for regions 0 to 6 are the bytes of loaded data in the sub-ranges, while
-      // iMaxSize0 is the declared length of region 0's ranges.
-      var iProSize0 = MemoryRanges.Where(range => 0 == range.MemoryRegionIndex)
+      // totalMemoryBytes is the declared length of region 0's ranges.
+      var sumBytesInUserDataArea = MemoryRanges.Where(range => 0 == range.MemoryRegionIndex)
         .Sum(t => t.SubRangeIndexes.Sum(t => t.ByteLength));
-      var iMaxSize0 = MemoryRanges.Where(range => 0 == range.MemoryRegionIndex).Sum(range => range.ByteLength);
-      var iProSize1 = MemoryRanges.Where(range => 1 == range.MemoryRegionIndex)
+      var totalMemoryBytes = MemoryRanges.Where(range => 0 == range.MemoryRegionIndex).Sum(range => range.ByteLength);
+      var sumBytesInBoot1DataArea = MemoryRanges.Where(range => 1 == range.MemoryRegionIndex)
         .Sum(t => t.SubRangeIndexes.Sum(t => t.ByteLength));
-      var iProSize2 = MemoryRanges.Where(range => 2 == range.MemoryRegionIndex)
+      var sumBytesInBoot2DataArea = MemoryRanges.Where(range => 2 == range.MemoryRegionIndex)
         .Sum(t => t.SubRangeIndexes.Sum(t => t.ByteLength));
-      var iProSize3 = MemoryRanges.Where(range => 3 == range.MemoryRegionIndex)
+      var sumBytesInGPP1DataArea = MemoryRanges.Where(range => 3 == range.MemoryRegionIndex)
         .Sum(t => t.SubRangeIndexes.Sum(t => t.ByteLength));
-      var iProSize4 = MemoryRanges.Where(range => 4 == range.MemoryRegionIndex)
+      var sumBytesInGPP2DataArea = MemoryRanges.Where(range => 4 == range.MemoryRegionIndex)
         .Sum(t => t.SubRangeIndexes.Sum(t => t.ByteLength));
-      var iProSize5 = MemoryRanges.Where(range => 5 == range.MemoryRegionIndex)
+      var sumBytesInGPP3DataArea = MemoryRanges.Where(range => 5 == range.MemoryRegionIndex)
         .Sum(t => t.SubRangeIndexes.Sum(t => t.ByteLength));
-      var iProSize6 = MemoryRanges.Where(range => 6 == range.MemoryRegionIndex)
+      var sumBytesInGPP4DataArea = MemoryRanges.Where(range => 6 == range.MemoryRegionIndex)
         .Sum(t => t.SubRangeIndexes.Sum(t => t.ByteLength));
 
       // When enabled, data in all partitions counts toward the user-area pre-load size.
       if (IncludeAllPartitionsInPsaSize)
       {
-        iProSize0 = iProSize0 + iProSize1 + iProSize2 + iProSize3 + iProSize4 + iProSize5 + iProSize6;
+        sumBytesInUserDataArea = sumBytesInUserDataArea + sumBytesInBoot1DataArea + sumBytesInBoot2DataArea +
+          sumBytesInGPP1DataArea + sumBytesInGPP2DataArea + sumBytesInGPP3DataArea + sumBytesInGPP4DataArea;
       }
 
       // The result is converted to whole pages, so any partial page is dropped by integer
       // division.
-      DataSizeInImages = iProSize0 / PageSize;
+      DataSizeInImages = sumBytesInUserDataArea / PageSize;
 
       if (ProvideDataToPreRegionOperation(ref errors, DataSizeInImages, PreRegionOperationsSet2))
       {
@@ -335,7 +336,7 @@ namespace Emmc510
 
       // The pre-load size limit is not checked when the user area is factory-enhanced.
       if (!FullEnhancedFromFactory)
-        if (MaxPreLoadDataSizeCheck(ref errors, iProSize0, iMaxSize0, Parameters))
+        if (MaxPreLoadDataSizeCheck(ref errors, sumBytesInUserDataArea, totalMemoryBytes, Parameters))
         {
           hasError = true;
         }

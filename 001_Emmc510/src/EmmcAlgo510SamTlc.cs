@@ -239,7 +239,7 @@ namespace Emmc510
       long lastUserImageSizeInBytes = this.MemoryRanges.Where((range) => range.MemoryRegionIndex == 0).Sum((range) => range.SubRangeIndexes.Sum((t) => t.ByteLength));
       // Unlike the line above, this adds the full byte length of each user-area range, not its
       // sub-ranges.
-      long numberOfUserPagesToRead = this.MemoryRanges.Where((range) => range.MemoryRegionIndex == 0).Sum((range) => range.ByteLength);
+      long totalMemoryBytes = this.MemoryRanges.Where((range) => range.MemoryRegionIndex == 0).Sum((range) => range.ByteLength);
       // Integer division drops a trailing partial page. For example, 3.5 pages of data counts as
       // 3.
       this.DataSizeInImages = lastUserImageSizeInBytes / this.PageSize;
@@ -255,7 +255,7 @@ namespace Emmc510
       }
 
       // Compares the user image size against the pre-load limit.
-      if (this.MaxPreLoadDataSizeCheck(ref errors, lastUserImageSizeInBytes, numberOfUserPagesToRead, this.Parameters))
+      if (this.MaxPreLoadDataSizeCheck(ref errors, lastUserImageSizeInBytes, totalMemoryBytes, this.Parameters))
       {
         flag = true;
       }

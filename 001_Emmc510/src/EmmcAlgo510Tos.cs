@@ -376,7 +376,7 @@ namespace Emmc510
             // -----------------------------------
             // Calc. image sizes, to know minimum size to force full erase
             var tmp_UserSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
-            var tmp_UserSizeTailor = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
+            var totalMemoryBytes = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
             // Region indexes 1 and 2 are the boot areas, 3 to 6 the general purpose partitions;
             // all six are added to the user size below.
             var tmp_BootOneSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 1).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
@@ -408,7 +408,7 @@ namespace Emmc510
 
             // Gets both the sub-range sum and the plain range sum, plus the parameters holding
             // MaxPreLoadSize.
-            if (MaxPreLoadDataSizeCheck(ref errors, tmp_UserSize, tmp_UserSizeTailor, Parameters))
+            if (MaxPreLoadDataSizeCheck(ref errors, tmp_UserSize, totalMemoryBytes, Parameters))
             {
                 res = true;
             }

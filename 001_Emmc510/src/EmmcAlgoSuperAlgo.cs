@@ -271,7 +271,7 @@ namespace Emmc510
             long lastRegionImageByteSize = this.MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
             // This counts the full declared length of the user-area ranges, including gaps between
             // sub-ranges.
-            long lastRegionImageDensitySize = this.MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
+            long totalMemoryBytes = this.MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
 
             // store the last region image size in pages
             this.DataSizeInImages = lastRegionImageByteSize / PageSize;
@@ -280,7 +280,7 @@ namespace Emmc510
             if (ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2)) { result = true; }
 
             // Check max.Pre-Load-Data-Size with all images for enough space...
-            if (MaxPreLoadDataSizeCheck(ref errors, lastRegionImageByteSize, lastRegionImageDensitySize, Parameters)) { result = true; }
+            if (MaxPreLoadDataSizeCheck(ref errors, lastRegionImageByteSize, totalMemoryBytes, Parameters)) { result = true; }
 
             return result;
         }
