@@ -78,7 +78,7 @@ namespace eMMC510.Nornetra
                 return;
             }
 
-            this.SetupPartitionSiteArray();
+            this.SetupPartitionSizeArray();
 
             // SEC_COUNT is read little-endian from eCSD bytes 212..215. Example: bytes 00 00 40 00
             // give 0x400000 sectors.
@@ -477,7 +477,7 @@ namespace eMMC510.Nornetra
         }
 
 
-        private void SetupPartitionSiteArray()
+        private void SetupPartitionSizeArray()
         {
             // GP partition unit in sectors = HC_WP_GRP_SIZE[221] * HC_ERASE_GRP_SIZE[224] * (512K / 512)
             var sizeMultiple1 = (uint)_EmmcEcsd.EcsdData[221] * _EmmcEcsd.EcsdData[224] * 1024U;

@@ -966,7 +966,7 @@ namespace eMMC510.Nornetra
         {
             // Multi-byte eCSD fields are little-endian: the lowest index holds the lowest byte.
             uint bootareasize = (uint)(_emmcEcsd.EcsdData[125] + (_emmcEcsd.EcsdData[126] << 8) + (_emmcEcsd.EcsdData[127] << 16));
-            long enhStartaArea = _emmcEcsd.EcsdData[136] + (_emmcEcsd.EcsdData[137] << 8) + (_emmcEcsd.EcsdData[138] << 16) + (_emmcEcsd.EcsdData[139] << 24);
+            long enhStartArea = _emmcEcsd.EcsdData[136] + (_emmcEcsd.EcsdData[137] << 8) + (_emmcEcsd.EcsdData[138] << 16) + (_emmcEcsd.EcsdData[139] << 24);
             uint enhSize = (uint)(_emmcEcsd.EcsdData[140] + (_emmcEcsd.EcsdData[141] << 8) + (_emmcEcsd.EcsdData[142] << 16));
             uint gpp1Size = (uint)(_emmcEcsd.EcsdData[143] + (_emmcEcsd.EcsdData[144] << 8) + (_emmcEcsd.EcsdData[145] << 16));
             uint gpp2Size = (uint)(_emmcEcsd.EcsdData[146] + (_emmcEcsd.EcsdData[147] << 8) + (_emmcEcsd.EcsdData[148] << 16));
@@ -990,7 +990,7 @@ namespace eMMC510.Nornetra
 
             Console.WriteLine("DUT{0}  - From device  - GPP1-Size:0x{1:X} - GPP1-Size:0x{2:X} - GPP1-Size:0x{3:X} - GPP1-Size:0x{4:X}", _parms.DutId, gpp1Size, gpp2Size, gpp3Size, gpp4Size);
             Console.WriteLine("DUT{0}  - From device  - GPP Ext Attribute1: 0x{1:X} - GPP Ext Attribute2: 0x{2:X} - Enh Attribute: {3} ", _parms.DutId, _emmcEcsd.EcsdData[52], _emmcEcsd.EcsdData[53], enhAttr);
-            Console.WriteLine("DUT{0}  - From device  - User Enhanced - Start: 0x{1:X} - Size: 0x{2:X} - Complete:{3}", _parms.DutId, enhStartaArea, enhSize, settingComplete);
+            Console.WriteLine("DUT{0}  - From device  - User Enhanced - Start: 0x{1:X} - Size: 0x{2:X} - Complete:{3}", _parms.DutId, enhStartArea, enhSize, settingComplete);
             Console.WriteLine("DUT{0}  - From device  - Boot Area Multiple: 0x{1:X}", _parms.DutId, bootareasize);
 
             if (ModifyBootAreaSize)
@@ -1008,7 +1008,7 @@ namespace eMMC510.Nornetra
             if ((_emmcEcsd.EcsdData[52] != configExt1_2) || (_emmcEcsd.EcsdData[53] != configExt3_4))
                 return false;
 
-            if ((EnhUserDataStartAddress != enhStartaArea) ||
+            if ((EnhUserDataStartAddress != enhStartArea) ||
                 (EnhUserDataAreaSize != enhSize) ||
                 (configEnhUser != enhAttr))
                 return false;
@@ -1316,7 +1316,7 @@ namespace eMMC510.Nornetra
         private void VerifyPartitionSettings(byte[] ecsdData, bool checkCompletionBit = true)
         {
             uint bootBankSize = (uint)(ecsdData[125] + (ecsdData[126] << 8) + (ecsdData[127] << 16));
-            int enhStartaArea = ecsdData[136] + (ecsdData[137] << 8) + (ecsdData[138] << 16) + (ecsdData[139] << 24);
+            int enhStartArea = ecsdData[136] + (ecsdData[137] << 8) + (ecsdData[138] << 16) + (ecsdData[139] << 24);
             uint enhSize = (uint)(ecsdData[140] + (ecsdData[141] << 8) + (ecsdData[142] << 16));
             long gppSize1 = ecsdData[143] + (ecsdData[144] << 8) + (ecsdData[145] << 16);
             long gppSize2 = ecsdData[146] + (ecsdData[147] << 8) + (ecsdData[148] << 16);
@@ -1335,16 +1335,16 @@ namespace eMMC510.Nornetra
             byte expAttr4 = (byte)(ecsdData[53] & ECsd53GenPurposePartExtendedAttributGpp4Mask);
             byte settingComplete = (byte)(ecsdData[155] & ECsd155PartitionSettingCompletedMask);
 
-            Logger.Info("DUT{0}  - From device  - User Enhanced - Start: 0x{1:X} - Size: 0x{2:X} - Enh:0x{3:X} - Comp:0x{4:X}", _parms.DutId, enhStartaArea, enhSize, enhAttr0, settingComplete);
+            Logger.Info("DUT{0}  - From device  - User Enhanced - Start: 0x{1:X} - Size: 0x{2:X} - Enh:0x{3:X} - Comp:0x{4:X}", _parms.DutId, enhStartArea, enhSize, enhAttr0, settingComplete);
             Logger.Info("DUT{0}  - From device  - GPP1-Size:0x{1:X} - GPP2-Size:0x{2:X} - GPP3-Size:0x{3:X} - GPP4-Size:0x{4:X}", _parms.DutId, gppSize1, gppSize2, gppSize3, gppSize4);
             Logger.Info("DUT{0}  - From device  - Ext Attr[52]:0x{1:X} - Ext Attr[53]:0x{2:X} - Enh Attr[156]:0x{3:X} - BootSize[127-125]:0x{4:X} ", _parms.DutId, ecsdData[52], ecsdData[53]
                 , ecsdData[156], bootBankSize);
 
             // Check - Enhanced start address
-            if (EnhUserDataStartAddress != enhStartaArea)
+            if (EnhUserDataStartAddress != enhStartArea)
             {
                 var message = string.Format("eCSD[139:137] Enhanced user data start address does not match - Expected: {0} - from eMMC {1}",
-                                            EnhUserDataStartAddress, enhStartaArea);
+                                            EnhUserDataStartAddress, enhStartArea);
 
                 throw new ViperException(ErrorCodes.ExtendedCsdConfigodeFail, message);
             }

@@ -162,19 +162,19 @@ namespace eMMC510.SuperAlgo
                 // For example, j = 0 compares Cid[12] with ChipId[2], and j = 5 compares Cid[7]
                 // with ChipId[7].
                 byte[] chipIdComponent = new byte[6];
-                byte[] expextedidComponent = new byte[6];
+                byte[] expectedIdComponent = new byte[6];
 
                 for (int j = 0; j < 6; j++)
                 {
                     chipIdComponent[j] = _parms.Cid[(12 - j)];
-                    expextedidComponent[j] = _algoRef.EmmcDeviceParameter[i].ChipId[(2 + j)];
+                    expectedIdComponent[j] = _algoRef.EmmcDeviceParameter[i].ChipId[(2 + j)];
                 }
                 for (int j = 0; j < 6; j++)
                 {
-                    if (chipIdComponent[j] != expextedidComponent[j])
+                    if (chipIdComponent[j] != expectedIdComponent[j])
                     {
                         _err = string.Format("Expected: '{0:X2}-{1:X2}-{2:X2}-{3:X2}-{4:X2}-{5:X2}' - From Chip: '{6:X2}-{7:X2}-{8:X2}-{9:X2}-{10:X2}-{11:X2}'.",
-                            expextedidComponent[0], expextedidComponent[1], expextedidComponent[2], expextedidComponent[3], expextedidComponent[4], expextedidComponent[5],
+                            expectedIdComponent[0], expectedIdComponent[1], expectedIdComponent[2], expectedIdComponent[3], expectedIdComponent[4], expectedIdComponent[5],
                             chipIdComponent[0], chipIdComponent[1], chipIdComponent[2], chipIdComponent[3], chipIdComponent[4], chipIdComponent[5]);
                         Logger.Info(_err);
                         // An entry can be removed more than once here. Later calls find nothing to
@@ -236,7 +236,7 @@ namespace eMMC510.SuperAlgo
             byte bootSizeMult = _emmcEcsd.EcsdData[226];
             // Boot size in pages = BOOT_SIZE_MULT * 128 KiB / PageSize. For example, 32 * 131072 /
             // 512 = 8192 pages.
-            long bootParitionSizeMulPageSize = bootSizeMult * 128 * 1024 / _parms.PageSize;
+            long bootPartitionSizeMulPageSize = bootSizeMult * 128 * 1024 / _parms.PageSize;
 
             // The boot checks run only when the job parameters hold a nonzero boot page count. The
             // constructor default is 0, so they are skipped by default.
@@ -246,7 +246,7 @@ namespace eMMC510.SuperAlgo
                 {
                     long refSize = _algoRef.EmmcDeviceParameter[i].NumBoot1Pages;
 
-                    if (refSize != bootParitionSizeMulPageSize)
+                    if (refSize != bootPartitionSizeMulPageSize)
                     {
                         _err = string.Format("BOOT_SIZE_MULT from device: {0}*128k does not match expected size of Boot1 {1}*{2}.", bootSizeMult, refSize, _parms.PageSize);
                         Logger.Info(_err);
@@ -264,7 +264,7 @@ namespace eMMC510.SuperAlgo
                 {
                     long refSize = _algoRef.EmmcDeviceParameter[i].NumBoot2Pages;
 
-                    if (refSize != bootParitionSizeMulPageSize)
+                    if (refSize != bootPartitionSizeMulPageSize)
                     {
                         _err = string.Format("BOOT_SIZE_MULT from device: {0}*128k does not match expected size of Boot2 {1}*{2}.", bootSizeMult, refSize, _parms.PageSize);
                         Logger.Info(_err);
