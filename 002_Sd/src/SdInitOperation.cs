@@ -107,7 +107,7 @@ namespace Sd
                 Console.WriteLine(@"   DUT{0} - Card is SDHC/SDXC", _parameters.DutId);
 
                 //-- Test for UHS-I support?
-                if (((_parameters.ClockSpeed == SdPhy.SdClock.Mhz25) || (_parameters.ClockSpeed == SdPhy.SdClock.Mhz05) || (_parameters.ClockSpeed == SdPhy.SdClock.Speed200M)) && (((ocrArgument & 0x1000000) != 0) && (response.ResponseData[3] & 0x01) == 0x01))
+                if (((_parameters.ClockSpeed == SdPhy.SdClock.SD50Mhz) || (_parameters.ClockSpeed == SdPhy.SdClock.SD100Mhz) || (_parameters.ClockSpeed == SdPhy.SdClock.Speed200M)) && (((ocrArgument & 0x1000000) != 0) && (response.ResponseData[3] & 0x01) == 0x01))
                 {
                     //-- Now we must Switch voltage to test for UHS-I support
                     Console.WriteLine(@"   DUT{0} - Switching Voltage", _parameters.DutId);

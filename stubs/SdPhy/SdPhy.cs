@@ -40,14 +40,14 @@ namespace SdPhy
 
     /// <summary>
     /// Bus clock. The UHS clocks that need the 1.8 V switch share one value per speed:
-    /// Mhz25 = SD50Mhz = Speed50M and Mhz05 = SD100Mhz = Speed100M.
+    /// SD50Mhz = Speed50M and SD100Mhz = Speed100M.
     /// </summary>
     public enum SdClock
     {
         Speed400k, Clock400KHz = Speed400k,
         Mhz025, Mhz050,
-        Speed50M, Mhz25 = Speed50M, SD50Mhz = Speed50M,
-        Speed100M, Mhz05 = Speed100M, SD100Mhz = Speed100M,
+        Speed50M, SD50Mhz = Speed50M,
+        Speed100M, SD100Mhz = Speed100M,
         Speed200M,
         Sdr50, Default, FullSpeed, HighSpeed, Normal, Safe, ClockLow, ClockHigh, HsType, CPHY200, sdClock200MHz,
         sdClockLicensedBoost, Hs26MHz, Hs200200MHz, Hs52, Hs200, ClockNormalSpeed, ClockDoubleSpeed, SpeedHighDefault,
