@@ -146,7 +146,7 @@ namespace Sd
         private void SelectCard()
         {
             // CMD 7 - response type - R1
-            _api.SendCommand(SdCommand.SelectCard, _parameters.Rca, SdPhy.SdResponseType.Cmd1Response, false);
+            _api.SendCommand(SdCommand.SelectCard, _parameters.Rca, SdPhy.SdResponseType.SdStatusResponse, false);
             // CMD7 can leave the card busy; the next command waits until it releases DAT0 or the
             // timeout passes.
             _api.WaitForCardNotBusy(_parameters.BusyTimeoutMs);
@@ -244,7 +244,7 @@ namespace Sd
             _parameters.WriteBufferToLogFile("SCR Data: ", buffer, true);
 
             //-- 20 - CMD12 - Response type - R1
-            _api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdPhy.SdResponseType.Cmd1Response, false);
+            _api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdPhy.SdResponseType.SdStatusResponse, false);
 
             //-- 21 - CMD13 - Response type - R1
             //-- Arg[0] - RCA: 0x000030

@@ -51,7 +51,7 @@ namespace Sd
 
         public void EndRange(int[] rangeCrc)
         {    
-            _api.SendCommand(SdCommand.StopTrans, SdPhy.SdResponseType.Cmd1Response, false);
+            _api.SendCommand(SdCommand.StopTrans, SdPhy.SdResponseType.SdStatusResponse, false);
 
             // CMD12 may leave the card busy; waiting here keeps the next range from starting too
             // early.

@@ -12,7 +12,7 @@ namespace SdPhy
     public enum SdResponseType
     {
         None,
-        R1, R1_48 = R1, Format1 = R1, Type1 = R1, SdStatusResponse = R1, Cmd1Response = R1, Short = R1,
+        R1, R1_48 = R1, Format1 = R1, Type1 = R1, SdStatusResponse = R1, Short = R1,
         R1b, R1B = R1b, R1b_48 = R1b, Format1B = R1b, Type1b = R1b,
         R2, R2_136 = R2, SdCidResponse = R2,
         R3, R3_48 = R3,
